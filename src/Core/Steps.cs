@@ -1,0 +1,24 @@
+/*
+ * Builds a PlayMaker Wait action that runs for the given seconds and then sends the Finished
+ * event.
+ */
+using HutongGames.PlayMaker;
+using HutongGames.PlayMaker.Actions;
+
+namespace ThirdAcolyte.Core
+// Steps: small factories for the PlayMaker actions the boss code uses constantly -
+// a Wait with the word "Finished" in it.
+{
+    internal static class Steps
+    {
+        public static Wait Wait(float seconds)
+        {
+            Wait result = new Wait();
+            // Reset comes first so every field left unset holds its default.
+            result.Reset();
+            result.time = seconds;
+            result.finishEvent = FsmEvent.Finished;
+            return result;
+        }
+    }
+}
