@@ -870,7 +870,7 @@ internal sealed class SoulWisp : Part
         private void Play(string recipe, List<Player> into)
         {
             // The player is kept only when Recipe.Play returns one.
-            Player p = Recipe.Play(recipe, transform, end: true);
+            Player p = Recipe.Play(recipe, transform, true);
             if (p) into.Add(p);
         }
 
@@ -1102,7 +1102,7 @@ internal sealed class SoulWisp : Part
             var holder = new UnityEngine.GameObject("Soul Wisp " + recipe);
             holder.transform.position = transform.position;
             Destroy(holder, 3f);
-            Recipe.Play(recipe, holder.transform, end: true);
+            Recipe.Play(recipe, holder.transform, true);
             // The blast gets the fizzle's clip pitched up over it, to tell it from a fizzle.
             if (recipe == "soulwisp.blast" && Body != WispBody.Silkfly)
                 Sound.Play(Clip(FizzleClip), holder.transform.position, 1.15f, 0.55f);

@@ -23,12 +23,12 @@ namespace ThirdAcolyte.Core
         public readonly int ForcedAfter;         // vanilla's MissedInARow limit, measured in pick rounds
         public readonly string Move;             // the BOSS MOVE this option is - shared across tables
 
-        public Option(string evt, Func<float> weight, int maxInARow, int forcedAfter, string move = null)
+        public Option(string evt, Func<float> weight, int owe = 99, int after = 99, string move = null)
         {
             Event = evt;
             Weight = weight;
-            MaxInARow = maxInARow;
-            ForcedAfter = forcedAfter;
+            MaxInARow = owe;
+            ForcedAfter = after;
             Move = move;
         }
     }

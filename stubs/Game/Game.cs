@@ -11,14 +11,30 @@ public class HeroController : MonoBehaviour
     public static HeroController instance;
     void Awake() => instance = this;
 }
-public class HealthManager : MonoBehaviour { }
+public class HealthManager : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Hit(HitInstance hit) { }
+}
 public struct HitInstance { }
 public enum AttackTypes { Nail, Generic, Spell }
-public class PlayerData { public static PlayerData instance; public static bool HasInstance => instance != null; }
+public class PlayerData
+{
+    public static PlayerData instance;
+    public static bool HasInstance => instance != null;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetBool(string boolName, bool value) { }
+}
 public class BattleScene : MonoBehaviour { }
 public class BattleWave : MonoBehaviour { }
 public class CameraLockArea : MonoBehaviour { }
-public class GameManager : MonoBehaviour { public static GameManager instance; }
+public class GameManager : MonoBehaviour
+{
+    public static GameManager instance;
+    public class SceneLoadInfo { public string SceneName; public string EntryGateName; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BeginSceneTransition(SceneLoadInfo info) { }
+}
 public class AudioManager { }
 public static class SaveDataUtility { }
 public class SceneAdditiveLoadConditional : MonoBehaviour { }
@@ -39,4 +55,11 @@ public class CameraShakeProfile : ScriptableObject { }
 public static class ObjectPool { }
 namespace GlobalEnums { public enum FreezeMomentTypes { Heavy, BossStun, BossDeathSlowMotion } }
 namespace GlobalSettings { public static class Camera { } }
-namespace TeamCherry.Localization { public static class Language { } }
+namespace TeamCherry.Localization
+{
+    public static class Language
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string Get(string key, string sheetTitle) => key;
+    }
+}
