@@ -295,14 +295,14 @@ internal sealed class Hub : Part
 
         // — the three menus —
 
-        Table.Add(closeChoice, closing: true, k.Owed,
+        Table.Add(closeChoice, capsInWeights: true, k.Owed,
             new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wCloseSlash.Value), owe: 2, after: 5, "Reach Slash"),
             new Option("GUARD", () => dd(GuardReady(k) && k.Allows("Guard", 1), wClose.Value), owe: 1, after: 7, "Guard"),
             new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wCloseDome.Value), owe: 1, after: 6, "Silk Dome"),
             new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wCloseVanish.Value), owe: 1, after: 6, "Sung Vanish"),
             new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wCloseEvade.Value), owe: 1, after: 5, "Wing Evade"));
 
-        Table.Add(midChoice, closing: true, k.Owed,
+        Table.Add(midChoice, capsInWeights: true, k.Owed,
             new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wMidSlash.Value), owe: 2, after: 5, "Reach Slash"),
             new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wMidDome.Value), owe: 1, after: 6, "Silk Dome"),
             new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wMidVanish.Value), owe: 1, after: 6, "Sung Vanish"),
@@ -313,7 +313,7 @@ internal sealed class Hub : Part
             new Option("STEP", () => dd(k.Hops < maxHops.Value && Mathf.Abs(k.DX) >= 5f, 0.10f), owe: 1, after: 99, null));  // a sliver
 
         // HOP is likewise untracked; once the hop limit is reached its weight drops to 0.
-        Table.Add(farChoice, closing: true, k.Owed,
+        Table.Add(farChoice, capsInWeights: true, k.Owed,
             new Option("HOP", () => dd(k.Hops < maxHops.Value, wFarHop.Value), owe: 2, after: 99, null),
             // the stoop's weight is shared with the nuke while the nuke is ready
             new Option("STOOP", () => dd(StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * (RuneReady(k) ? 1f - RuneLanding.FarShare : 1f)), owe: 1, after: 6, "Stoop Dive"),

@@ -196,13 +196,6 @@ namespace HutongGames.PlayMaker.Actions
         public FsmObject singAudioTable;
     }
 
-    /// <summary>Plays audioClip at the owner.</summary>
-    public class PlayAudioEvent : FsmStateAction
-    {
-        public FsmObject audioClip;
-        public FsmFloat pitchMin, pitchMax, volume;
-        public override void OnEnter() => Finish();
-    }
 
     public class DoCameraShake : FsmStateAction
     {
@@ -267,4 +260,12 @@ namespace HutongGames.PlayMaker.Actions
             body.linearVelocity = new Vector2(Mathf.Clamp(body.linearVelocity.x + Mathf.Sign(off) * sign * (acceleration?.Value ?? 1f), -speedMax.Value, speedMax.Value), body.linearVelocity.y);
         }
     }
+}
+
+/// <summary>Plays audioClip at the owner (the game keeps this action outside the PlayMaker namespace).</summary>
+public class PlayAudioEvent : HutongGames.PlayMaker.FsmStateAction
+{
+    public HutongGames.PlayMaker.FsmObject audioClip;
+    public HutongGames.PlayMaker.FsmFloat pitchMin, pitchMax, volume;
+    public override void OnEnter() => Finish();
 }
