@@ -81,6 +81,7 @@ namespace BepInEx.Logging
         public ManualLogSource(string name) => SourceName = name;
         public string SourceName { get; }
         void Write(string level, object data) => Engine.Print($"[{level,-7}:{SourceName,10}] {data}");
+        public void LogDebug(object data) => Write("Debug", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);

@@ -141,7 +141,7 @@ namespace UnityEngine
 
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63 }
 
     public class Texture : Object
     {
@@ -149,14 +149,66 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        internal Color[] pixels;
     }
 
     /// <summary>A texture whose pixels are kept in memory.</summary>
     public class Texture2D : Texture
     {
-        Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear = false)
+        {
+            this.width = width; this.height = height; pixels = new Color[width * height];
+            mipmapCount = mipChain ? (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) + 1 : 1;
+        }
+        public int mipmapCount { get; }
+        /// <summary>Level 0 of Color32 or one-byte (R8) data is kept; other levels are not.</summary>
+        public void SetPixelData<T>(T[] data, int mipLevel)
+        {
+            if (mipLevel != 0) return;
+            for (int i = 0; i < pixels.Length && i < data.Length; i++)
+                pixels[i] = data[i] switch { Color32 c => c, byte b => new Color(b / 255f, 0f, 0f, 1f), _ => pixels[i] };
+        }
+        public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
+        /// <summary>Copies from the active render texture, which holds what was blitted into it.</summary>
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            var from = RenderTexture.active;
+            if (from == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, from.pixels[Mathf.Clamp((int)source.y + y, 0, from.height - 1) * from.width + Mathf.Clamp((int)source.x + x, 0, from.width - 1)]);
+        }
+        /// <summary>Writes a real 8-bit RGBA PNG of the pixels.</summary>
+        public byte[] EncodeToPNG()
+        {
+            var raw = new System.IO.MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(raw, System.IO.Compression.CompressionLevel.Optimal, true))
+                for (int y = height - 1; y >= 0; y--)
+                {
+                    z.WriteByte(0);
+                    for (int x = 0; x < width; x++) { Color32 c = pixels[y * width + x]; z.Write(new[] { c.r, c.g, c.b, c.a }); }
+                }
+            var png = new System.IO.MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            byte[] header = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+            header[8] = 8; header[9] = 6;
+            Chunk(png, "IHDR", header); Chunk(png, "IDAT", raw.ToArray()); Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+        static void Chunk(System.IO.Stream s, string type, byte[] data)
+        {
+            byte[] body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray(), n = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(n, data.Length); s.Write(n);
+            s.Write(body);
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in body) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1; }
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(n, ~crc); s.Write(n);
+        }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] c) => pixels = (Color[])c.Clone();
@@ -176,15 +228,24 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) { }
         public bool Create() => true;
         public void Release() { }
     }
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
+        /// <summary>Copies a texture's pixels, scaled to the nearest, into the render texture.</summary>
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (source?.pixels == null) return;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    dest.pixels[y * dest.width + x] = source.pixels[y * source.height / dest.height * source.width + x * source.width / dest.width];
+        }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
     }
 
@@ -195,8 +256,16 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit));
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+    }
+
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, byte[] data) => tex.LoadImage(data);
     }
 
     public class Camera : Behaviour
@@ -219,8 +288,16 @@ namespace UnityEngine
     {
         public float speed { get; set; } = 1f;
         public void Play(string state, int layer = -1, float normalizedTime = 0f) { }
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) { }
         public void Rebind() { }
         public void Update(float dt) { }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo();
+    }
+    /// <summary>No state runs, so the length is 0.</summary>
+    public struct AnimatorStateInfo
+    {
+        public int fullPathHash => 0;
+        public float length => 0f;
     }
 
     public static class Screen
@@ -233,8 +310,10 @@ namespace UnityEngine
     {
         public static string graphicsDeviceName => "none";
         public static bool SupportsRenderTextureFormat(RenderTextureFormat f) => true;
+        public static bool supportsAsyncGPUReadback => false;
     }
     public enum RenderTextureFormat { ARGB32, Default }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
     public class GUIStyle
     {
@@ -274,7 +353,22 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
         public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
+        public Color Evaluate(float t)
+        {
+            Color c = Blend(colorKeys.Select(k => (k.time, k.color)).ToArray(), t);
+            c.a = Blend(alphaKeys.Select(k => (k.time, new Color(k.alpha, 0, 0))).ToArray(), t).r;
+            return c;
+        }
+        static Color Blend((float time, Color v)[] keys, float t)
+        {
+            if (t <= keys[0].time) return keys[0].v;
+            for (int i = 1; i < keys.Length; i++)
+                if (t <= keys[i].time) return Color.Lerp(keys[i - 1].v, keys[i].v, (t - keys[i - 1].time) / Math.Max(1e-6f, keys[i].time - keys[i - 1].time));
+            return keys[keys.Length - 1].v;
+        }
     }
+
+    public class AnimationCurve { }
 
     public class ParticleSystem : Component
     {
@@ -379,10 +473,14 @@ namespace UnityEngine
         public float length { get; set; } = 1f;
         public int frequency => 44100;
         public int samples => (int)(length * frequency);
+        public int channels => 1;
+        /// <summary>No samples are held: the data reads as silence.</summary>
+        public bool GetData(float[] data, int offsetSamples) { Array.Clear(data); return true; }
         public static AudioClip Create(string name, float length) => new AudioClip { name = name, length = length };
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
 
     public static class AudioSettings
     {
@@ -407,6 +505,13 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float time { get; set; }
+        public int timeSamples { get => clip == null ? 0 : (int)(time * clip.frequency); set => time = clip == null ? 0 : (float)value / clip.frequency; }
+        public float dopplerLevel { get; set; } = 1f;
+        public float spread { get; set; }
+        public bool bypassReverbZones { get; set; }
+        readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new();
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out var c) ? c : new AnimationCurve();
         public bool isPlaying => on && (loop || clip == null || AudioSettings.dspTime - playedAt < (clip.length - time) / Math.Max(0.01f, Math.Abs(pitch))) && AudioSettings.dspTime < endAt;
         public void Play() { on = clip != null; playedAt = AudioSettings.dspTime; endAt = double.MaxValue; }
         public void PlayDelayed(float d) => Play();
@@ -487,6 +592,7 @@ namespace UnityEngine
         public RigidbodyType2D bodyType { get; set; }
         public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
         public bool simulated { get; set; } = true;
+        public bool useFullKinematicContacts { get; set; }
         public RigidbodyConstraints2D constraints { get; set; }
         public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
         public void MovePosition(Vector2 p) => position = p;
@@ -585,4 +691,28 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public class SortingGroup : Behaviour { public int sortingOrder { get; set; } public int sortingLayerID { get; set; } }
+}
+
+namespace Unity.Collections
+{
+    public struct NativeArray<T>
+    {
+        readonly T[] items;
+        public NativeArray(T[] items) { this.items = items; }
+        public void CopyTo(T[] array) => items.CopyTo(array, 0);
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    /// <summary>No GPU is there to read from: every request reports an error.</summary>
+    public struct AsyncGPUReadbackRequest
+    {
+        public bool hasError => true;
+        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) => new(new T[0]);
+    }
+    public static class AsyncGPUReadback
+    {
+        public static void Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback) => callback(new AsyncGPUReadbackRequest());
+    }
 }

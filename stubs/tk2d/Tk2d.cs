@@ -2,6 +2,7 @@
 // sprite collections, sprites and an animator that steps a clip's frames at its fps. Nothing
 // is drawn; only the members this plug-in calls.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -52,6 +53,13 @@ public class tk2dSpriteAnimationFrame
     public string eventInfo = "";
     public int eventInt;
     public float eventFloat;
+    public void CopyFrom(tk2dSpriteAnimationFrame source, bool full)
+    {
+        spriteCollection = source.spriteCollection;
+        spriteId = source.spriteId;
+        if (!full) return;
+        triggerEvent = source.triggerEvent; eventInfo = source.eventInfo; eventInt = source.eventInt; eventFloat = source.eventFloat;
+    }
 }
 
 public class tk2dSpriteAnimationClip
@@ -70,8 +78,18 @@ public class tk2dSpriteAnimationClip
 public class tk2dSpriteAnimation : MonoBehaviour
 {
     public tk2dSpriteAnimationClip[] clips = new tk2dSpriteAnimationClip[0];
-    public tk2dSpriteAnimationClip GetClipByName(string name) => clips.FirstOrDefault(c => c != null && c.name == name);
-    public int GetClipIdByName(string name) => Array.FindIndex(clips, c => c != null && c.name == name);
+    bool isValid;
+    Dictionary<string, int> lookup;
+    /// <summary>Builds the name lookup once; it is rebuilt only after isValid is cleared.</summary>
+    public void ValidateLookup()
+    {
+        if (isValid) return;
+        lookup = new Dictionary<string, int>();
+        for (int i = 0; i < clips.Length; i++) if (clips[i] != null) lookup.TryAdd(clips[i].name, i);
+        isValid = true;
+    }
+    public tk2dSpriteAnimationClip GetClipByName(string name) { int i = GetClipIdByName(name); return i >= 0 && i < clips.Length ? clips[i] : null; }
+    public int GetClipIdByName(string name) { ValidateLookup(); return lookup.TryGetValue(name, out int i) ? i : -1; }
 }
 
 /// <summary>Steps the current clip's frames at its fps, showing each frame's sprite on the tk2dBaseSprite beside it.</summary>
@@ -96,7 +114,14 @@ public class tk2dSpriteAnimator : MonoBehaviour
 
     public void Play() => Play(CurrentClip ?? DefaultClip);
     public void Play(string name) => Play(GetClipByName(name));
+    public bool playAutomatically;
     public void Play(tk2dSpriteAnimationClip clip) => PlayFromFrame(clip, 0);
+    public void Play(tk2dSpriteAnimationClip clip, float clipStartTime, float overrideFps)
+    {
+        PlayFromFrame(clip, clip == null || clip.frames.Length == 0 ? 0 : Math.Min((int)(clipStartTime * clip.fps), clip.frames.Length - 1));
+        if (clip != null) ClipFps = overrideFps;
+    }
+    public void PlayFromFrame(int frame) => PlayFromFrame(CurrentClip ?? DefaultClip, frame);
     public void PlayFromFrame(tk2dSpriteAnimationClip clip, int frame)
     {
         if (clip == null) return;

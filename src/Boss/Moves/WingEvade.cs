@@ -6,6 +6,7 @@
 using System;
 using BepInEx.Configuration;
 using HutongGames.PlayMaker;
+using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
 
 namespace ThirdAcolyte.Boss.Moves;
