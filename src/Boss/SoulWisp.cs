@@ -303,7 +303,7 @@ internal sealed class SoulWisp : Part
             template != null ? "ready" : "MISSING (the Thicket's Wisp Fireball was not borrowed)",
             Has(BornClip), Has(DartClip), Has(BurstClip), Has(FizzleClip), Has(LoopClip),
             Has(MothAnticClip), Has(MothDartClip), Has(MothCrashClip),
-            Recipe.Has("soulwisp.disc") && Recipe.Has("soulwisp.burst") ? "ready" : "MISSING",
+            Recipe.Has("soulwisp.disc") && Recipe.Has("soulwisp.blast") ? "ready" : "MISSING",
             body.Value,
             silkflyTemplate != null ? "ready" : "MISSING"));
         // On the Kit's death event, every wisp still out is told to end.
