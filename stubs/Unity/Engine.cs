@@ -229,7 +229,7 @@ namespace UnityEngine
                 return n;
             }
             if (v is IDictionary || v is IEnumerator || t.Namespace?.StartsWith("System") == true) return v;
-            object copy = t.IsValueType ? v : Activator.CreateInstance(t, true);
+            object copy = t.IsValueType ? v : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
             if (!t.IsValueType) map[v] = copy;
             for (Type k = t; k != null && k != typeof(object); k = k.BaseType)
                 foreach (FieldInfo f in k.GetFields(Fields)) f.SetValue(copy, Deep(f.GetValue(v), map));

@@ -1,0 +1,83 @@
+// The host example: does BepInEx's part and the game's and no more. It finds the [BepInPlugin]
+// classes in the built plug-in (and, with --bosslab, the Boss Lab stand-in beside it), gives each a
+// game object, loads the title screen and then the High Halls, walks the hero into the hall so
+// its battle begins, and hits whatever has health in the battle on a timer. Key names typed on
+// standard input (F7, F8, F9, F10) are pressed on the next frame. The plug-in's log is printed.
+//   dotnet run --project host [-- --bosslab] [--seconds N]
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+
+public static class Host
+{
+    public static int Main(string[] args)
+    {
+        float seconds = args.SkipWhile(a => a != "--seconds").Skip(1).Select(float.Parse).FirstOrDefault(240f);
+        var keys = new ConcurrentQueue<KeyCode>();
+        var reader = new System.Threading.Thread(() =>
+        {
+            for (string line; (line = Console.ReadLine()) != null;)
+                if (Enum.TryParse(line.Trim(), true, out KeyCode key)) keys.Enqueue(key);
+        }) { IsBackground = true };
+        reader.Start();
+
+        Start(args.Contains("--bosslab"));
+        Walk();
+        for (float t = 0f, next = 0f; t < seconds && !Won(); t += 1f / 60f)
+        {
+            while (keys.TryDequeue(out KeyCode key)) Input.Press(key);
+            if (t >= next) { Hit(); next = t + 0.5f; }
+            Engine.Step();
+        }
+        Engine.Run(6f);
+        Console.WriteLine(Won() ? "host: the hall's battle is won" : "host: the hall's battle is not won");
+        return 0;
+    }
+
+    /// <summary>BepInEx's part: the plug-ins' game object; then the game starts at its title screen.</summary>
+    public static void Start(bool bossLab)
+    {
+        World.Build();
+        var manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(manager);
+        string[] files = bossLab ? new[] { "Stubs.dll", "ThirdAcolyte.dll" } : new[] { "ThirdAcolyte.dll" };
+        foreach (string file in files)
+            foreach (Type plugin in Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, file)).GetTypes())
+                if (plugin.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(plugin);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+        Engine.Run(3f);
+    }
+
+    /// <summary>The player's part: travels to the High Halls and walks in until the gates shut.</summary>
+    public static void Walk()
+    {
+        GameManager.instance.BeginSceneTransition(new GameManager.SceneLoadInfo { SceneName = "Hang_04", EntryGateName = "left1" });
+        Engine.Run(1f);
+        Transform hero = HeroController.instance.transform;
+        for (int frame = 0; frame < 60 * 20 && !Battle().started; frame++)
+        {
+            hero.position += new Vector3(0.15f, 0f, 0f);
+            Engine.Step();
+        }
+    }
+
+    public static BattleScene Battle() => UnityEngine.Object.FindFirstObjectByType<BattleScene>();
+
+    public static bool Won() => Battle() is { completed: true };
+
+    /// <summary>A needle hit of 13 on whatever fights in the battle's current wave, from the side the hero stands on.</summary>
+    public static void Hit()
+    {
+        foreach (HealthManager target in Battle().GetComponentsInChildren<HealthManager>())
+        {
+            if (target.isDead) continue;
+            bool fromLeft = HeroController.instance.transform.position.x < target.transform.position.x;
+            target.Hit(new HitInstance { Source = HeroController.instance.gameObject, AttackType = AttackTypes.Nail, DamageDealt = 13, Direction = fromLeft ? 0f : 180f });
+            return;
+        }
+    }
+}
