@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using GlobalEnums;
@@ -318,10 +319,19 @@ public class RandomAudioClipTable : ScriptableObject
 
 public class CameraShakeProfile : ScriptableObject { }
 
-public class AreaTitle : MonoBehaviour { }
+/// <summary>The area title card: shown when switched on, reading its machine's Area Event.</summary>
+public class AreaTitle : MonoBehaviour
+{
+    void OnEnable()
+    {
+        string area = GetComponent<PlayMakerFSM>()?.FsmVariables.FindFsmString("Area Event")?.Value;
+        if (!string.IsNullOrEmpty(area))
+            Debug.Log($"area title: {TeamCherry.Localization.Language.Get(area + "_SUPER", "Titles")} / {TeamCherry.Localization.Language.Get(area + "_MAIN", "Titles")}");
+    }
+}
 public class ManagerSingleton<T> where T : Component
 {
-    public static T Instance => UnityEngine.Object.FindFirstObjectByType<T>();
+    public static T Instance => UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault();
 }
 
 public static class ObjectPool

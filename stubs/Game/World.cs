@@ -20,6 +20,9 @@ public static class World
     /// <summary>The hall's floor top and its gates' x, as the High Halls have them.</summary>
     public const float Floor = 10f, LeftGate = 15.8f, RightGate = 47.2f;
 
+    /// <summary>Assets the game holds in memory outside any scene.</summary>
+    static readonly List<Object> Memory = new();
+
     sealed class Bundle : IAssetBundleResource { public AssetBundle Held; public AssetBundle GetAssetBundle() => Held; }
 
     /// <summary>Each bundle file and the sounds (plain names) and prefabs (after a "+") it ships.</summary>
@@ -85,9 +88,42 @@ public static class World
         var light = new GameObject("HeroLight");
         light.transform.SetParent(hero.transform, false);
         light.AddComponent<SpriteRenderer>().sprite = Picture("hero light", 64, 64);
+        Child(hero, "Bind Effects/Bind Silk").AddComponent<tk2dSpriteAnimator>().Library = Clips("Bind Effects", "Bind Silk Quick", "Bind Silk FirstWeaver", "Bind Flash");
+        Child(hero, "Effects/Hornet_harpoon_throw_effect").AddComponent<SpriteRenderer>();
+        foreach (string effect in new[] { "Stun Effect", "Dazed Effect", "Soul Charge Beam" }) Prefab(effect);
+        Keep(new GameObject("Soul Charge Beam Sheet")).AddComponent<SpriteRenderer>().sprite = Picture("Soul Charge Beam", 256, 32);
+        Memory.Add(ScriptableObject.CreateInstance<EnemyDeathEffectsProfile>());
+        Memory[0].name = "Regular Death Effect";
+        var title = Keep(new GameObject("Area Title"));
+        title.SetActive(false);
+        title.AddComponent<AreaTitle>();
+        var card = title.AddComponent<PlayMakerFSM>();
+        card.FsmName = "Area Title Control";
+        card.Fsm.Variables.All.AddRange(new NamedVariable[] { new FsmString { Name = "Area Event" }, new FsmBool { Name = "Visited" }, new FsmBool { Name = "Display Right" }, new FsmBool { Name = "NPC Title" } });
     }
 
     static GameObject Keep(GameObject g) { Object.DontDestroyOnLoad(g); return g; }
+
+    /// <summary>The child at the path, made with any parents it lacks.</summary>
+    static GameObject Child(GameObject g, string path)
+    {
+        foreach (string name in path.Split('/'))
+        {
+            Transform t = g.transform.Find(name);
+            if (t == null) { t = new GameObject(name).transform; t.SetParent(g.transform, false); }
+            g = t.gameObject;
+        }
+        return g;
+    }
+
+    /// <summary>A box of the enemy's that hurts the hero, switched off until a move uses it.</summary>
+    static void Hurts(GameObject g, string path, bool on = false)
+    {
+        GameObject c = Child(g, path);
+        c.AddComponent<BoxCollider2D>().isTrigger = true;
+        c.AddComponent<DamageHero>();
+        c.SetActive(on);
+    }
 
     static Object Asset(string name) => name[0] switch
     {
@@ -105,17 +141,17 @@ public static class World
         return s;
     }
 
-    /// <summary>An animation library whose clips each show one blank drawing a few frames long.</summary>
+    /// <summary>An animation library whose clips each run through six blank drawings.</summary>
     static tk2dSpriteAnimation Clips(string owner, params string[] names)
     {
         var holder = Keep(new GameObject(owner + " Anim"));
         var sheet = holder.AddComponent<tk2dSpriteCollectionData>();
-        sheet.spriteDefinitions = names.SelectMany(n => Enumerable.Range(0, 4).Select(i => new tk2dSpriteDefinition { name = $"{n} {i}", positions = new[] { new Vector3(-1, -2), new Vector3(1, -2), new Vector3(-1, 2), new Vector3(1, 2) } })).ToArray();
+        sheet.spriteDefinitions = names.SelectMany(n => Enumerable.Range(0, 6).Select(i => new tk2dSpriteDefinition { name = $"{n} {i}", positions = new[] { new Vector3(-1, -2), new Vector3(1, -2), new Vector3(-1, 2), new Vector3(1, 2) } })).ToArray();
         var library = holder.AddComponent<tk2dSpriteAnimation>();
         library.clips = names.Select((n, c) => new tk2dSpriteAnimationClip
         {
             name = n, fps = 12f,
-            frames = Enumerable.Range(0, 4).Select(i => new tk2dSpriteAnimationFrame { spriteCollection = sheet, spriteId = c * 4 + i, triggerEvent = i == 2 }).ToArray(),
+            frames = Enumerable.Range(0, 6).Select(i => new tk2dSpriteAnimationFrame { spriteCollection = sheet, spriteId = c * 6 + i, triggerEvent = i == 2 }).ToArray(),
         }).ToArray();
         return library;
     }
@@ -172,7 +208,7 @@ public static class World
         g.AddComponent<PersistentBoolItem>();
         string[] clips = { "Idle", "Wake", "Sing", "Jump", "Jump Antic", "Fly", "Land", "Hop", "Evade Antic", "Evade", "Slash Antic", "Slash 1", "Slash 2", "Slash Recover",
             "High Slash Antic", "High Slash 1", "High Slash 2", "Block", "Block End", "Block Hit", "Cast Antic", "Cast", "Cast Recover", "Stomp Antic", "Stomp", "Stomp Land",
-            "Roar", "Recover", "Stagger Dazed", "Stagger Down", "Stagger Rise", "Dive Rise", "Death" };
+            "Roar", "Recover", "Rest 2", "Wake 2", "Stagger Dazed", "Stagger Down", "Stagger Rise", "Dive Rise", "Death" };
         g.AddComponent<tk2dSpriteAnimator>().Library = Clips("Song Reed Grand", clips);
         foreach (var (child, size, offset) in new[] { ("Battle Range", new Vector2(30f, 10f), Vector2.zero), ("Above Range", new Vector2(4f, 8f), new Vector2(0f, 6f)) })
         {
@@ -188,9 +224,26 @@ public static class World
         sphere.transform.SetParent(g.transform, false);
         new GameObject("haze2").transform.SetParent(sphere.transform, false);
         sphere.transform.Find("haze2").gameObject.AddComponent<SpriteRenderer>().sprite = Picture("haze", 128, 128);
-        var voice = new GameObject("Audio Loop Voice");
-        voice.transform.SetParent(g.transform, false);
+        var voice = Child(g, "Audio Loop Voice");
         voice.AddComponent<AudioSource>();
+        Child(g, "Fly Loop").AddComponent<AudioSource>();
+        Child(sphere, "sphere_ground_blast").AddComponent<SpriteRenderer>().sprite = Picture("sphere_ground_blast", 256, 64);
+        foreach (string part in new[] { "focus_ring _thin", "focus_rune", "white_glow" })
+            Child(g, "Focus Blast/" + part).AddComponent<SpriteRenderer>().sprite = Picture(part, 128, 128);
+        Hurts(g, "Focus Blast/Damager");
+        Child(g, "Focus Blast").SetActive(false);
+        Hurts(g, "down_slam_generic/hero damager", true);
+        Hurts(g, "Slash Collider 1");
+        Hurts(g, "Slash Collider 2");
+        Child(g, "Slam Effect").AddComponent<SpriteRenderer>();
+        Child(g, "Pt ChargeDust").AddComponent<ParticleSystem>();
+        Child(g, "Corpse Song Grand Reed(Clone)/Land Effects/Slam Effect").AddComponent<SpriteRenderer>();
+        Child(g, "Corpse Song Grand Reed(Clone)").SetActive(false);
+        var corpse = Prefab("Corpse Song Grand Reed");
+        corpse.AddComponent<CorpseRegular>();
+        corpse.AddComponent<tk2dSprite>();
+        corpse.AddComponent<MeshRenderer>();
+        g.GetComponent<EnemyDeathEffectsRegular>().corpsePrefab = corpse;
 
         var control = g.AddComponent<PlayMakerFSM>();
         control.FsmName = "Control";
@@ -287,6 +340,7 @@ public static class World
         State(drop.Fsm, "Already Broken", new FsmStateAction[0]);
         State(drop.Fsm, "End Arena", new FsmStateAction[0], "FINISHED", "Drop");
         drop.Fsm.GlobalTransitions = new[] { new FsmTransition { FsmEvent = FsmEvent.GetFsmEvent("FORUM BATTLE END"), ToState = "Drop" } };
+        Child(new GameObject("Song Handmaiden"), "Pt Break").AddComponent<ParticleSystem>();
         var late = new GameObject("Battle Scene Act3");
         late.SetActive(false);
         late.AddComponent<BattleScene>();

@@ -125,7 +125,7 @@ namespace HutongGames.PlayMaker
         {
             if (Started) return;
             Started = true;
-            SwitchTo(GetState(StartState), null);
+            if (GetState(StartState) is { } start) SwitchTo(start, null);
         }
 
         public void Event(string name) => Event(FsmEvent.GetFsmEvent(name));
