@@ -1,9 +1,11 @@
-// The host example: does BepInEx's part and the game's and no more. It finds the [BepInPlugin]
-// classes in the built plug-in (and, with --bosslab, the Boss Lab stand-in beside it), gives each a
+// The host example: does BepInEx's part and the game's and no more. It puts the built plug-in in
+// BepInEx's plugins folder under --root (by default BepInEx beside this program), finds its
+// [BepInPlugin] class there (and, with --bosslab, the Boss Lab stand-in's beside it), gives each a
 // game object, loads the title screen and then the High Halls, walks the hero into the hall so
-// its battle begins, and hits whatever has health in the battle on a timer. Key names typed on
-// standard input (F7, F8, F9, F10) are pressed on the next frame. The plug-in's log is printed.
-//   dotnet run --project host [-- --bosslab] [--seconds N]
+// its battle begins, and hits whatever has health in the battle on a timer. --won starts from a
+// save where the hall is already won. Key names typed on standard input (F7, F8, F9, F10) are
+// pressed on the next frame. The plug-in's log is printed.
+//   dotnet run --project host [-- --root DIR] [--bosslab] [--won] [--seconds N]
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -25,7 +27,9 @@ public static class Host
         }) { IsBackground = true };
         reader.Start();
 
-        Start(args.Contains("--bosslab"));
+        string root = args.SkipWhile(a => a != "--root").Skip(1).FirstOrDefault() ?? Path.Combine(AppContext.BaseDirectory, "BepInEx");
+        Start(root, args.Contains("--bosslab"));
+        PlayerData.instance.hang04Battle = args.Contains("--won");
         Walk();
         for (float t = 0f, next = 0f; t < seconds && !Won(); t += 1f / 60f)
         {
@@ -39,15 +43,20 @@ public static class Host
     }
 
     /// <summary>BepInEx's part: the plug-ins' game object; then the game starts at its title screen.</summary>
-    public static void Start(bool bossLab)
+    public static void Start(string root, bool bossLab)
     {
+        Paths.BepInExRootPath = root;
+        Paths.ConfigPath = Path.Combine(root, "config");
+        Paths.PluginPath = Path.Combine(root, "plugins");
+        string folder = Directory.CreateDirectory(Path.Combine(Paths.PluginPath, "ThirdAcolyte")).FullName;
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "ThirdAcolyte.dll"), Path.Combine(folder, "ThirdAcolyte.dll"), true);
         World.Build();
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
-        string[] files = bossLab ? new[] { "Stubs.dll", "ThirdAcolyte.dll" } : new[] { "ThirdAcolyte.dll" };
-        foreach (string file in files)
-            foreach (Type plugin in Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, file)).GetTypes())
-                if (plugin.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(plugin);
+        var plugins = Assembly.LoadFrom(Path.Combine(folder, "ThirdAcolyte.dll")).GetTypes();
+        if (bossLab) plugins = typeof(World).Assembly.GetTypes().Concat(plugins).ToArray();
+        foreach (Type plugin in plugins)
+            if (plugin.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(plugin);
         UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
         Engine.Run(3f);
     }
