@@ -11,6 +11,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx;
 using UnityEngine;
 
@@ -53,7 +54,7 @@ public static class Host
         World.Build();
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
-        var plugins = Assembly.LoadFrom(Path.Combine(folder, "ThirdAcolyte.dll")).GetTypes();
+        var plugins = new AssemblyLoadContext("plugins").LoadFromAssemblyPath(Path.Combine(folder, "ThirdAcolyte.dll")).GetTypes();
         if (bossLab) plugins = typeof(World).Assembly.GetTypes().Concat(plugins).ToArray();
         foreach (Type plugin in plugins)
             if (plugin.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(plugin);
@@ -67,7 +68,7 @@ public static class Host
         GameManager.instance.BeginSceneTransition(new GameManager.SceneLoadInfo { SceneName = "Hang_04", EntryGateName = "left1" });
         Engine.Run(1f);
         Transform hero = HeroController.instance.transform;
-        for (int frame = 0; frame < 60 * 20 && !Battle().started; frame++)
+        for (int frame = 0; frame < 60 * 20 && Battle() is not { started: true }; frame++)
         {
             hero.position += new Vector3(0.15f, 0f, 0f);
             Engine.Step();
@@ -81,7 +82,7 @@ public static class Host
     /// <summary>A needle hit of 13 on whatever fights in the battle's current wave, from the side the hero stands on.</summary>
     public static void Hit()
     {
-        foreach (HealthManager target in Battle().GetComponentsInChildren<HealthManager>())
+        foreach (HealthManager target in Battle()?.GetComponentsInChildren<HealthManager>() ?? [])
         {
             if (target.isDead) continue;
             bool fromLeft = HeroController.instance.transform.position.x < target.transform.position.x;

@@ -334,7 +334,7 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> down = new();
         static int frame = -1;
-        public static void Press(KeyCode key) { if (frame != Time.frameCount) { down.Clear(); frame = Time.frameCount; } down.Add(key); }
+        public static void Press(KeyCode key) { if (frame != Time.frameCount + 1) { down.Clear(); frame = Time.frameCount + 1; } down.Add(key); }
         public static bool GetKeyDown(KeyCode key) => frame == Time.frameCount && down.Contains(key);
         public static bool GetKey(KeyCode key) => GetKeyDown(key);
     }
