@@ -4,7 +4,8 @@
 // game object, loads the title screen and then the High Halls, walks the hero into the hall so
 // its battle begins, and hits whatever has health in the battle on a timer. --won starts from a
 // save where the hall is already won. Key names typed on standard input (F7, F8, F9, F10) are
-// pressed on the next frame. The plug-in's log is printed.
+// pressed one a frame, in the order typed. The plug-in's log is printed, and the text drawn on
+// the screen each time it changes.
 //   dotnet run --project host [-- --root DIR] [--bosslab] [--won] [--seconds N]
 using System;
 using System.Collections.Concurrent;
@@ -32,11 +33,13 @@ public static class Host
         Start(root, args.Contains("--bosslab"));
         PlayerData.instance.hang04Battle = args.Contains("--won");
         Walk();
+        string shown = null;
         for (float t = 0f, next = 0f; t < seconds && !Won(); t += 1f / 60f)
         {
-            while (keys.TryDequeue(out KeyCode key)) Input.Press(key);
+            if (keys.TryDequeue(out KeyCode key)) Input.Press(key);
             if (t >= next) { Hit(); next = t + 0.5f; }
             Engine.Step();
+            if (GUI.LastLabel != shown && (shown = GUI.LastLabel) != null) Console.WriteLine("screen: " + shown);
         }
         Engine.Run(6f);
         Console.WriteLine(Won() ? "host: the hall's battle is won" : "host: the hall's battle is not won");

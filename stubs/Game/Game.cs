@@ -67,7 +67,11 @@ public class HealthManager : MonoBehaviour
     public void Hit(HitInstance hitInstance)
     {
         if (isDead) return;
-        if (IsBlockingByDirection(DirectionUtils.GetCardinalDirection(hitInstance.Direction), hitInstance.AttackType, hitInstance.SpecialType)) return;
+        if (IsBlockingByDirection(DirectionUtils.GetCardinalDirection(hitInstance.Direction), hitInstance.AttackType, hitInstance.SpecialType))
+        {
+            foreach (PlayMakerFSM fsm in GetComponents<PlayMakerFSM>()) fsm.SendEvent("BLOCKED HIT");
+            return;
+        }
         float mult = 1f;
         if (hitInstance.AttackType == AttackTypes.Nail)
         {

@@ -208,7 +208,7 @@ public static class World
         g.AddComponent<PersistentBoolItem>();
         string[] clips = { "Idle", "Wake", "Sing", "Jump", "Jump Antic", "Fly", "Land", "Hop", "Evade Antic", "Evade", "Slash Antic", "Slash 1", "Slash 2", "Slash Recover",
             "High Slash Antic", "High Slash 1", "High Slash 2", "Block", "Block End", "Block Hit", "Cast Antic", "Cast", "Cast Recover", "Stomp Antic", "Stomp", "Stomp Land",
-            "Roar", "Recover", "Rest 2", "Wake 2", "Stagger Dazed", "Stagger Down", "Stagger Rise", "Dive Rise", "Death" };
+            "Roar", "Recover", "Rest 2", "Wake 2", "Stagger Dazed", "Stagger Down", "Stagger Rise", "Dive Rise", "Death", "Sing End" };
         g.AddComponent<tk2dSpriteAnimator>().Library = Clips("Song Reed Grand", clips);
         foreach (var (child, size, offset) in new[] { ("Battle Range", new Vector2(30f, 10f), Vector2.zero), ("Above Range", new Vector2(4f, 8f), new Vector2(0f, 6f)) })
         {
@@ -277,7 +277,7 @@ public static class World
         Step(f, "High Slash Antic", 0.4f, "High Slash 1");
         Step(f, "High Slash 1", 0.2f, "High Slash 2", Sound("song_reed_grand_high_slash"));
         Step(f, "High Slash 2", 0.3f, "Slash Recover", new Tk2dWatchAnimationEvents { gameObject = new FsmOwnerDefault() });
-        State(f, "Block", new FsmStateAction[] { Play("Block"), new SendRandomEventV4 { events = new[] { FsmEvent.Finished }, weights = new FsmFloat[] { 1f } }, Sound("song_reed_grand_defence_block_stance"), Wait(1f) }, "FINISHED", "Block End");
+        State(f, "Block", new FsmStateAction[] { Play("Block"), new SendRandomEventV4 { events = new[] { FsmEvent.Finished }, weights = new FsmFloat[] { 1f } }, Sound("song_reed_grand_defence_block_stance"), new BlockFromFront(), Wait(1f) }, "FINISHED", "Block End", "BLOCKED HIT", "Block Hit");
         State(f, "Block End", new[] { PlayWith("Block End"), Play("Block End"), Wait(0.3f) }, "FINISHED", "Idle");
         Step(f, "Block Hit", 0.3f, "Slash Antic");
         Step(f, "Cast Antic", 0.5f, "Cast");
@@ -285,9 +285,11 @@ public static class World
         Step(f, "Cast Recover", 0.5f, "Idle");
         Step(f, "Jump Antic", 0.3f, "Jump");
         Step(f, "Jump", 0.4f, "Fly");
-        State(f, "Fly", new[] { Play("Fly"), new SetBoolValueAtTime { boolVariable = f.Variables.GetFsmBool("Can Stomp"), boolValue = true, Time = 0.3f }, Wait(0.5f) }, "FINISHED", "Stomp Antic");
+        State(f, "Fly", new[] { Play("Fly"), new SetBoolValue { boolVariable = f.Variables.GetFsmBool("Can Stomp"), boolValue = false },
+            new SetBoolValueAtTime { boolVariable = f.Variables.GetFsmBool("Can Stomp"), boolValue = true, Time = 0.3f },
+            new BoolTest { boolVariable = f.Variables.GetFsmBool("Can Stomp"), isTrue = FsmEvent.GetFsmEvent("JUMP ATTACK"), everyFrame = true } }, "JUMP ATTACK", "Stomp Antic");
         State(f, "Stomp Antic", new FsmStateAction[] { PlayWith("Stomp Antic"), new DistanceFlyHorizontal { target = f.Variables.FindFsmGameObject("Target"), distance = 0f, speedMax = 8f, acceleration = 0.5f }, Wait(0.4f) }, "FINISHED", "Stomp");
-        State(f, "Stomp", new FsmStateAction[] { Play("Stomp"), new SetVelocityByScale { speed = 0f, ySpeed = -30f, everyFrame = true }, Sound("song_reed_grand_dive_attack"), Wait(0.3f) }, "FINISHED", "Stomp Land");
+        State(f, "Stomp", new FsmStateAction[] { Play("Stomp"), new SetVelocityByScale { speed = 0f, ySpeed = -30f, everyFrame = true }, Sound("song_reed_grand_dive_attack"), new CheckLanded { landedEvent = FsmEvent.GetFsmEvent("LAND") } }, "LAND", "Stomp Land");
         State(f, "Stomp Land", new FsmStateAction[] { Play("Stomp Land"), new DoCameraShake { profile = new FsmObject { Value = GlobalSettings.Camera.SmallShake } }, Wait(0.4f) }, "FINISHED", "Idle");
         return g;
     }

@@ -217,6 +217,32 @@ namespace HutongGames.PlayMaker.Actions
         }
     }
 
+    /// <summary>Sends landedEvent once the owner's box stands on or in Terrain.</summary>
+    public class CheckLanded : FsmStateAction
+    {
+        public FsmEvent landedEvent;
+        public override void OnUpdate()
+        {
+            Bounds box = Owner.GetComponent<Collider2D>().bounds;
+            if (!Physics2D.Raycast(box.center, Vector2.down, box.extents.y + 0.05f, LayerMask.GetMask("Terrain"))) return;
+            Finish();
+            Fsm.Event(landedEvent);
+        }
+    }
+
+    /// <summary>While its state runs, the owner's HealthManager blocks hits from the side he faces.</summary>
+    public class BlockFromFront : FsmStateAction
+    {
+        public override void OnEnter() { Set(true); Finish(); }
+        public override void OnExit() => Set(false);
+        void Set(bool on)
+        {
+            var health = Owner.GetComponent<HealthManager>();
+            health.IsInvincible = on;
+            health.InvincibleFromDirection = on ? (Owner.transform.localScale.x > 0 ? 8 : 9) : 0;
+        }
+    }
+
     /// <summary>Flies the owner toward target, accelerating up to speedMax.</summary>
     public class ChaseObjectWisp : FsmStateAction
     {

@@ -333,7 +333,7 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
-        public static string LastLabel { get; private set; }
+        public static string LastLabel { get; internal set; }
         public static void Label(Rect r, string text) => LastLabel = text;
         public static void Label(Rect r, string text, GUIStyle style) => LastLabel = text;
         public static void Box(Rect r, string text) => LastLabel = text;
@@ -611,7 +611,7 @@ namespace UnityEngine
         public static implicit operator bool(RaycastHit2D h) => h.collider != null;
     }
 
-    /// <summary>Axis-aligned boxes only: rays hit the boxes of the layers asked for, and dynamic bodies fall under gravity and stand on Terrain.</summary>
+    /// <summary>Axis-aligned boxes only: rays hit the boxes of the layers asked for, and dynamic bodies fall under gravity, stand on Terrain and stop at its sides.</summary>
     public static class Physics2D
     {
         public static Vector2 gravity { get; set; } = new Vector2(0, -9.81f);
@@ -656,6 +656,13 @@ namespace UnityEngine
                 if (body.bodyType == RigidbodyType2D.Dynamic) v += gravity * body.gravityScale * dt;
                 Vector3 p = body.transform.position;
                 Vector3 next = p + (Vector3)(v * dt);
+                if (body.bodyType == RigidbodyType2D.Dynamic && v.x != 0 && body.GetComponent<Collider2D>() is Collider2D side && !side.isTrigger)
+                {
+                    Bounds b = side.bounds;
+                    float edge = (v.x > 0 ? b.max.x : b.min.x) - p.x, dir = Math.Sign(v.x);
+                    RaycastHit2D wall = Raycast(new Vector2(p.x + edge - dir * 0.01f, b.center.y), new Vector2(dir, 0), Math.Abs(v.x) * dt + 0.01f, terrain);
+                    if (wall.collider != null && wall.collider != side) { next.x = wall.point.x - edge; v.x = 0; }
+                }
                 if (body.bodyType == RigidbodyType2D.Dynamic && v.y < 0 && body.GetComponent<Collider2D>() is Collider2D own && !own.isTrigger)
                 {
                     float feet = own.bounds.min.y - p.y;

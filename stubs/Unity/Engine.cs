@@ -1,5 +1,5 @@
 // Stand-in for Unity's player loop: Engine.Step runs one frame (Start, FixedUpdate, Update,
-// coroutines, LateUpdate, then the objects destroyed that frame), with Time advancing. Also the
+// coroutines, LateUpdate, OnGUI, then the objects destroyed that frame), with Time advancing. Also the
 // yield instructions, Time, Debug, Input (keys fed by the host), Application and Resources.
 using System;
 using System.Collections;
@@ -31,6 +31,8 @@ namespace UnityEngine
             foreach (MonoBehaviour m in Running().OfType<MonoBehaviour>())
                 foreach (Coroutine c in m.routines.ToList()) if (m.isActiveAndEnabled || c.Persist) c.Step();
             foreach (Behaviour b in Running()) if (started.Contains(b)) Call(b, "LateUpdate");
+            GUI.LastLabel = null;
+            foreach (Behaviour b in Running()) if (started.Contains(b)) Call(b, "OnGUI");
             foreach (var d in doomed.ToList()) if (d.at <= Time.time) { doomed.Remove(d); DestroyNow(d.what); }
         }
 
