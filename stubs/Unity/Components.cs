@@ -656,14 +656,16 @@ namespace UnityEngine
                 if (body.bodyType == RigidbodyType2D.Dynamic) v += gravity * body.gravityScale * dt;
                 Vector3 p = body.transform.position;
                 Vector3 next = p + (Vector3)(v * dt);
-                if (body.bodyType == RigidbodyType2D.Dynamic && v.x != 0 && body.GetComponent<Collider2D>() is Collider2D side && !side.isTrigger)
+                Collider2D own = body.GetComponent<Collider2D>();
+                bool solid = body.bodyType == RigidbodyType2D.Dynamic && own != null && !own.isTrigger;
+                if (solid && v.x != 0)
                 {
-                    Bounds b = side.bounds;
+                    Bounds b = own.bounds;
                     float edge = (v.x > 0 ? b.max.x : b.min.x) - p.x, dir = Math.Sign(v.x);
                     RaycastHit2D wall = Raycast(new Vector2(p.x + edge - dir * 0.01f, b.center.y), new Vector2(dir, 0), Math.Abs(v.x) * dt + 0.01f, terrain);
-                    if (wall.collider != null && wall.collider != side) { next.x = wall.point.x - edge; v.x = 0; }
+                    if (wall.collider != null && wall.collider != own) { next.x = wall.point.x - edge; v.x = 0; }
                 }
-                if (body.bodyType == RigidbodyType2D.Dynamic && v.y < 0 && body.GetComponent<Collider2D>() is Collider2D own && !own.isTrigger)
+                if (solid && v.y < 0)
                 {
                     float feet = own.bounds.min.y - p.y;
                     RaycastHit2D floor = Raycast(new Vector2(next.x, p.y + feet + 0.01f), Vector2.down, -v.y * dt + 0.01f, terrain);
