@@ -289,7 +289,7 @@ public class EnemyDeathEffectsProfile : ScriptableObject
     private GameObject[] spawnEffectPrefabs = new GameObject[0];
     private AudioEvent[] deathSounds = new AudioEvent[0];
 }
-public class CorpseRegular : MonoBehaviour { private CorpseRegularEffectsProfile profile; }
+public class CorpseRegular : MonoBehaviour { internal CorpseRegularEffectsProfile profile; }
 public class CorpseRegularEffectsProfile : ScriptableObject { private float stunTime = 1f; }
 public class PersistentBoolItem : MonoBehaviour { }
 public class BlackThreadState : MonoBehaviour { }

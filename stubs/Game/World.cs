@@ -88,12 +88,14 @@ public static class World
         var light = new GameObject("HeroLight");
         light.transform.SetParent(hero.transform, false);
         light.AddComponent<SpriteRenderer>().sprite = Picture("hero light", 64, 64);
-        Child(hero, "Bind Effects/Bind Silk").AddComponent<tk2dSpriteAnimator>().Library = Clips("Bind Effects", "Bind Silk Quick", "Bind Silk FirstWeaver", "Bind Flash");
+        Effect(hero, "Bind Effects/Bind Silk", Clips("Bind Effects", "Bind Silk Quick", "Bind Silk FirstWeaver", "Bind Flash", "Harpoon Thread", "Super Jump Thread"));
+        foreach (string effect in new[] { "Parry Stance Flash", "Parry Clash Effect" }) Effect(hero, "Special Attacks/" + effect, Clips(effect, effect));
         Child(hero, "Effects/Hornet_harpoon_throw_effect").AddComponent<SpriteRenderer>();
         foreach (string effect in new[] { "Stun Effect", "Dazed Effect", "Soul Charge Beam" }) Prefab(effect);
         Keep(new GameObject("Soul Charge Beam Sheet")).AddComponent<SpriteRenderer>().sprite = Picture("Soul Charge Beam", 256, 32);
         Memory.Add(ScriptableObject.CreateInstance<EnemyDeathEffectsProfile>());
         Memory[0].name = "Regular Death Effect";
+        Memory.Add(new Material((Shader)null) { name = "Particle_WhiteOrb" });
         var title = Keep(new GameObject("Area Title"));
         title.SetActive(false);
         title.AddComponent<AreaTitle>();
@@ -141,12 +143,29 @@ public static class World
         return s;
     }
 
+    /// <summary>One of the hero's effects: a sprite on the library's drawings, and its animator.</summary>
+    static void Effect(GameObject hero, string path, tk2dSpriteAnimation library)
+    {
+        GameObject g = Child(hero, path);
+        tk2dBaseSprite.AddComponent<tk2dSprite>(g, library.clips[0].frames[0].spriteCollection, 0);
+        g.AddComponent<tk2dSpriteAnimator>().Library = library;
+    }
+
+    /// <summary>His sheet: a pale patch, his mask, with a gold stroke across it, its glyph.</summary>
+    static Material Sheet()
+    {
+        var t = new Texture2D(64, 64) { name = "Song Reed Grand Sheet" };
+        for (int y = 16; y < 48; y++)
+            for (int x = 16; x < 48; x++) t.SetPixel(x, y, Mathf.Abs(x - y) < 2 ? new Color(0.85f, 0.65f, 0.2f) : new Color(0.9f, 0.9f, 0.88f));
+        return new Material(Shader.Find("tk2d/BlendVertexColor")) { name = "Song Reed Grand Material", mainTexture = t };
+    }
+
     /// <summary>An animation library whose clips each run through six blank drawings.</summary>
     static tk2dSpriteAnimation Clips(string owner, params string[] names)
     {
         var holder = Keep(new GameObject(owner + " Anim"));
         var sheet = holder.AddComponent<tk2dSpriteCollectionData>();
-        sheet.spriteDefinitions = names.SelectMany(n => Enumerable.Range(0, 6).Select(i => new tk2dSpriteDefinition { name = $"{n} {i}", positions = new[] { new Vector3(-1, -2), new Vector3(1, -2), new Vector3(-1, 2), new Vector3(1, 2) } })).ToArray();
+        sheet.spriteDefinitions = names.SelectMany(n => Enumerable.Range(0, 6).Select(i => new tk2dSpriteDefinition { name = $"{n} {i}", positions = new[] { new Vector3(-1, -2), new Vector3(1, -2), new Vector3(-1, 2), new Vector3(1, 2) }, uvs = new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one } })).ToArray();
         var library = holder.AddComponent<tk2dSpriteAnimation>();
         library.clips = names.Select((n, c) => new tk2dSpriteAnimationClip
         {
@@ -194,8 +213,14 @@ public static class World
     {
         var g = new GameObject("Song Reed Grand");
         g.transform.localScale = new Vector3(-1f, 1f, 1f);
-        g.AddComponent<MeshRenderer>();
-        g.AddComponent<tk2dSprite>();
+        string[] clips = { "Idle", "Wake", "Sing", "Jump", "Jump Antic", "Fly", "Land", "Hop", "Evade Antic", "Evade", "Slash Antic", "Slash 1", "Slash 2", "Slash Recover",
+            "High Slash Antic", "High Slash 1", "High Slash 2", "Block", "Block End", "Block Hit", "Cast Antic", "Cast", "Cast Recover", "Stomp Antic", "Stomp", "Stomp Land",
+            "Roar", "Recover", "Rest 2", "Wake 2", "Stagger Dazed", "Stagger Down", "Stagger Rise", "Dive Rise", "Death", "Sing End" };
+        var library = Clips("Song Reed Grand", clips);
+        var sheet = library.clips[0].frames[0].spriteCollection;
+        sheet.materials = new[] { Sheet() };
+        foreach (var d in sheet.spriteDefinitions) d.material = sheet.materials[0];
+        tk2dBaseSprite.AddComponent<tk2dSprite>(g, sheet, 0);
         g.AddComponent<Rigidbody2D>();
         var box = g.AddComponent<BoxCollider2D>();
         box.size = new Vector2(2f, 5f);
@@ -206,10 +231,7 @@ public static class World
         g.AddComponent<EnemyDeathEffectsRegular>().Profile = ScriptableObject.CreateInstance<EnemyDeathEffectsProfile>();
         g.GetComponent<EnemyDeathEffectsRegular>().Profile.name = "BigEnemy Death Effect";
         g.AddComponent<PersistentBoolItem>();
-        string[] clips = { "Idle", "Wake", "Sing", "Jump", "Jump Antic", "Fly", "Land", "Hop", "Evade Antic", "Evade", "Slash Antic", "Slash 1", "Slash 2", "Slash Recover",
-            "High Slash Antic", "High Slash 1", "High Slash 2", "Block", "Block End", "Block Hit", "Cast Antic", "Cast", "Cast Recover", "Stomp Antic", "Stomp", "Stomp Land",
-            "Roar", "Recover", "Rest 2", "Wake 2", "Stagger Dazed", "Stagger Down", "Stagger Rise", "Dive Rise", "Death", "Sing End" };
-        g.AddComponent<tk2dSpriteAnimator>().Library = Clips("Song Reed Grand", clips);
+        g.AddComponent<tk2dSpriteAnimator>().Library = library;
         foreach (var (child, size, offset) in new[] { ("Battle Range", new Vector2(30f, 10f), Vector2.zero), ("Above Range", new Vector2(4f, 8f), new Vector2(0f, 6f)) })
         {
             var range = new GameObject(child);
@@ -240,9 +262,8 @@ public static class World
         Child(g, "Corpse Song Grand Reed(Clone)/Land Effects/Slam Effect").AddComponent<SpriteRenderer>();
         Child(g, "Corpse Song Grand Reed(Clone)").SetActive(false);
         var corpse = Prefab("Corpse Song Grand Reed");
-        corpse.AddComponent<CorpseRegular>();
-        corpse.AddComponent<tk2dSprite>();
-        corpse.AddComponent<MeshRenderer>();
+        corpse.AddComponent<CorpseRegular>().profile = ScriptableObject.CreateInstance<CorpseRegularEffectsProfile>();
+        tk2dBaseSprite.AddComponent<tk2dSprite>(corpse, sheet, 0);
         g.GetComponent<EnemyDeathEffectsRegular>().corpsePrefab = corpse;
 
         var control = g.AddComponent<PlayMakerFSM>();

@@ -1,6 +1,7 @@
 // Stand-in for tk2d (2D Toolkit), the sprite and flip-book animation kit the game draws with:
-// sprite collections, sprites and an animator that steps a clip's frames at its fps. Nothing
-// is drawn; only the members this plug-in calls.
+// sprite collections, sprites that keep their current drawing's quad on a MeshFilter, and an
+// animator that steps a clip's frames at its fps. Nothing is drawn; only the members this plug-in
+// calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,8 +32,20 @@ public class tk2dBaseSprite : MonoBehaviour
     public bool FlipX { get; set; }
     public tk2dSpriteDefinition CurrentSprite =>
         Collection != null && spriteId >= 0 && spriteId < Collection.spriteDefinitions.Length ? Collection.spriteDefinitions[spriteId] : null;
-    public void SetSprite(tk2dSpriteCollectionData collection, int id) { Collection = collection; spriteId = id; }
-    public void SetSprite(int id) => spriteId = id;
+    public void SetSprite(tk2dSpriteCollectionData collection, int id) { bool moved = collection != Collection; Collection = collection; spriteId = id; Build(moved); }
+    public void SetSprite(int id) { spriteId = id; Build(false); }
+
+    /// <summary>The current sprite's quad, made again on the MeshFilter; on a new collection the renderer takes its material.</summary>
+    void Build(bool newCollection)
+    {
+        var sprite = CurrentSprite;
+        var drawn = GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+        if (newCollection && sprite?.material != null) drawn.sharedMaterial = sprite.material;
+        (GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>()).sharedMesh = new Mesh
+        {
+            vertices = sprite?.positions ?? new Vector3[0], uv = sprite?.uvs ?? new Vector2[0], triangles = sprite != null ? new[] { 0, 2, 1, 2, 3, 1 } : new int[0],
+        };
+    }
     public void ForceBuild() { }
 
     public static T AddComponent<T>(GameObject go, tk2dSpriteCollectionData collection, int spriteId) where T : tk2dBaseSprite
