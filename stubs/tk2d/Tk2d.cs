@@ -35,16 +35,22 @@ public class tk2dBaseSprite : MonoBehaviour
     public void SetSprite(tk2dSpriteCollectionData collection, int id) { bool moved = collection != Collection; Collection = collection; spriteId = id; Build(moved); }
     public void SetSprite(int id) { spriteId = id; Build(false); }
 
-    /// <summary>The current sprite's quad, made again on the MeshFilter; on a new collection the renderer takes its material.</summary>
+    /// <summary>A mesh of its own, as a copy starts out sharing its original's.</summary>
+    void Awake() { Filter().sharedMesh = new Mesh(); Build(false); }
+
+    MeshFilter Filter() => GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
+
+    /// <summary>The current sprite's quad, written into the sprite's mesh; on a new collection the renderer takes its material.</summary>
     void Build(bool newCollection)
     {
         var sprite = CurrentSprite;
         var drawn = GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
         if (newCollection && sprite?.material != null) drawn.sharedMaterial = sprite.material;
-        (GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>()).sharedMesh = new Mesh
-        {
-            vertices = sprite?.positions ?? new Vector3[0], uv = sprite?.uvs ?? new Vector2[0], triangles = sprite != null ? new[] { 0, 2, 1, 2, 3, 1 } : new int[0],
-        };
+        Mesh mesh = Filter().sharedMesh ??= new Mesh();
+        mesh.Clear();
+        mesh.vertices = sprite?.positions ?? new Vector3[0];
+        mesh.uv = sprite?.uvs ?? new Vector2[0];
+        mesh.triangles = sprite != null ? new[] { 0, 2, 1, 2, 3, 1 } : new int[0];
     }
     public void ForceBuild() { }
 
