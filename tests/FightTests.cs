@@ -1,5 +1,6 @@
-// One duel, fought in this process through the host example's own steps: the hero walks in and
-// hits him every half second until the hall is won. Each line of the plug-in's log is kept with
+// One duel, fought in this process through the host example's own steps: the hero walks in and,
+// from the fourth second, hits him every half second until the hall is won. His middle menu
+// weights the Sung Blade high from phase 1. Each line of the plug-in's log is kept with
 // his health at that moment, and each hit with his health before and after it.
 using System.Collections.Generic;
 using System.IO;
@@ -11,11 +12,13 @@ public sealed class Duel
 {
     public readonly List<(string line, int hp)> Lines = new();
     public readonly List<(int before, int after)> Hits = new();
+    // Each frame his charge's fill shows: its drawing's +x, out along his facing (above 0 is forward).
+    public readonly List<float> Fills = new();
     public readonly bool Won;
 
     public Duel()
     {
-        string root = Runs.Root("[3. Boss]\nHealth = 200\n[4. Stagger]\nHitMax = 3\n[9. Development]\nLogNotes = true\n");
+        string root = Runs.Root("[3. Boss]\nHealth = 200\n[4. Stagger]\nHitMax = 3\n[5. Brain]\nMidBlade = 100\n[Move: Sung Blade]\nOfferedFromPhase = 1\n[9. Development]\nLogNotes = true\n");
         HealthManager him = null;
         Engine.Print = line => Lines.Add((line, him != null ? him.hp : -1));
         Host.Start(root, false);
@@ -23,13 +26,15 @@ public sealed class Duel
         him = GameObject.Find("Third Acolyte").GetComponent<HealthManager>();
         for (int frame = 0; frame < 60 * 90 && !Host.Won(); frame++)
         {
-            if (frame % 30 == 0)
+            if (frame % 30 == 0 && frame >= 60 * 4)
             {
                 int before = him.hp;
                 Host.Hit();
                 Hits.Add((before, him.hp));
             }
             Engine.Step();
+            if (GameObject.Find("Soul Charge Fill") is GameObject fill)
+                Fills.Add(fill.transform.TransformVector(Vector3.right).x * -Mathf.Sign(him.transform.localScale.x));
         }
         Engine.Run(6f);
         Won = Host.Won();
@@ -50,6 +55,9 @@ public class FightTests : IClassFixture<Duel>
         Assert.Contains(duel.Lines, l => l.line.Contains("decide: P1"));
         // A move ends when the next choice names it as the last.
         Assert.Contains(duel.Lines, l => l.line.Contains("decide: P") && !l.line.Contains("last ,"));
+        // The Sung Blade's charge lays its fill from the grip forward along the spear.
+        Assert.NotEmpty(duel.Fills);
+        Assert.All(duel.Fills, x => Assert.True(x > 0));
     }
 
     [Fact]

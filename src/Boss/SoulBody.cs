@@ -156,7 +156,7 @@ internal sealed class SoulBody : Part
                 if (flareT >= flareSeconds) flareT = -1;
             }
             // The glow hides whenever his own renderer is off, even while the level stays up.
-            var show = his != null && his.enabled && !Dead;
+            var show = his != null && his.enabled;
             glow?.Set(show ? level * kk : 0);
 
             if (steam == null) return;

@@ -318,7 +318,7 @@ internal sealed class SoulCharge
         // from grip to tip.
         fillRoot.transform.rotation   = Quaternion.Euler(0f, 0f, r ? angle : -angle);
         // For example, a spear 3.55 m long with fillSpan 7.1 gives an x scale of 0.5·sx.
-        fillRoot.transform.localScale = new Vector3(length / fillSpan * sx * (r ? -1f : 1f),
+        fillRoot.transform.localScale = new Vector3(length / fillSpan * sx * (r ? 1f : -1f),
                                                     fillThick * sy, 1f);
         fill.color = new Color(1f, 1f, 1f, alpha);
     }

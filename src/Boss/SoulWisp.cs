@@ -272,7 +272,7 @@ internal sealed class SoulWisp : Part
     /// </summary>
     private static AudioSource loopSettings;
 
-    private static bool Moth => body.Value == WispBody.Silkfly;
+    private static bool Moth => body.Value == WispBody.Silkfly && silkflyTemplate != null;
 
     public override void Build(Kit k)
     {

@@ -188,7 +188,7 @@ namespace ThirdAcolyte.Boss
                     if (k.Touch != null)
                     {
                         bodyDamage = Mathf.Max(bodyDamage, k.Touch.damageDealt);
-                        // Stun Recover's Exit sets this back to 1.
+                        // Stun Recover's Exit sets this back to his body's own damage.
                         k.Touch.damageDealt = bodyDown.Value ? 1 : 0;
                     }
                     // Each stagger starts from the full Seconds value, not from any time left
@@ -292,7 +292,7 @@ namespace ThirdAcolyte.Boss
                     // Plays the clip requested in Bind through Borrow.Ask.
                     Sound.Play(World.Borrow.Get<AudioClip>("boss_stun_ss_release"), k.Self.transform.position);
                 },
-                Exit = () => { if (k.Touch != null) k.Touch.damageDealt = 1; },
+                Exit = () => { if (k.Touch != null) k.Touch.damageDealt = bodyDamage; },
             });
             // 0.33 s lets the four-frame Rise clip finish at 12 fps.
             rise.AddAction(Steps.Wait(0.33f));

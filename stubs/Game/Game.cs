@@ -247,6 +247,11 @@ public class GameCameras : MonoBehaviour
     public static GameCameras instance;
     public Camera mainCamera;
     void Awake() => instance = this;
+    // The view follows the hero.
+    void LateUpdate()
+    {
+        if (HeroController.instance != null) mainCamera.transform.position = HeroController.instance.transform.position + new Vector3(0f, 0f, -10f);
+    }
 }
 
 public enum DamagePropertyFlags { None }

@@ -284,9 +284,7 @@ public static class World
         State(f, "Sing", new FsmStateAction[] { Play("Sing"), new EnemySingControl { singAudioTable = new FsmObject { Value = chant } }, Wait(2f) }, "FINISHED", "Idle");
         State(f, "Roar?", new FsmStateAction[] { Play("Roar"), new BoolTest { boolVariable = f.Variables.GetFsmBool("Roared") }, new SetBoolValue { boolVariable = f.Variables.GetFsmBool("Roared"), boolValue = true },
             new StartRoarEmitter { delay = 0f }, Voice(), Wait(1f) }, "FINISHED", "Idle");
-        State(f, "Idle", new[] { Play("Idle"), Wait(0.6f) }, "FINISHED", "Close Choice");
-        foreach (string choice in new[] { "Close Choice", "Mid Choice", "Far Choice" })
-            State(f, choice, new FsmStateAction[0], "FINISHED", "Slash Antic");
+        State(f, "Idle", new[] { Play("Idle"), Wait(0.6f) }, "FINISHED", "Slash Antic");
         Step(f, "Hop", 0.5f, "Idle");
         Step(f, "Evade Antic", 0.3f, "Evade");
         Step(f, "Evade", 0.4f, "Idle");
