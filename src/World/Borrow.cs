@@ -76,7 +76,7 @@ namespace ThirdAcolyte.World
         /// <summary>
         /// A second Ask with the same name and kind is ignored, so the first call's bundle and
         /// extra files stand. The scene hook is added on the first call only, and requests made
-        /// after a hunt wait for the next Menu_Title load.
+        /// during or after a hunt wait for the next Menu_Title load.
         /// </summary>
         public static void Ask<T>(string name, string bundle, params string[] alsoOpen) where T : UnityEngine.Object
         {
@@ -256,7 +256,7 @@ namespace ThirdAcolyte.World
                 if (loc == null) continue;
                 var op = Addressables.LoadAssetAsync<UnityEngine.Object>(loc);
                 yield return op;
-                // A failed or empty load moves on to the next key, and its handle is not kept.
+                // A failed or empty load moves on to the next key, and its handle is released.
                 if (op.Status == AsyncOperationStatus.Succeeded && op.Result != null)
                 {
                     held.Add(op);
@@ -264,6 +264,7 @@ namespace ThirdAcolyte.World
                     ThirdAcolytePlugin.Log.LogInfo($"borrow: {w.Name} loaded by its address {k}");
                     yield break;
                 }
+                Addressables.Release(op);
             }
         }
 
@@ -306,10 +307,13 @@ namespace ThirdAcolyte.World
             // ProvideResources accepts every location found and opens them together.
             var op = Addressables.ResourceManager.ProvideResources<IAssetBundleResource>(found);
             yield return op;
-            // A failed open ends here with no log line, and the name stays in openedNames, so it
-            // is not tried again.
+            // A failed open ends here with no log line, its handle released, and the name stays in
+            // openedNames, so it is not tried again.
             if (op.Status != AsyncOperationStatus.Succeeded || op.Result == null)
+            {
+                Addressables.Release(op);
                 yield break;
+            }
             var n = 0;
             foreach (var bundleRes in op.Result)
             {
@@ -338,7 +342,7 @@ namespace ThirdAcolyte.World
             // A moment's wait before the hunt starts.
             yield return new WaitForSecondsRealtime(1f);
             var started = 0;
-            foreach (var w in wants)
+            foreach (var w in wants.ToArray())
             {
                 if (w.Got != null || w.Tried) continue;
                 // Pre-increment: the fourth, eighth and every later fourth request waits one frame

@@ -259,6 +259,9 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<SceneInstance>(new SceneInstance { Scene = SceneManager.GetSceneByName(scene) }, AsyncOperationStatus.Succeeded);
         }
 
+        // The stand-in keeps nothing for an operation, so there is nothing to let go.
+        public static void Release<T>(AsyncOperationHandle<T> handle) { }
+
         public static AsyncOperationHandle<SceneInstance> UnloadSceneAsync(AsyncOperationHandle<SceneInstance> handle, bool autoReleaseHandle = true)
         {
             if (handle.Result.Scene.IsValid()) SceneManager.Unload(handle.Result.Scene.data);
