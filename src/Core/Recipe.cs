@@ -74,7 +74,7 @@ namespace ThirdAcolyte.Core
                 {
                     // Only clip layers that name a library are requested here; a clip layer
                     // without one is later looked up in Make under an empty library name.
-                    if ((string)L["kind"] == "clip" && L["library"] != null)
+                    if (((string)L["kind"] ?? "clip") == "clip" && L["library"] != null)
                         Library.Ask((string)L["library"]);
 
                     // A prefab layer without a bundle is not requested; Make then falls back to
@@ -408,7 +408,10 @@ namespace ThirdAcolyte.Core
                     if (L.Go) Destroy(L.Go);
                 foreach (var L in layers) L.Form?.Destroy();
                 foreach (var e in echoes)
+                {
                     if (e.Go) Destroy(e.Go);
+                    Destroy(e.Mesh);
+                }
                 echoes.Clear();
                 Destroy(gameObject);
             }
@@ -613,6 +616,7 @@ namespace ThirdAcolyte.Core
                     if (age >= 1f || e.Go == null)
                     {
                         if (e.Go) Destroy(e.Go);
+                        Destroy(e.Mesh);
                         echoes.RemoveAt(i);
                         continue;
                     }
@@ -921,9 +925,11 @@ namespace ThirdAcolyte.Core
             private void OnDestroy()
             {
                 // Runs however the Player is destroyed, including through Stop, and removes the
-                // layer objects that were created separately.
+                // layer objects that were created separately and the silhouettes' meshes.
                 foreach (var L in layers)
                     if (L.Go) Destroy(L.Go);
+                foreach (var L in layers)
+                    if (L.Mesh) Destroy(L.Mesh);
             }
         }
     }
