@@ -296,31 +296,31 @@ internal sealed class Hub : Part
         // — the three menus —
 
         Table.Add(closeChoice, capsInWeights: true, k.Owed,
-            new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wCloseSlash.Value), owe: 2, after: 5, "Reach Slash"),
-            new Option("GUARD", () => dd(GuardReady(k) && k.Allows("Guard", 1), wClose.Value), owe: 1, after: 7, "Guard"),
-            new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wCloseDome.Value), owe: 1, after: 6, "Silk Dome"),
-            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wCloseVanish.Value), owe: 1, after: 6, "Sung Vanish"),
-            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wCloseEvade.Value), owe: 1, after: 5, "Wing Evade"));
+            new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wCloseSlash.Value), maxInARow: 2, forcedAfter: 5, "Reach Slash"),
+            new Option("GUARD", () => dd(GuardReady(k) && k.Allows("Guard", 1), wClose.Value), maxInARow: 1, forcedAfter: 7, "Guard"),
+            new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wCloseDome.Value), maxInARow: 1, forcedAfter: 6, "Silk Dome"),
+            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wCloseVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
+            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wCloseEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"));
 
         Table.Add(midChoice, capsInWeights: true, k.Owed,
-            new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wMidSlash.Value), owe: 2, after: 5, "Reach Slash"),
-            new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wMidDome.Value), owe: 1, after: 6, "Silk Dome"),
-            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wMidVanish.Value), owe: 1, after: 6, "Sung Vanish"),
-            new Option("CUT", () => dd(CutReady(k) && k.Allows("Sung Blade", 1), wMidCut.Value), owe: 1, after: 6, "Sung Blade"),
-            new Option("NUKE", () => dd(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wMidRune.Value), owe: 1, after: 4, NukeMove),
-            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wMidEvade.Value), owe: 1, after: 5, "Wing Evade"),
-            new Option("GUARD", () => dd(GuardReady(k) && k.Allows("Guard", 1), wMidGuard.Value), owe: 1, after: 7, "Guard"),   // keeps the menu live in the corner
-            new Option("STEP", () => dd(k.Hops < maxHops.Value && Mathf.Abs(k.DX) >= 5f, 0.10f), owe: 1, after: 99, null));  // a sliver
+            new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wMidSlash.Value), maxInARow: 2, forcedAfter: 5, "Reach Slash"),
+            new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wMidDome.Value), maxInARow: 1, forcedAfter: 6, "Silk Dome"),
+            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wMidVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
+            new Option("CUT", () => dd(CutReady(k) && k.Allows("Sung Blade", 1), wMidCut.Value), maxInARow: 1, forcedAfter: 6, "Sung Blade"),
+            new Option("NUKE", () => dd(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wMidRune.Value), maxInARow: 1, forcedAfter: 4, NukeMove),
+            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wMidEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"),
+            new Option("GUARD", () => dd(GuardReady(k) && k.Allows("Guard", 1), wMidGuard.Value), maxInARow: 1, forcedAfter: 7, "Guard"),   // keeps the menu live in the corner
+            new Option("STEP", () => dd(k.Hops < maxHops.Value && Mathf.Abs(k.DX) >= 5f, 0.10f), maxInARow: 1, forcedAfter: 99, null));  // a sliver
 
         // HOP is likewise untracked; once the hop limit is reached its weight drops to 0.
         Table.Add(farChoice, capsInWeights: true, k.Owed,
-            new Option("HOP", () => dd(k.Hops < maxHops.Value, wFarHop.Value), owe: 2, after: 99, null),
+            new Option("HOP", () => dd(k.Hops < maxHops.Value, wFarHop.Value), maxInARow: 2, forcedAfter: 99, null),
             // the stoop's weight is shared with the nuke while the nuke is ready
-            new Option("STOOP", () => dd(StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * (RuneReady(k) ? 1f - RuneLanding.FarShare : 1f)), owe: 1, after: 6, "Stoop Dive"),
-            new Option("NUKE", () => dd(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * RuneLanding.FarShare), owe: 1, after: 4, NukeMove),
-            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wFarVanish.Value), owe: 1, after: 6, "Sung Vanish"),
-            new Option("CUT", () => dd(CutReady(k) && k.Allows("Sung Blade", 1), wFarCut.Value), owe: 1, after: 6, "Sung Blade"),
-            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wFarEvade.Value), owe: 1, after: 5, "Wing Evade"));
+            new Option("STOOP", () => dd(StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * (RuneReady(k) ? 1f - RuneLanding.FarShare : 1f)), maxInARow: 1, forcedAfter: 6, "Stoop Dive"),
+            new Option("NUKE", () => dd(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * RuneLanding.FarShare), maxInARow: 1, forcedAfter: 4, NukeMove),
+            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wFarVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
+            new Option("CUT", () => dd(CutReady(k) && k.Allows("Sung Blade", 1), wFarCut.Value), maxInARow: 1, forcedAfter: 6, "Sung Blade"),
+            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wFarEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"));
 
         // — the hop, made his own: he faces her before every hop, and the count is his —
 

@@ -7,7 +7,6 @@
  * separate component that shrinks a renderer's transform in LateUpdate to keep its drawn width
  * under a limit.
  */
-using HarmonyLib;
 using UnityEngine;
 
 namespace ThirdAcolyte.Core;

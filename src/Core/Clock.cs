@@ -64,7 +64,7 @@ internal static class Clock
             float ms = UnityEngine.Time.unscaledDeltaTime * 1000f;
             // The first frames after startup are left out.
             if (ms >= Clock.HitchMs && UnityEngine.Time.frameCount > 2) ThirdAcolytePlugin.Log.LogInfo(
-                $"clock: a {ms:0} ms frame in {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}"
+                $"clock: a {ms:0} ms frame in {SceneManager.GetActiveScene().name}"
                 + $" at {UnityEngine.Time.realtimeSinceStartup:0.0} s (last section: {Clock.last})");
         }
     }

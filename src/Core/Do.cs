@@ -13,10 +13,10 @@ namespace ThirdAcolyte.Core;
 /// </summary>
 internal sealed class Do : FsmStateAction
 {
-    public System.Action Enter { get; set; }
-    public System.Action Exit { get; set; }
-    public System.Action Update { get; set; }
-    public System.Action FixedUpdate { get; set; }
+    public Action Enter { get; set; }
+    public Action Exit { get; set; }
+    public Action Update { get; set; }
+    public Action FixedUpdate { get; set; }
 
     public string What = "";
 

@@ -11,15 +11,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using GlobalSettings;
 using Newtonsoft.Json.Linq;
 using ThirdAcolyte.World;
 using UnityEngine;
-using tk2dRuntime.TileMap;
-using Behaviour = UnityEngine.Behaviour;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace ThirdAcolyte.Core
 {
@@ -227,7 +223,7 @@ namespace ThirdAcolyte.Core
             /// </summary>
             private sealed class Layer
             {
-                public JObject S;
+                public JObject Spec;
                 public float T;
                 public float Until;
                 public GameObject Go;
@@ -281,7 +277,7 @@ namespace ThirdAcolyte.Core
                 // layer has an object, but a layer that follows another layer's id still has its
                 // position overwritten afterwards.
                 foreach (var L in layers)
-                    if ((string)L.S["id"] == id) L.Point = world;
+                    if ((string)L.Spec["id"] == id) L.Point = world;
             }
 
             private readonly List<Layer> layers = new List<Layer>();
@@ -315,7 +311,7 @@ namespace ThirdAcolyte.Core
                     // later means it has no set end.
                     var L = new Layer
                     {
-                        S = spec, T = (float?)spec["t"] ?? 0f, Until = (float?)spec["until"] ?? 999f,
+                        Spec = spec, T = (float?)spec["t"] ?? 0f, Until = (float?)spec["until"] ?? 999f,
                         Keys = spec["keys"] as JArray,
                         Follow = spec["follow"] is { Type: JTokenType.String } ? false : (bool?)spec["follow"] ?? false,
                     };
@@ -337,7 +333,7 @@ namespace ThirdAcolyte.Core
                     // [2, 0.5] gives (2, 0.5), and 1.5 gives (1.5, 1.5).
                     if (spec["scale"] is JArray s && s.Count >= 1)
                         L.Scale = new Vector2((float)s[0], s.Count > 1 ? (float)s[1] : (float)s[0]);
-                    else if (spec["scale"] != null) L.Scale = (Vector2.one) * (float)spec["scale"];
+                    else if (spec["scale"] != null) L.Scale = Vector2.one * (float)spec["scale"];
                     L.Rot = (float?)spec["rot"] ?? 0f;
                     L.Spin = (float?)spec["spin"] ?? 0f;
                     // Tint takes three or four numbers, with alpha defaulting to 1 when only three
@@ -354,8 +350,8 @@ namespace ThirdAcolyte.Core
                 {
                     // Only particle layers add their particle life, using the upper bound when
                     // life is a [min, max] pair and 0.8 when it is absent.
-                    float life = (string)L.S["kind"] == "particles"
-                        ? (L.S["life"] is JArray pl && pl.Count >= 2 ? (float)pl[1] : (float?)L.S["life"] ?? 0.8f)
+                    float life = (string)L.Spec["kind"] == "particles"
+                        ? (L.Spec["life"] is JArray pl && pl.Count >= 2 ? (float)pl[1] : (float?)L.Spec["life"] ?? 0.8f)
                         : 0f;
                     // A layer with a set end counts until that end, and one without counts 1.5
                     // seconds past its start. For example, t 0.2, until 0.8 and life [0.3, 0.6]
@@ -389,7 +385,7 @@ namespace ThirdAcolyte.Core
                         // The run waits for the longest particle life; for example, lives of 0.8
                         // and [0.2, 1.2] give 1.2, so the run ends 1.25 seconds after the release.
                         trailing = Mathf.Max(trailing,
-                            L.S["life"] is JArray pl && pl.Count >= 2 ? (float)pl[1] : (float?)L.S["life"] ?? 0.8f);
+                            L.Spec["life"] is JArray pl && pl.Count >= 2 ? (float)pl[1] : (float?)L.Spec["life"] ?? 0.8f);
                     }
                     else if (L.Go != null)
                         L.Go.SetActive(false);
@@ -439,7 +435,7 @@ namespace ThirdAcolyte.Core
                         L.Fixed = Origin(); // where the rider was when it began, for those told not to follow
                         // Passes the layer's id, or its kind when it has no id, together with its
                         // mirrored start position.
-                        Marks.Show("recipe " + ((string)L.S["id"] ?? (string)L.S["kind"]), L.Fixed + new Vector3(L.At.x * face, L.At.y, 0));
+                        Marks.Show("recipe " + ((string)L.Spec["id"] ?? (string)L.Spec["kind"]), L.Fixed + new Vector3(L.At.x * face, L.At.y, 0));
                     }
                     // Form glows only fade: key alpha times tint alpha, dropping to zero once past
                     // the layer's end. They skip all positioning below.
@@ -493,7 +489,7 @@ namespace ThirdAcolyte.Core
                     // object, the position above stands.
                     if (L.FollowId != null)
                     {
-                        var parent = layers.Find(x => (string)x.S["id"] == L.FollowId);
+                        var parent = layers.Find(x => (string)x.Spec["id"] == L.FollowId);
                         if (parent != null && parent.Go != null)
                             L.Go.transform.position = parent.Go.transform.position + new Vector3(L.At.x * face, L.At.y, -0.01f);
                     }
@@ -509,7 +505,7 @@ namespace ThirdAcolyte.Core
                         L.Go.transform.localScale = new Vector3(body.x * L.Scale.x * scale * axis.x, body.y * L.Scale.y * scale * axis.y, 1f);
                         // Sizes about its own middle rather than hanging off its end: hold the
                         // scaled middle still against the rider.
-                        if ((string)L.S["about"] == "centre")
+                        if ((string)L.Spec["about"] == "centre")
                         {
                             // Holds the scaled middle in place. For example, with a middle x of
                             // 0.5, body scale 1 and stretch 2, the middle would move to 1.0, and a
@@ -709,8 +705,8 @@ namespace ThirdAcolyte.Core
             {
                 // A layer without "kind" is treated as a clip. Any exception inside is logged, and
                 // the layer is left without an object for Update to skip.
-                string kind = (string)L.S["kind"] ?? "clip";
-                bool behind = (bool?)L.S["behind"] ?? false;
+                string kind = (string)L.Spec["kind"] ?? "clip";
+                bool behind = (bool?)L.Spec["behind"] ?? false;
                 try
                 {
                     switch (kind)
@@ -719,11 +715,11 @@ namespace ThirdAcolyte.Core
                         {
                             // A missing "library" or "clip" is looked up as an empty name, which
                             // ends in the warning below.
-                            var animation = Library.Get((string)L.S["library"] ?? "");
-                            var clip = animation ? animation.GetClipByName((string)L.S["clip"] ?? "") : null;
+                            var animation = Library.Get((string)L.Spec["library"] ?? "");
+                            var clip = animation ? animation.GetClipByName((string)L.Spec["clip"] ?? "") : null;
                             if (clip == null || clip.frames.Length == 0)
                             {
-                                ThirdAcolytePlugin.Log.LogWarning($"recipe: no clip {(string)L.S["clip"]} in {(string)L.S["library"]}");
+                                ThirdAcolytePlugin.Log.LogWarning($"recipe: no clip {(string)L.Spec["clip"]} in {(string)L.Spec["library"]}");
                                 return;
                             }
                             var go = new GameObject("Recipe " + clip.name);
@@ -731,8 +727,8 @@ namespace ThirdAcolyte.Core
                                 go, clip.frames[0].spriteCollection, clip.frames[0].spriteId);
                             var a = go.AddComponent<tk2dSpriteAnimator>();
                             a.Library = animation;
-                            float speed = (float?)L.S["speed"] ?? 1f;
-                            bool loop = (bool?)L.S["loop"] ?? false;
+                            float speed = (float?)L.Spec["speed"] ?? 1f;
+                            bool loop = (bool?)L.Spec["loop"] ?? false;
                             var played = clip;
                             // Looping a play-once clip builds a new clip with the same frames and
                             // Loop wrap, leaving the library's own clip unchanged.
@@ -744,10 +740,10 @@ namespace ThirdAcolyte.Core
                                 };
                             // "from" is passed as the clip start time, and the frame rate is the
                             // clip's rate times "speed".
-                            a.Play(played, (float?)L.S["from"] ?? 0f, played.fps * speed);
+                            a.Play(played, (float?)L.Spec["from"] ?? 0f, played.fps * speed);
                             // A one-shot that is not held hides itself on completion; Update never
                             // reactivates it, so it stays hidden for the rest of the run.
-                            if (!loop && !((bool?)L.S["hold"] ?? false))
+                            if (!loop && !((bool?)L.Spec["hold"] ?? false))
                                 a.AnimationCompleted = (x, _) => x.gameObject.SetActive(false);
                             L.Go = go;
                             L.Sprite = sprite;
@@ -756,7 +752,7 @@ namespace ThirdAcolyte.Core
                         }
                         case "prefab":
                         {
-                            var name = (string)L.S["name"] ?? "";
+                            var name = (string)L.Spec["name"] ?? "";
                             // The bundle copy is tried first, then the game's pool by name.
                             var original = Borrow.Get<GameObject>(name) ?? Pool.Find(name);
                             if (original == null)
@@ -767,12 +763,12 @@ namespace ThirdAcolyte.Core
                             var go = Instantiate(original);
                             // The copy is activated because the original may be stored inactive.
                             go.SetActive(true);
-                            if (!((bool?)L.S["keepMachines"] ?? false))
+                            if (!((bool?)L.Spec["keepMachines"] ?? false))
                                 foreach (var fsm in go.GetComponentsInChildren<PlayMakerFSM>(true))
                                     fsm.enabled = false; // its own flash and timing are for another time
                             // "particleScale" multiplies both start size and start speed of every
                             // particle system, including children, which are then restarted.
-                            float scale = (float?)L.S["particleScale"] ?? 1f;
+                            float scale = (float?)L.Spec["particleScale"] ?? 1f;
                             foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true))
                             {
                                 var main = ps.main;
@@ -788,7 +784,7 @@ namespace ThirdAcolyte.Core
                         {
                             // A copy of the body's own drawing recoloured, held for as long
                             // as the layer runs.
-                            var glow = Aura.Make(transform, "Recipe Glow", (string)L.S["material"], body);
+                            var glow = Aura.Make(transform, "Recipe Glow", (string)L.Spec["material"], body);
                             if (glow == null) return;
                             if (behind && body != null) glow.Renderer.sortingOrder = body.sortingOrder - 1;
                             glow.enabled = false; // a glow of the moment, not left running past the hold
@@ -803,7 +799,7 @@ namespace ThirdAcolyte.Core
                             // layer runs.
                             if (anchor == null) return; // nothing to copy
                             var rings = new List<(float, float)>();
-                            if (L.S["rings"] is JArray rs)
+                            if (L.Spec["rings"] is JArray rs)
                                 foreach (var q in rs)
                                     if (q is JArray p && p.Count >= 2) rings.Add(((float)p[0], (float)p[1]));
                             // Each ring is a pair of numbers; with none given, two default rings
@@ -817,8 +813,8 @@ namespace ThirdAcolyte.Core
                         }
                         case "sprite":
                         {
-                            var pic = Pictures.Make((string)L.S["sprite"], (string)L.S["material"],
-                                (string)L.S["pivot"], out string why);
+                            var pic = Pictures.Make((string)L.Spec["sprite"], (string)L.Spec["material"],
+                                (string)L.Spec["pivot"], out string why);
                             // When the picture cannot be built, the reason comes back through why
                             // and is logged.
                             if (pic == null) { ThirdAcolytePlugin.Log.LogWarning("recipe: " + why); return; }
@@ -846,7 +842,7 @@ namespace ThirdAcolyte.Core
                             L.Drawn = go.AddComponent<MeshRenderer>();
                             L.Drawn.sharedMaterials = anchor.GetComponent<MeshRenderer>().sharedMaterials;
                             L.Block = new MaterialPropertyBlock();
-                            L.Live = (bool?)L.S["live"] ?? false;
+                            L.Live = (bool?)L.Spec["live"] ?? false;
                             // The copier is handed the anchor's filter, the new mesh and the live
                             // flag; Tint later sets its vertex colour.
                             L.Copier = go.AddComponent<LiveMesh>();
@@ -863,21 +859,21 @@ namespace ThirdAcolyte.Core
                             var origin = Origin();
                             // Placed once here at creation; from then on Update moves the object
                             // like any other layer.
-                            go.transform.position = origin + new Vector3((float)L.At.x * face, (float)L.At.y, -0.05f);
+                            go.transform.position = origin + new Vector3(L.At.x * face, L.At.y, -0.05f);
                             int layer = body != null ? body.sortingLayerID : 0;
                             int order = body != null ? body.sortingOrder + (behind ? -1 : 1) : 0;
                             Renderer rider = body;
                             // "on" can make another already-made layer's renderer the particles'
                             // rider; a layer that has not started yet has no object, so the body
                             // stays the rider.
-                            var on = (string)L.S["on"];
+                            var on = (string)L.Spec["on"];
                             if (on != null)
                             {
-                                var host = layers.Find(x => (string)x.S["id"] == on);
+                                var host = layers.Find(x => (string)x.Spec["id"] == on);
                                 if (host != null && host.Go != null)
                                     rider = host.Go.GetComponent<Renderer>();
                             }
-                            L.Spray = Spray.Make(go, L.S, face, layer, order, rider);
+                            L.Spray = Spray.Make(go, L.Spec, face, layer, order, rider);
                             // A failed spray removes the empty object, so Update skips this layer.
                             if (L.Spray == null) { Destroy(go); return; }
                             L.Go = go;
@@ -887,8 +883,8 @@ namespace ThirdAcolyte.Core
                         {
                             // A sound plays once at the rider's current position and leaves no
                             // object behind.
-                            var clip = Sound.Loaded((string)L.S["name"] ?? "");
-                            Sound.Play(clip, Origin(), (float?)L.S["pitch"] ?? 1f, (float?)L.S["volume"] ?? 1f);
+                            var clip = Sound.Loaded((string)L.Spec["name"] ?? "");
+                            Sound.Play(clip, Origin(), (float?)L.Spec["pitch"] ?? 1f, (float?)L.Spec["volume"] ?? 1f);
                             break;
                         }
                         case "shake":
@@ -896,7 +892,7 @@ namespace ThirdAcolyte.Core
                             // One of the game's own camera shakes, named by its GlobalSettings.Camera
                             // field, so a recipe only chooses one.
                             var field = typeof(GlobalSettings.Camera).GetField(
-                                (string)L.S["profile"] ?? "TinyShake");
+                                (string)L.Spec["profile"] ?? "TinyShake");
                             if (field?.GetValue(null) is CameraShakeProfile shake) Shake.Do(shake, this);
                             break;
                         }
@@ -917,7 +913,7 @@ namespace ThirdAcolyte.Core
                 if (L.Copier != null)
                     L.Copier.Colour = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(Mathf.Clamp01(c.a) * 255f));
                 L.Drawn.GetPropertyBlock(L.Block);
-                L.Block.SetFloat(FlashAmount, (float?)L.S["flash"] ?? 1f);
+                L.Block.SetFloat(FlashAmount, (float?)L.Spec["flash"] ?? 1f);
                 L.Block.SetColor(FlashColor, new Color(c.r, c.g, c.b, 1f));
                 L.Drawn.SetPropertyBlock(L.Block);
             }

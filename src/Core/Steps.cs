@@ -5,9 +5,9 @@
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 
-namespace ThirdAcolyte.Core
 // Steps: small factories for the PlayMaker actions the boss code uses constantly -
 // a Wait with the word "Finished" in it.
+namespace ThirdAcolyte.Core
 {
     internal static class Steps
     {

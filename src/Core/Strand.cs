@@ -7,11 +7,11 @@
  */
 using UnityEngine;
 
-namespace ThirdAcolyte.Core
 // Strand: one clip that gets drawn BETWEEN two points, stretched along its length to span them.
 //
 // The clip's extent is measured from its widest frame: whether it runs upright or across, where it starts and ends
 // along that axis, and where its middle sits across it. Orientation is MEASURED, not assumed.
+namespace ThirdAcolyte.Core
 {
     internal sealed class Strand
     {
@@ -82,9 +82,9 @@ namespace ThirdAcolyte.Core
             // on the start point and point 3 lands 8 units on at the end point; with nearHigh the
             // stretch is -2 and the offset is -6, so point 3 sits at the start.
             float stretch = (nearHigh ? -1f : 1f) * length / (hi - lo);
-            float sign = nearHigh ? hi : lo;                     // the image point that sits at the start point
+            float atStart = nearHigh ? hi : lo;                     // the image point that sits at the start point
             Vector2 scale = upright ? new Vector2(width, stretch) : new Vector2(stretch, width);
-            Vector3 offset = upright ? new Vector3(mid * width, sign * stretch, 0) : new Vector3(sign * stretch, mid * width, 0);
+            Vector3 offset = upright ? new Vector3(mid * width, atStart * stretch, 0) : new Vector3(atStart * stretch, mid * width, 0);
 
             Vector3 at = from - Quaternion.Euler(0, 0, angle) * offset;
             tk2dSpriteAnimator a = fx.Play(clip, at + new Vector3(0, 0, -0.02f), scale, false, angle);
@@ -125,9 +125,9 @@ namespace ThirdAcolyte.Core
             float length = Mathf.Max(0.2f, new Vector2(d.x, d.y).magnitude);
             float angle = Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg - (upright ? 90 : 0);
             float stretch = (nearHigh ? -1f : 1f) * length / (hi - lo);
-            float sign = nearHigh ? hi : lo;                     // the image point that sits at the start point
+            float atStart = nearHigh ? hi : lo;                     // the image point that sits at the start point
             Vector2 scale = upright ? new Vector2(width, stretch) : new Vector2(stretch, width);
-            Vector3 offset = upright ? new Vector3(mid * width, sign * stretch, 0) : new Vector3(sign * stretch, mid * width, 0);
+            Vector3 offset = upright ? new Vector3(mid * width, atStart * stretch, 0) : new Vector3(atStart * stretch, mid * width, 0);
             Quaternion rot = Quaternion.Euler(0, 0, angle);
             a.transform.position = from - rot * offset + new Vector3(0, 0, -0.02f);
             a.transform.rotation = rot;

@@ -6,9 +6,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace ThirdAcolyte.Core
 // Strikes: a pool of copies of the slam's impact effect, each played with a named clip at a chosen point,
 // lean, size and facing.
+namespace ThirdAcolyte.Core
 {
     internal sealed class Strikes
     {

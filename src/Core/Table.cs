@@ -11,9 +11,9 @@ using System.Collections.Generic;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 
-namespace ThirdAcolyte.Core
 // Table: a weighted random choice added to an FSM state. Before each pick the weights are read afresh from the
 // settings (an option weighted 0 is off), and with shared counts a move passed over too long is forced.
+namespace ThirdAcolyte.Core
 {
     internal readonly struct Option
     {
@@ -23,12 +23,12 @@ namespace ThirdAcolyte.Core
         public readonly int ForcedAfter;         // vanilla's MissedInARow limit, measured in pick rounds
         public readonly string Move;             // the BOSS MOVE this option is - shared across tables
 
-        public Option(string evt, Func<float> weight, int owe = 99, int after = 99, string move = null)
+        public Option(string evt, Func<float> weight, int maxInARow = 99, int forcedAfter = 99, string move = null)
         {
             Event = evt;
             Weight = weight;
-            MaxInARow = owe;
-            ForcedAfter = after;
+            MaxInARow = maxInARow;
+            ForcedAfter = forcedAfter;
             Move = move;
         }
     }
@@ -127,9 +127,7 @@ namespace ThirdAcolyte.Core
             };
             // The Do action sits ahead of the picker, so the weights are set before the picker
             // runs in the same entry.
-            List<FsmStateAction> actions =
-                new List<FsmStateAction>(state.Actions) { zeroWhenOff, picker };
-            state.Actions = actions.ToArray();
+            state.Actions = [.. state.Actions, zeroWhenOff, picker];
             return picker;
         }
     }

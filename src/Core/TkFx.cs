@@ -10,12 +10,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace ThirdAcolyte.Core
 // TkFx: a pool of tk2d effect copies - Hornet's own sprites or a loaded library's - and her clips cut down to the
 // frames each one needs.
 //
 // Copies are stripped down to the animating core: their children and every behaviour but the sprite and its
 // animator are removed. Each copy hides itself when its clip completes.
+namespace ThirdAcolyte.Core
 {
     internal sealed class TkFx
     {
@@ -53,8 +53,8 @@ namespace ThirdAcolyte.Core
 
                 // The renderer is a Component, not a Behaviour, so it survives this stripping, and
                 // Measure relies on it.
-                foreach (object child in g.transform)
-                    UnityEngine.Object.Destroy(((Transform)child).gameObject);
+                foreach (Transform child in g.transform)
+                    UnityEngine.Object.Destroy(child.gameObject);
                 foreach (Behaviour c in g.GetComponents<Behaviour>())
                     if (!(c is tk2dSpriteAnimator) && !(c is tk2dBaseSprite))
                         UnityEngine.Object.Destroy(c);

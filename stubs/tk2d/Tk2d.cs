@@ -179,8 +179,3 @@ public class tk2dSpriteAnimator : MonoBehaviour
         }
     }
 }
-
-namespace tk2dRuntime.TileMap
-{
-    public class TileMap { }
-}
