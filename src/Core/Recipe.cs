@@ -11,11 +11,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using GlobalSettings;
 using Newtonsoft.Json.Linq;
 using ThirdAcolyte.World;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace ThirdAcolyte.Core
 {
