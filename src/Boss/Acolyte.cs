@@ -8,13 +8,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
-using HutongGames.PlayMaker.Actions;
-using ThirdAcolyte.Core;
 using ThirdAcolyte.World;
 using UnityEngine;
 
-namespace ThirdAcolyte.Boss
 // Acolyte.cs: the body. A MonoBehaviour on a copy of Grand Reed, placed in the arena by Spawn.
+namespace ThirdAcolyte.Boss
 {
     internal sealed class Acolyte : MonoBehaviour
     {

@@ -6,8 +6,8 @@
 using ThirdAcolyte.Lab;
 using UnityEngine;
 
-namespace ThirdAcolyte.Boss
 // BodyBoxLog: testing. Notes his body box once per Control FSM state, measured against the arena floor.
+namespace ThirdAcolyte.Boss
 {
     internal sealed class BodyBoxLog : MonoBehaviour
     {

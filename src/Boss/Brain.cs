@@ -9,7 +9,6 @@
  */
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
@@ -17,7 +16,6 @@ using ThirdAcolyte.Core;
 using ThirdAcolyte.Lab;
 using UnityEngine;
 using Do = ThirdAcolyte.Core.Do;
-using Object = UnityEngine.Object;
 
 namespace ThirdAcolyte.Boss;
 
@@ -68,7 +66,6 @@ internal static class Brain
 
     internal static void Build(PlayMakerFSM f)
     {
-        Kit k;
         // Entrance Sing is the state BuildEntrance adds, so its presence marks a machine this
         // method has already built. Without this check, a second call would add every part's
         // states and actions again.
@@ -81,7 +78,7 @@ internal static class Brain
         {
         // The Kit wraps this machine and is the one object every part's Prepare and Build
         // receives, so shared state such as MoveOf, Chant and Health lives on it.
-        k = new Kit(f);
+        Kit k = new Kit(f);
         Sound.Warm();
         if (k.Touch != null)
         {
@@ -266,21 +263,21 @@ internal static class Brain
 
         // The new state is named Entrance Sing, the name Build checks for to detect a machine it
         // has already built.
-        FsmState anim = k.New("Entrance", "Entrance Sing");
+        FsmState entrance = k.New("Entrance", "Entrance Sing");
         float roared = 0f;   // seconds into the scream; Hornet's state is logged at 0.5
         // Both counters are captured by the roar action below. told makes its 0.5 s log happen
         // once per entry.
         bool told = false;
-        anim.AddAction(new Do
+        entrance.AddAction(new Do
         {
             What = "the entrance: no cobwebs, targets the player, sings his own chant in the Sing pose until the battle starts",
             Enter = () =>
             {
                 // Each cobweb variable is looked up by name and hidden only when it exists and
                 // holds an object, so a machine lacking either one is left alone.
-                foreach (string var in new[] { "Cobweb1", "Cobweb2" })
+                foreach (string name in new[] { "Cobweb1", "Cobweb2" })
                 {
-                    FsmGameObject web = k.Fsm.FsmVariables.FindFsmGameObject(var);
+                    FsmGameObject web = k.Fsm.FsmVariables.FindFsmGameObject(name);
                     if (web != null && web.Value != null)
                     {
                         web.Value.SetActive(false);
@@ -290,12 +287,12 @@ internal static class Brain
                 // they keep their stock values.
                 if (HeroController.instance != null)
                 {
-                    foreach (string var in new[] { "Target", "Hero" })
+                    foreach (string name in new[] { "Target", "Hero" })
                     {
-                        FsmGameObject the = k.Fsm.FsmVariables.FindFsmGameObject(var);
-                        if (the != null)
+                        FsmGameObject target = k.Fsm.FsmVariables.FindFsmGameObject(name);
+                        if (target != null)
                         {
-                            the.Value = HeroController.instance.gameObject;
+                            target.Value = HeroController.instance.gameObject;
                         }
                     }
                 }
@@ -307,7 +304,7 @@ internal static class Brain
                 {
                     voice.clip = got;
                     voice.loop = true;
-                    voice.pitch = 0.82f; // slowed: reads as his own voice
+                    voice.pitch = Voices.VoicePitch; // slowed: reads as his own voice
                     voice.Play();
                 }
             },
@@ -325,15 +322,15 @@ internal static class Brain
         });
         // Set Rest Type's FINISHED now leads into the entrance, and any one of the three start
         // events moves it on to Wake.
-        k.Fsm.ChangeTransition("Set Rest Type", "FINISHED", anim.Name);
-        anim.AddTransition("GATES CLOSED", "Wake");
-        anim.AddTransition("BATTLE START", "Wake");
-        anim.AddTransition("TOOK DAMAGE", "Wake");
+        k.Fsm.ChangeTransition("Set Rest Type", "FINISHED", entrance.Name);
+        entrance.AddTransition(Acolyte.GatesClosed, "Wake");
+        entrance.AddTransition("BATTLE START", "Wake");
+        entrance.AddTransition("TOOK DAMAGE", "Wake");
 
         FsmState roar = k.Fsm.MustGetState("Roar?");
         foreach (StartRoarEmitter em in roar.GetActionsOfType<StartRoarEmitter>())
         {
-            Brain.RoarFromHim(em);
+            RoarFromHim(em);
             em.stunHero = new FsmBool { Value = true };       // full-size waves that hold Hornet
             em.roarBurst = new FsmBool { Value = false };
             em.isSmall = new FsmBool { Value = false };
@@ -377,7 +374,7 @@ internal static class Brain
                     wait.time.Value = 1.6f; // the scream's length
                 }
                 // The big camera shake starts on entry, with his body as its source.
-                ThirdAcolyte.Core.Shake.Do(GlobalSettings.Camera.BigShake, k.Self);
+                Shake.Do(GlobalSettings.Camera.BigShake, k.Self);
             },
         });
         // Wake's FINISHED now goes to Roar?, giving the opening path Set Rest Type, Entrance Sing,

@@ -27,7 +27,7 @@ internal static class Chest
         tk2dBaseSprite body = self.GetComponent<tk2dBaseSprite>();
         // Only a matched sprite name updates last. An unmatched one keeps the previous offset,
         // which is still placed with the body's current transform and scale.
-        if (body != null && body.CurrentSprite != null && Disc.TryGetValue(body.CurrentSprite.name, out Vector2 at))
+        if (body != null && body.CurrentSprite != null && Offsets.TryGetValue(body.CurrentSprite.name, out Vector2 at))
         {
             last = at;
         }
@@ -41,7 +41,7 @@ internal static class Chest
     public static bool Known(GameObject self)
     {
         tk2dBaseSprite body = self.GetComponent<tk2dBaseSprite>();
-        return body != null && body.CurrentSprite != null && Disc.ContainsKey(body.CurrentSprite.name);
+        return body != null && body.CurrentSprite != null && Offsets.ContainsKey(body.CurrentSprite.name);
     }
 
     /// <summary>
@@ -50,7 +50,7 @@ internal static class Chest
     /// </summary>
     private static Vector3 lastWorld; // the chest's last known world point
 
-    private static readonly Dictionary<string, Vector2> Disc = new()
+    private static readonly Dictionary<string, Vector2> Offsets = new()
     {
         { "antic0000", new Vector2(-0.05f, 0.05f) },
         { "antic0001", new Vector2(0.52f, -0.83f) },

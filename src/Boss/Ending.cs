@@ -134,7 +134,7 @@ namespace ThirdAcolyte.Boss
             Type t = shake.GetType();
             object profile = AccessTools.Field(t, "profile")?.GetValue(shake);
             object freeze = AccessTools.Field(t, "doFreeze")?.GetValue(shake);
-            return $"{((profile as UnityEngine.Object) != null ? ((UnityEngine.Object)profile).name : "none")}, freeze {freeze}";
+            return $"{(profile is UnityEngine.Object named && named != null ? named.name : "none")}, freeze {freeze}";
         }
 
         public override void Bind(ConfigFile config)
@@ -150,7 +150,7 @@ namespace ThirdAcolyte.Boss
             screamVolume = config.Bind("7. Ending", "DeathScreamVolume", 0.8f,
                 new ConfigDescription("His death scream's loudness (his voice lines play at 0.65-0.7).",
                     new AcceptableValueRange<float>(0f, 1f)));
-            // These names are the ones Sequence later fetches with Borrow.Get and Core.Sound.Pick;
+            // These names are the ones Sequence later fetches with Borrow.Get and Sound.Pick;
             // a name that is not found there gives a null that each step handles.
             Borrow.Ask<AudioClip>(DeathScream, "sfxstatic_assets_areaswamp_");
             Borrow.Ask<AudioClip>(BlowCry, "sfxstatic_assets_areaswamp_");
@@ -279,7 +279,7 @@ namespace ThirdAcolyte.Boss
                 // With voices off there is no scream, chantSource stays null, and BlowNow
                 // therefore plays no cry either.
                 if (!Voices.On) return;
-                AudioClip clip = Core.Sound.Pick(DeathScream);
+                AudioClip clip = Sound.Pick(DeathScream);
                 if (clip == null)
                 {
                     ThirdAcolytePlugin.Log.LogWarning("ending: Groal's death scream not found; the hold is silent");
@@ -310,7 +310,7 @@ namespace ThirdAcolyte.Boss
             private void BlowNow()
             {
                 if (chantSource == null) return;
-                AudioClip blow = Core.Sound.Pick(BlowCry);
+                AudioClip blow = Sound.Pick(BlowCry);
                 // The scream is cut even when no cry is found, so the blow is never left with the
                 // scream still playing.
                 chantSource.Stop();
@@ -340,7 +340,7 @@ namespace ThirdAcolyte.Boss
                 GameObject burst = Pool.Spawn(FinalHit, at);
                 if (burst == null)
                 {
-                    GameObject prefab = World.Borrow.Get<GameObject>(FinalHit);
+                    GameObject prefab = Borrow.Get<GameObject>(FinalHit);
                     if (prefab != null)
                     {
                         burst = Instantiate(prefab, at, Quaternion.identity);
@@ -352,7 +352,7 @@ namespace ThirdAcolyte.Boss
                     GameManager.instance.FreezeMoment(FreezeMomentTypes.BossDeathSlowMotion);
                 }
                 ThirdAcolytePlugin.Log.LogInfo($"ending: the final hit {(burst != null ? $"'{burst.name}' (its own freeze)" : "not found: BossDeathSlow called")}");
-                Sound.Play(World.Borrow.Get<AudioClip>("boss_death_pt_1"), at);
+                Sound.Play(Borrow.Get<AudioClip>("boss_death_pt_1"), at);
                 // The sprite's final-hit flash, its repeat cancelled a frame later.
                 SpriteFlash lightning = GetComponent<SpriteFlash>();
                 if (lightning != null) lightning.FlashBossFinalHit();
@@ -367,7 +367,7 @@ namespace ThirdAcolyte.Boss
                 ThirdAcolytePlugin.Log.LogInfo($"ending: the steam, corpse at {at.x:0.0},{at.y:0.0}");
                 Pool.Spawn("Boss Death Antic", at);
                 Shake.Do(GlobalSettings.Camera.MedRumble, this);
-                Sound.Play(World.Borrow.Get<AudioClip>("boss_death_pt_2"), at);
+                Sound.Play(Borrow.Get<AudioClip>("boss_death_pt_2"), at);
                 DeathScreamNow();
 
                 // THE HOLD: the rest of the hold after the hit.
@@ -378,7 +378,7 @@ namespace ThirdAcolyte.Boss
                 at = transform.position;
                 ThirdAcolytePlugin.Log.LogInfo($"ending: the blow, corpse at {at.x:0.0},{at.y:0.0}");
                 Pool.Spawn("Boss Death Explosion", at);
-                Sound.Play(World.Borrow.Get<AudioClip>("boss_death_pt_3"), at);
+                Sound.Play(Borrow.Get<AudioClip>("boss_death_pt_3"), at);
                 BlowNow();
             }
 

@@ -6,7 +6,6 @@
  * call.
  */
 using HarmonyLib;
-using UnityEngine;
 
 namespace ThirdAcolyte.Boss
 {

@@ -11,14 +11,11 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HutongGames.PlayMaker;
-using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
 using ThirdAcolyte.Boss.Moves;
 using ThirdAcolyte.Core;
 using ThirdAcolyte.Lab;
-using ThirdAcolyte.World;
 using UnityEngine;
-using Wait = HutongGames.PlayMaker.Actions.Wait;
 
 namespace ThirdAcolyte.Boss;
 
@@ -31,7 +28,7 @@ internal sealed class Hub : Part
 
     static ConfigEntry<float> idle1, idle2, idle3, closeUnder, farFrom, cameraMargin;
     static ConfigEntry<int> maxHops;
-    static ConfigEntry<float> wClose, wCloseDome, wCloseSlash, wCloseVanish, wCloseEvade,
+    static ConfigEntry<float> wCloseGuard, wCloseDome, wCloseSlash, wCloseVanish, wCloseEvade,
         wMidSlash, wMidDome, wMidVanish, wMidGuard, wFarStoop, wFarHop, wFarVanish, wFarCut, wFarEvade;
     static ConfigEntry<bool> logDecisions, vanishMenus;
     static ConfigEntry<float> wMidCut, wMidRune, wMidEvade;
@@ -119,7 +116,7 @@ internal sealed class Hub : Part
             + "Hops in a row before a fresh decision.");
         // three tables, nothing hard-coded: each menu's weights, here. A gate that fails
         // removes the option and its weight; the line — reach, range — is theirs.
-        wClose = config.Bind("5. Brain", "CloseGuard", 0.21f, ""
+        wCloseGuard = config.Bind("5. Brain", "CloseGuard", 0.21f, ""
             + "CLOSE menu weight: Guard (his parry stance).");
         wCloseDome = config.Bind("5. Brain", "CloseDome", 0.30f, ""
             + "CLOSE menu weight: Silk Dome.");
@@ -296,31 +293,31 @@ internal sealed class Hub : Part
         // — the three menus —
 
         Table.Add(closeChoice, capsInWeights: true, k.Owed,
-            new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wCloseSlash.Value), maxInARow: 2, forcedAfter: 5, "Reach Slash"),
-            new Option("GUARD", () => dd(GuardReady(k) && k.Allows("Guard", 1), wClose.Value), maxInARow: 1, forcedAfter: 7, "Guard"),
-            new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wCloseDome.Value), maxInARow: 1, forcedAfter: 6, "Silk Dome"),
-            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wCloseVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
-            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wCloseEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"));
+            new Option("SLASH", () => WeightIf(k.Allows(SlashMove(k), 2), wCloseSlash.Value), maxInARow: 2, forcedAfter: 5, "Reach Slash"),
+            new Option("GUARD", () => WeightIf(GuardReady(k) && k.Allows("Guard", 1), wCloseGuard.Value), maxInARow: 1, forcedAfter: 7, "Guard"),
+            new Option("DOME", () => WeightIf(DomeReady(k) && k.Allows("Silk Dome", 1), wCloseDome.Value), maxInARow: 1, forcedAfter: 6, "Silk Dome"),
+            new Option("VANISH", () => WeightIf(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wCloseVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
+            new Option("EVADE", () => WeightIf(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wCloseEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"));
 
         Table.Add(midChoice, capsInWeights: true, k.Owed,
-            new Option("SLASH", () => dd(k.Allows(SlashMove(k), 2), wMidSlash.Value), maxInARow: 2, forcedAfter: 5, "Reach Slash"),
-            new Option("DOME", () => dd(DomeReady(k) && k.Allows("Silk Dome", 1), wMidDome.Value), maxInARow: 1, forcedAfter: 6, "Silk Dome"),
-            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wMidVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
-            new Option("CUT", () => dd(CutReady(k) && k.Allows("Sung Blade", 1), wMidCut.Value), maxInARow: 1, forcedAfter: 6, "Sung Blade"),
-            new Option("NUKE", () => dd(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wMidRune.Value), maxInARow: 1, forcedAfter: 4, NukeMove),
-            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wMidEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"),
-            new Option("GUARD", () => dd(GuardReady(k) && k.Allows("Guard", 1), wMidGuard.Value), maxInARow: 1, forcedAfter: 7, "Guard"),   // keeps the menu live in the corner
-            new Option("STEP", () => dd(k.Hops < maxHops.Value && Mathf.Abs(k.DX) >= 5f, 0.10f), maxInARow: 1, forcedAfter: 99, null));  // a sliver
+            new Option("SLASH", () => WeightIf(k.Allows(SlashMove(k), 2), wMidSlash.Value), maxInARow: 2, forcedAfter: 5, "Reach Slash"),
+            new Option("DOME", () => WeightIf(DomeReady(k) && k.Allows("Silk Dome", 1), wMidDome.Value), maxInARow: 1, forcedAfter: 6, "Silk Dome"),
+            new Option("VANISH", () => WeightIf(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wMidVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
+            new Option("CUT", () => WeightIf(CutReady(k) && k.Allows("Sung Blade", 1), wMidCut.Value), maxInARow: 1, forcedAfter: 6, "Sung Blade"),
+            new Option("NUKE", () => WeightIf(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wMidRune.Value), maxInARow: 1, forcedAfter: 4, NukeMove),
+            new Option("EVADE", () => WeightIf(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wMidEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"),
+            new Option("GUARD", () => WeightIf(GuardReady(k) && k.Allows("Guard", 1), wMidGuard.Value), maxInARow: 1, forcedAfter: 7, "Guard"),   // keeps the menu live in the corner
+            new Option("STEP", () => WeightIf(k.Hops < maxHops.Value && Mathf.Abs(k.DX) >= 5f, 0.10f), maxInARow: 1, forcedAfter: 99, null));  // a sliver
 
         // HOP is likewise untracked; once the hop limit is reached its weight drops to 0.
         Table.Add(farChoice, capsInWeights: true, k.Owed,
-            new Option("HOP", () => dd(k.Hops < maxHops.Value, wFarHop.Value), maxInARow: 2, forcedAfter: 99, null),
+            new Option("HOP", () => WeightIf(k.Hops < maxHops.Value, wFarHop.Value), maxInARow: 2, forcedAfter: 99, null),
             // the stoop's weight is shared with the nuke while the nuke is ready
-            new Option("STOOP", () => dd(StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * (RuneReady(k) ? 1f - RuneLanding.FarShare : 1f)), maxInARow: 1, forcedAfter: 6, "Stoop Dive"),
-            new Option("NUKE", () => dd(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * RuneLanding.FarShare), maxInARow: 1, forcedAfter: 4, NukeMove),
-            new Option("VANISH", () => dd(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wFarVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
-            new Option("CUT", () => dd(CutReady(k) && k.Allows("Sung Blade", 1), wFarCut.Value), maxInARow: 1, forcedAfter: 6, "Sung Blade"),
-            new Option("EVADE", () => dd(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wFarEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"));
+            new Option("STOOP", () => WeightIf(StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * (RuneReady(k) ? 1f - RuneLanding.FarShare : 1f)), maxInARow: 1, forcedAfter: 6, "Stoop Dive"),
+            new Option("NUKE", () => WeightIf(RuneReady(k) && StoopReady(k) && k.Allows("Stoop Dive", 1), wFarStoop.Value * RuneLanding.FarShare), maxInARow: 1, forcedAfter: 4, NukeMove),
+            new Option("VANISH", () => WeightIf(vanishMenus.Value && k.Phase >= vanishFrom.Value && VanishReady(k) && k.Allows("Sung Vanish", 1), wFarVanish.Value), maxInARow: 1, forcedAfter: 6, "Sung Vanish"),
+            new Option("CUT", () => WeightIf(CutReady(k) && k.Allows("Sung Blade", 1), wFarCut.Value), maxInARow: 1, forcedAfter: 6, "Sung Blade"),
+            new Option("EVADE", () => WeightIf(WingEvade.Ready(k) && k.Allows("Wing Evade", 1), wFarEvade.Value), maxInARow: 1, forcedAfter: 5, "Wing Evade"));
 
         // — the hop, made his own: he faces her before every hop, and the count is his —
 
@@ -353,7 +350,7 @@ internal sealed class Hub : Part
 
     // shared helpers for the menus
 
-    internal static float dd(bool on, float w)
+    internal static float WeightIf(bool on, float w)
     {
         return on ? w : 0f;
     }
@@ -415,7 +412,7 @@ internal sealed class Kit
         Touch = Self.GetComponent<DamageHero>();
     }
 
-    /// <summary>His box while this boss fight is on (World/ArenaInfo.cs): set when the FSM comes alive.</summary>
+    /// <summary>His box while this boss fight is on (ArenaInfo.cs): set when the FSM comes alive.</summary>
     public ArenaInfo Arena => Boss.Arena;
 
     // — FSM construction —
@@ -447,16 +444,16 @@ internal sealed class Kit
 
     public void Global(string evt, FsmState to)
     {
-        // The global transitions are an array, so a new one is added by copying it into a list,
-        // appending and writing the array back.
-        var g = new List<FsmTransition>(Fsm.Fsm.GlobalTransitions)
-        {
+        // The global transitions are an array, so a new one is added by writing back a copy with
+        // it appended.
+        Fsm.Fsm.GlobalTransitions =
+        [
+            .. Fsm.Fsm.GlobalTransitions,
             new FsmTransition { FsmEvent = FsmEvent.GetFsmEvent(evt), ToState = to.Name, ToFsmState = to },
-        };
-        Fsm.Fsm.GlobalTransitions = g.ToArray();
+        ];
     }
 
-    // — move bookkeeping (rubric §1 / spec: an immediate repeat only via hop/step) —
+    // — move bookkeeping (an immediate repeat only via hop/step) —
 
     public void Began(string move)
     {
@@ -566,13 +563,13 @@ internal sealed class Kit
         mouth.Stop();
         mouth.loop = false;
         mouth.clip = whole;
-        mouth.pitch = 0.82f;
+        mouth.pitch = Voices.VoicePitch;
         // The start is kept just inside the clip so setting time cannot fall past its end.
         mouth.time = Mathf.Clamp(from, 0f, whole.length - 0.01f);
         mouth.Play();
         // At pitch 0.82 the clip plays slower, so the span lasts (to−from)/0.82 s of DSP time: a
         // span from 1 s to 3 s ends about 2.44 s after it starts.
-        mouth.SetScheduledEndTime(AudioSettings.dspTime + (to - from) / 0.82f);
+        mouth.SetScheduledEndTime(AudioSettings.dspTime + (to - from) / Voices.VoicePitch);
     }
 
     // — geometry and the table —
@@ -626,7 +623,7 @@ internal sealed class Kit
         if (cam == null) return true;
         // Horizontal only: with the default margin of 4 he counts as on camera within 10.6 u of
         // the camera's x. With no camera found he always counts as on camera.
-        return Mathf.Abs(Self.transform.position.x - cam.transform.position.x) <= 14.6f - margin;
+        return Mathf.Abs(Self.transform.position.x - cam.transform.position.x) <= ArenaInfo.HalfScreen - margin;
     }
 
 }

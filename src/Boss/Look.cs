@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using BepInEx.Configuration;
-using ThirdAcolyte.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -128,11 +127,11 @@ internal sealed class Look : MonoBehaviour
             renderers.Add(mesh);
         }
         // at his death, keep searching his renderers every frame for two seconds
-        var hm0 = GetComponent<HealthManager>();
-        if (hm0 is not null)
+        var health = GetComponent<HealthManager>();
+        if (health is not null)
         {
             // The lambda keeps this instance alive through the event.
-            hm0.OnDeath += () => { watchUntil = Time.unscaledTime + 2f; };
+            health.OnDeath += () => { watchUntil = Time.unscaledTime + 2f; };
         }
     }
 
@@ -142,8 +141,7 @@ internal sealed class Look : MonoBehaviour
     /// </summary>
     private void AddStock(Material m)
     {
-        Material baseStock;
-        var stock = stockOf.TryGetValue(m, out baseStock) ? baseStock : m;
+        var stock = stockOf.TryGetValue(m, out var baseStock) ? baseStock : m;
         if (stocks.Add(stock))
         {
             ThirdAcolytePlugin.Log.LogInfo("look: his sheet " + stock.name + " (" +
@@ -187,9 +185,9 @@ internal sealed class Look : MonoBehaviour
         }
 
         var purify = choice.Value == LookChoice.PureVessel;
-        var v = lift.Value;
-        var bi = purify && blackGlyph.Value;
-        // Runs in both looks; in Stock, bi is false and each copy gets its plain stock texture
+        var brightness = lift.Value;
+        var inkGlyph = purify && blackGlyph.Value;
+        // Runs in both looks; in Stock, inkGlyph is false and each copy gets its plain stock texture
         // back.
         foreach (var k in stocks)
         {
@@ -198,7 +196,7 @@ internal sealed class Look : MonoBehaviour
             if (src == null) continue;
             // Null until the inked sheet is ready, and for good if inking failed, so the stock
             // texture shows meanwhile.
-            var ink = bi ? InkedSheet(src) : null;
+            var ink = inkGlyph ? InkedSheet(src) : null;
             var tex = ink != null ? (Texture)ink : src;
             // Assigned only on change, so an unchanged texture is not written again every frame.
             if (vessel.mainTexture != tex) vessel.mainTexture = tex;
@@ -227,7 +225,7 @@ internal sealed class Look : MonoBehaviour
             block.SetFloat(Desaturation, purify ? desaturation.Value : 0f);
             // Example: Brightness 1 gives (1, 1, 1.04); Brightness 0.8 gives (0.8, 0.8, 0.832),
             // blue scaled 4% over red and green.
-            block.SetColor(ColorId, purify ? new Color(v, v, v * 1.04f, 1f) : Color.white);
+            block.SetColor(ColorId, purify ? new Color(brightness, brightness, brightness * 1.04f, 1f) : Color.white);
             mr.SetPropertyBlock(block);
         }
     }
@@ -485,7 +483,7 @@ internal sealed class Look : MonoBehaviour
         var cov = new byte[n];
         // 1 << 18 is 262144 entries reserved up front.
         var active = new List<int>(1 << 18);
-        var actA = new List<float>(1 << 18);
+        var weights = new List<float>(1 << 18);
         for (var i = 0; i < n; i++)
         {
             var c = px[i];
@@ -507,18 +505,18 @@ internal sealed class Look : MonoBehaviour
             // negative.
             var hue = mx == r ? (60f * ((g - b) / df) % 360f + 360f) % 360f : mx == g ? 60f * ((b - r) / df) + 120f : 60f * ((r - g) / df) + 240f;
             // Example: saturation 0.3, hue 45 and brightness 0.6 give 0.5 * 1 * 1 * 1 = 0.5.
-            var w1 = Ramp(sat, 0.1f, 0.5f) * Ramp(hue, 26f, 32f) * Ramp(hue, 66f, 60f) * Ramp(mx, 0.3f, 0.45f);
+            var weight = Ramp(sat, 0.1f, 0.5f) * Ramp(hue, 26f, 32f) * Ramp(hue, 66f, 60f) * Ramp(mx, 0.3f, 0.45f);
             // Candidates whose weight times alpha is 0.1 or less are dropped here.
-            if (w1 * a <= 0.1f) continue;
+            if (weight * a <= 0.1f) continue;
             active.Add(i);
-            actA.Add(w1 * a);
+            weights.Add(weight * a);
         }
 
         total = 0f;
         for (var k = 0; k < active.Count; k++)
         {
-            int I = active[k];
-            int x = I % w, y = I / w;
+            int i = active[k];
+            int x = i % w, y = i / w;
             var near = false;
             // Searches a window of up to 13x13 clamped to the sheet, stopping at the first pale
             // pixel found.
@@ -535,8 +533,8 @@ internal sealed class Look : MonoBehaviour
             if (!near) continue;
             // Example: 0.5 or more maps to 255; 0.25 gives (0.25 - 0.06) / 0.44 = 0.43, stored as
             // 110.
-            var v = Ramp(actA[k], 0.06f, 0.5f);
-            cov[I] = (byte)(v * 255f + 0.5f);
+            var v = Ramp(weights[k], 0.06f, 0.5f);
+            cov[i] = (byte)(v * 255f + 0.5f);
             // The total is summed before softening, so it counts the raw coverage.
             total += v;
         }
@@ -570,10 +568,10 @@ internal sealed class Look : MonoBehaviour
         }
         for (var x = 0; x < w; x++)
         {
-            var any2 = false;
+            var anyInColumn = false;
             // Checked after the row pass, as that pass may have spread coverage into this column.
-            for (var y = 0; y < h; y++) { tmp[y] = cov[y * w + x]; any2 |= tmp[y] != 0; }
-            if (!any2) continue;
+            for (var y = 0; y < h; y++) { tmp[y] = cov[y * w + x]; anyInColumn |= tmp[y] != 0; }
+            if (!anyInColumn) continue;
             for (var y = 0; y < h; y++)
             {
                 int l = tmp[Mathf.Max(0, y - 1)], m = tmp[y], r = tmp[Mathf.Min(h - 1, y + 1)];

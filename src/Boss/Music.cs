@@ -6,9 +6,9 @@
  * only while his cue is the current one. Mixes are looked up by name in the game's music mixer,
  * and a missing one is logged and skipped.
  */
-using System;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -57,10 +57,10 @@ internal sealed class Music : Part
         foreach (var (state, phase) in new[] { ("Roar P2", 2), ("Roar P3", 3) })
         {
             // A roar state that is missing is skipped, so that phase keeps the mix it already has.
-            var s = Silksong.FsmUtil.FsmUtil.GetState(k.Fsm, state);
+            var s = k.Fsm.GetState(state);
             if (s == null) continue;
             // Index 0 makes the mix change the first thing done on entering the roar.
-            Silksong.FsmUtil.FsmUtil.InsertAction(s, 0, new Do
+            s.InsertAction(0, new Do
             {
                 What = $"his music: the phase {phase} mix comes in over Music / Fade",
                 Enter = () => Phase(phase)

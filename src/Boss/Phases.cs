@@ -8,14 +8,12 @@
  */
 namespace ThirdAcolyte.Boss;
 
-using System.Linq;
 using BepInEx.Configuration;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
 using UnityEngine;
-using FM = Silksong.FsmUtil.FsmUtil;
 
 /// <summary>
 /// Phases, and the third <i>Sung Roar</i> companion. He roars again when his health passes

@@ -78,25 +78,22 @@ internal sealed class SoulBody : Part
         private float level, flareT = -1;
 
         /// <summary>The "soul.body" recipe's numbers with their defaults.</summary>
-        private static float jc(string key, float fallback, ref Cx x) => (float?)x.r?[key] ?? fallback;
-
-        private struct Cx { public JObject r; }
+        private static float Number(JObject recipe, string key, float fallback) => (float?)recipe?[key] ?? fallback;
 
         public void Init(Kit kit, MeshRenderer body)
         {
             k = kit; his = body;
 
-            Cx c;
-            c.r = Recipe.Get(RecipeName);
-            rise = jc("rise", .25f, ref c);
-            fall = jc("fall", .3f, ref c);
-            flare = jc("flare", 1.6f, ref c);
-            flareSeconds = jc("flareSeconds", .15f, ref c);
+            var recipe = Recipe.Get(RecipeName);
+            rise = Number(recipe, "rise", .25f);
+            fall = Number(recipe, "fall", .3f);
+            flare = Number(recipe, "flare", 1.6f);
+            flareSeconds = Number(recipe, "flareSeconds", .15f);
             // The tint needs at least three numbers, or the default is used.
-            Color tint = c.r?["tint"] is JArray tc && tc.Count >= 3
+            Color tint = recipe?["tint"] is JArray tc && tc.Count >= 3
                 ? new((float)tc[0], (float)tc[1], (float)tc[2]) : new(.86f, .94f, 1f);
             var rings = new List<(float scale, float alpha)>();
-            if (c.r?["rings"] is JArray rg)
+            if (recipe?["rings"] is JArray rg)
                 foreach (var l in rg)
                     if (l is JArray ln && ln.Count >= 2)
                         rings.Add(((float)ln[0], (float)ln[1]));
@@ -145,19 +142,19 @@ internal sealed class SoulBody : Part
                 ? Mathf.Min(want, level + dt / Mathf.Max(.02f, rise))
                 : Mathf.Max(want, level - dt / Mathf.Max(.02f, fall));
 
-            var kk = 1f;
+            var flareBoost = 1f;
             if (flareT >= 0)
             {
                 flareT += dt;
                 // The multiplier starts at the flare value and falls linearly to 1. With the
                 // defaults, it is 1.3 halfway through the .15 s, and a flareT of -1 means no flare
                 // is running.
-                kk = Mathf.Lerp(flare, 1f, Mathf.Clamp01(flareT / Mathf.Max(.02f, flareSeconds)));
+                flareBoost = Mathf.Lerp(flare, 1f, Mathf.Clamp01(flareT / Mathf.Max(.02f, flareSeconds)));
                 if (flareT >= flareSeconds) flareT = -1;
             }
             // The glow hides whenever his own renderer is off, even while the level stays up.
             var show = his != null && his.enabled;
-            glow?.Set(show ? level * kk : 0);
+            glow?.Set(show ? level * flareBoost : 0);
 
             if (steam == null) return;
             steam.transform.position = k.Self.transform.position;

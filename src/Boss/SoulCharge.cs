@@ -10,7 +10,6 @@ using System.Globalization;
 using Newtonsoft.Json.Linq;
 using ThirdAcolyte.Core;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace ThirdAcolyte.Boss;
 
@@ -96,17 +95,17 @@ internal sealed class SoulCharge
 
         // The FILL entry: a sprite laid along the needle, brightening over the charge.
         aura = null;
-        var fillc = Recipe.Spec(RecipeName, "fill");
-        if (fillc != null)
+        var fillSpec = Recipe.Spec(RecipeName, "fill");
+        if (fillSpec != null)
         {
-            float sta = 0.285f, end = 0.768f;
+            float start = 0.285f, end = 0.768f;
             // "fit" holds the start and end fractions of the sprite's width that the beam really
             // covers.
-            if (fillc["fit"] is JArray fa && fa.Count >= 2) { sta = (float)fa[0]; end = (float)fa[1]; }
-            fill = Pictures.Make((string)fillc["sprite"], (string)fillc["material"],
-                                 "start:" + sta.ToString(CultureInfo.InvariantCulture),
-                                 out string whyfill);
-            if (fill == null) ThirdAcolytePlugin.Log.LogWarning("soul charge: " + whyfill);
+            if (fillSpec["fit"] is JArray fit && fit.Count >= 2) { start = (float)fit[0]; end = (float)fit[1]; }
+            fill = Pictures.Make((string)fillSpec["sprite"], (string)fillSpec["material"],
+                                 "start:" + start.ToString(CultureInfo.InvariantCulture),
+                                 out string whyFill);
+            if (fill == null) ThirdAcolytePlugin.Log.LogWarning("soul charge: " + whyFill);
             else
             {
                 fillRoot = Pictures.Root(fill);
@@ -119,8 +118,8 @@ internal sealed class SoulCharge
                 // The visible span in metres, kept at least 0.1 so the length scale in Place never
                 // divides by zero. For example, a fit of 0.285–0.768 on a sprite 10 units wide
                 // gives 4.83.
-                fillSpan = Mathf.Max(0.1f, (end - sta) * fill.sprite.bounds.size.x);
-                if (fillc["scale"] is JArray fs2 && fs2.Count >= 2) fillThick = (float)fs2[1];
+                fillSpan = Mathf.Max(0.1f, (end - start) * fill.sprite.bounds.size.x);
+                if (fillSpec["scale"] is JArray fillScale && fillScale.Count >= 2) fillThick = (float)fillScale[1];
                 // Hidden until Place first receives an opacity above 0.001.
                 fillRoot.SetActive(false);
             }
@@ -200,10 +199,10 @@ internal sealed class SoulCharge
         fillSx = 0.05f;
         fillSy = 1f;
         glow = 0f;
-        float sgn = Right() ? 1f : -1f;
+        float facing = Right() ? 1f : -1f;
         // Every layer faces the boss's side.
         foreach (var s in new[] { draw, silk, strands, flow, ring, ringSilk })
-            s?.Face(sgn);
+            s?.Face(facing);
         foreach (var s in new[] { draw, silk, strands, flow })
             if (s != null) { if (s == draw && steaming) continue; s.Strength = 0.4f; s.Emitting = false; }
         Aim(grip, tip);
@@ -214,13 +213,13 @@ internal sealed class SoulCharge
 
     private void Aim(Vector2 grip, Vector2 tip)
     {
-        var gw = World(grip);
-        if (draw    != null) draw.transform.position    = gw;
-        if (strands != null) strands.transform.position = gw;
+        var gripWorld = World(grip);
+        if (draw    != null) draw.transform.position    = gripWorld;
+        if (strands != null) strands.transform.position = gripWorld;
         if (silk    != null) silk.transform.position    = Middle();
         if (flow    != null)
         {
-            flow.transform.position = gw;
+            flow.transform.position = gripWorld;
             // The stream is laid in the spray's local space, from its origin at the grip to the
             // tip.
             flow.SetPoints(new[] { Vector2.zero, tip - grip });
@@ -242,14 +241,14 @@ internal sealed class SoulCharge
         float f   = Mathf.Clamp01(t / (charge * 0.85f));
         // One ramp for every layer: starts at 40% and reaches 100% at 85% of the charge.
         float s   = Mathf.Lerp(0.4f, 1f, f);
-        float[] sgs = { 0.1f, 0.1f, 0.2f, 0.2f };
-        var sprs = new[] { draw, silk, strands, flow };
+        float[] startShares = { 0.1f, 0.1f, 0.2f, 0.2f };
+        var sprays = new[] { draw, silk, strands, flow };
         for (int i = 0; i < 4; i++)
-            if (sprs[i] != null)
+            if (sprays[i] != null)
             {
-                sprs[i].Strength = i < 2 ? s : Mathf.Lerp(0.4f, 1f, f);
+                sprays[i].Strength = i < 2 ? s : Mathf.Lerp(0.4f, 1f, f);
                 // The charged flag keeps Tick from restarting the layers that Charge stopped.
-                if (!charged && t >= sgs[i] * len && !sprs[i].Emitting) sprs[i].Emitting = true;
+                if (!charged && t >= startShares[i] * len && !sprays[i].Emitting) sprays[i].Emitting = true;
             }
         // The glow: swells with the charge, flares at full charge, settles back.
         glow = t < charge ? 0.8f * Mathf.Clamp01(t / charge)
@@ -257,11 +256,11 @@ internal sealed class SoulCharge
         // The fill: hidden until its start, then grows along the spear and brightens,
         // full across at the charge, then thicker and settling after it. Applied in the
         // late pass, after the spear has been posed for this frame.
-        float cg   = 0.15f * len;
-        if (t < cg) { fillAlpha = 0f; fillSx = 0.05f; fillSy = 1f; }
+        float fillStart = 0.15f * len;
+        if (t < fillStart) { fillAlpha = 0f; fillSx = 0.05f; fillSy = 1f; }
         else if (t < charge)
         {
-            float g = Mathf.Clamp01((t - cg) / (charge - 0.02f - cg));
+            float g = Mathf.Clamp01((t - fillStart) / (charge - 0.02f - fillStart));
             fillAlpha = Mathf.Lerp(0.3f, 0.55f, g);
             fillSx    = Mathf.Lerp(0.05f, 1f, g);
             fillSy    = 1f;
@@ -298,7 +297,7 @@ internal sealed class SoulCharge
         Place(grip, tip, fillSx, fillSy, fillAlpha);
         aura?.Set(glow);
         // The cue from Charge, once, at the spear's tip.
-        if (tipCue != null) { var cb = tipCue; tipCue = null; cb(World(tip, -0.4f)); }
+        if (tipCue != null) { var cue = tipCue; tipCue = null; cue(World(tip, -0.4f)); }
     }
 
     // Lays the fill along the spear from the grip: `sx` scales its length, `sy` its
@@ -375,10 +374,10 @@ internal sealed class SoulCharge
                                    Transform parent, int layer, int order, MeshRenderer his)
     {
         burst = 0;
-        var cfg = Recipe.Spec(RecipeName, id);
-        if (cfg == null) return null;
+        var spec = Recipe.Spec(RecipeName, id);
+        if (spec == null) return null;
         // Burst is emitted by the controller on its own schedule (Charge), not at birth.
-        var c = (JObject)cfg.DeepClone();
+        var c = (JObject)spec.DeepClone();
         burst = (int?)c["burst"] ?? 0;
         c["burst"] = 0;
         var child = new GameObject("Soul Charge " + id);

@@ -16,7 +16,6 @@ using ThirdAcolyte.Core;
 using ThirdAcolyte.Lab;
 using ThirdAcolyte.World;
 using UnityEngine;
-using UnityEngine.Audio;
 using Object = UnityEngine.Object;
 using Player = ThirdAcolyte.Core.Recipe.Player;
 
@@ -346,12 +345,12 @@ internal sealed class SoulWisp : Part
         // Its body, one of four; the silkfly falls back to the disc when it was not borrowed.
         WispBody pick = body.Value == WispBody.Silkfly && silkflyTemplate == null
             ? WispBody.Disc : body.Value;
-        tk2dSprite look = shot.GetComponent<tk2dSprite>();
-        if (look != null)
+        tk2dSprite sprite = shot.GetComponent<tk2dSprite>();
+        if (sprite != null)
         {
             // The fireball's own sprite is hidden (alpha 0) for every body except Butterfly, which
             // shows it at DrawingAlpha, desaturated and tinted Ink.
-            look.color = new Color(1f, 1f, 1f, pick == WispBody.Butterfly ? drawingAlpha.Value : 0f);
+            sprite.color = new Color(1f, 1f, 1f, pick == WispBody.Butterfly ? drawingAlpha.Value : 0f);
             if (pick == WispBody.Butterfly)
             {
                 Recolour tint = shot.AddComponent<Recolour>();
@@ -369,49 +368,49 @@ internal sealed class SoulWisp : Part
         fsm.FsmVariables.GetFsmBool("Flame In").Value = true;
         // The Look carries the chosen body and the heart flag, so later config changes do not
         // alter a wisp already in the air.
-        var look2 = shot.AddComponent<Look>();
-        look2.Fsm = fsm;
-        look2.Body = pick;
-        look2.Heart = heartUnder.Value;
+        var look = shot.AddComponent<Look>();
+        look.Fsm = fsm;
+        look.Body = pick;
+        look.Heart = heartUnder.Value;
         if (pick == WispBody.Silkfly && silkflyTemplate != null)
         {
-            look2.Moth = Object.Instantiate(silkflyTemplate, at, Quaternion.identity);
-            look2.Moth.name = "Soul Wisp Silkfly";
-            look2.Moth.SetActive(true);
+            look.Moth = Object.Instantiate(silkflyTemplate, at, Quaternion.identity);
+            look.Moth.name = "Soul Wisp Silkfly";
+            look.Moth.SetActive(true);
             // Behaviour goes, the drawings stay.
-            foreach (Behaviour b in look2.Moth.GetComponentsInChildren<Behaviour>(true))
+            foreach (Behaviour b in look.Moth.GetComponentsInChildren<Behaviour>(true))
                 if (!(b is Animator)) b.enabled = false;
-            SpriteRenderer still = look2.Moth.GetComponent<SpriteRenderer>();
+            SpriteRenderer still = look.Moth.GetComponent<SpriteRenderer>();
             if (still != null)
             {
                 still.enabled = true;
-                var rider = look2.Moth.AddComponent<Recolour>();
+                var rider = look.Moth.AddComponent<Recolour>();
                 rider.Colour = MothColour;
-                look2.MothDrawing = still;
+                look.MothDrawing = still;
                 // When every wanted sprite was found, Look sets the frames by hand and the
                 // Animator is switched off so it cannot overwrite them.
                 if (mothSprites.Count > 0)
                 {
-                    Animator idle = look2.Moth.GetComponentInChildren<Animator>();
+                    Animator idle = look.Moth.GetComponentInChildren<Animator>();
                     if (idle != null) idle.enabled = false;
                 }
             }
             // The moth's separate scared sprite is hidden; the fold frames are drawn on the main
             // drawing instead.
-            Transform scared = look2.Moth.transform.Find("Scared Sprite");
+            Transform scared = look.Moth.transform.Find("Scared Sprite");
             if (scared != null)
                 foreach (Renderer r in scared.GetComponents<Renderer>()) r.enabled = false;
             // On top of the shot, with the drawing last.
-            foreach (Renderer r in look2.Moth.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer r in look.Moth.GetComponentsInChildren<Renderer>(true))
             {
                 r.sortingLayerID = bodyLayer;
                 // Every moth renderer sits on the boss's layer, 3 above its order, and the main
                 // drawing is 4 above, so it tops the rest.
-                r.sortingOrder = bodyOrder + (r == look2.MothDrawing ? 4 : 3);
+                r.sortingOrder = bodyOrder + (r == look.MothDrawing ? 4 : 3);
             }
         }
         // Added before launch, so CanThrow and Alive count it at once.
-        live.Add(look2);
+        live.Add(look);
         // The angle runs counter-clockwise from +x. At 60° and speed 6 the velocity is (3, 5.2);
         // at 120° it is (-3, 5.2).
         float angle = Random.Range(throwMin.Value, throwMax.Value) * Mathf.Deg2Rad;
@@ -577,9 +576,9 @@ internal sealed class SoulWisp : Part
                 if (f.ActiveStateName != "Request Attack") return;
                 // nextTurn is static, so every wisp shares one gate. With TurnGap 1, approving at
                 // time 10 sets nextTurn to 11, and a second wisp asking at 10.5 is denied.
-                if (UnityEngine.Time.time >= nextTurn)
+                if (Time.time >= nextTurn)
                 {
-                    nextTurn = UnityEngine.Time.time + Mathf.Max(0f, turnGap.Value);
+                    nextTurn = Time.time + Mathf.Max(0f, turnGap.Value);
                     f.SendEvent("APPROVED");
                     return;
                 }
@@ -677,7 +676,7 @@ internal sealed class SoulWisp : Part
     }
 
     /// <summary>A little silk fly trailing the silkfly, shrinking and fading as it drifts.</summary>
-    internal sealed class LittleMoth : UnityEngine.MonoBehaviour
+    internal sealed class LittleMoth : MonoBehaviour
     {
         public SpriteRenderer Drawing;
         public float Size = 0.8f, Phase, Life = 0.45f;
@@ -685,17 +684,17 @@ internal sealed class SoulWisp : Part
         private float t;
         private void LateUpdate()
         {
-            t += UnityEngine.Time.deltaTime;
+            t += Time.deltaTime;
             if (!Drawing || t >= Life) { Destroy(gameObject); return; }
             // k runs 0..1 over Life; the scale eases from Size to 70% of Size.
             float k = t / Life;
-            transform.position += (UnityEngine.Vector3)(Drift * UnityEngine.Time.deltaTime);
+            transform.position += (Vector3)(Drift * Time.deltaTime);
             float s = Size * Mathf.Lerp(1f, 0.7f, k);
-            transform.localScale = new UnityEngine.Vector3(s, s, 1f);
+            transform.localScale = new Vector3(s, s, 1f);
             // Beats 1.3 times faster than the moth, offset by Phase so neighbouring sprites are
             // out of step.
             string frame = Beat[(int)((t + Phase) * BeatFps * 1.3f) % Beat.Length];
-            if (mothSprites.TryGetValue(frame, out UnityEngine.Sprite art)) Drawing.sprite = art;
+            if (mothSprites.TryGetValue(frame, out Sprite art)) Drawing.sprite = art;
             // Alpha fades in over the first tenth of its life, then falls to 0. With Life 0.45 and
             // t 0.045, k is 0.1 and alpha is 0.85 × 0.9 = 0.765.
             Drawing.color = new Color(MothColour.r, MothColour.g, MothColour.b,
@@ -704,11 +703,11 @@ internal sealed class SoulWisp : Part
     }
 
     /// <summary>The silkfly's leaving: swell and fade over a tenth of a second.</summary>
-    internal sealed class Fade : UnityEngine.MonoBehaviour
+    internal sealed class Fade : MonoBehaviour
     {
         public SpriteRenderer Drawing;
         private float t;
-        private UnityEngine.Vector3 size;
+        private Vector3 size;
         private void Start()
         {
             size = transform.localScale;
@@ -718,7 +717,7 @@ internal sealed class SoulWisp : Part
         }
         private void LateUpdate()
         {
-            t += UnityEngine.Time.deltaTime;
+            t += Time.deltaTime;
             float k = Mathf.Clamp01(t / 0.1f);
             transform.localScale = size * Mathf.Lerp(1f, 1.5f, k);
             if (Drawing) Drawing.color = new Color(MothColour.r, MothColour.g, MothColour.b,
@@ -728,13 +727,13 @@ internal sealed class SoulWisp : Part
     }
 
     /// <summary>The burst's hit circle grows from under half its radius to full over 0.15 s.</summary>
-    internal sealed class BlastGrow : UnityEngine.MonoBehaviour
+    internal sealed class BlastGrow : MonoBehaviour
     {
-        private UnityEngine.CircleCollider2D circle;
+        private CircleCollider2D circle;
         private float full, t;
         private void Awake()
         {
-            circle = GetComponent<UnityEngine.CircleCollider2D>();
+            circle = GetComponent<CircleCollider2D>();
             full = circle ? circle.radius : 0f;
         }
         /// <summary>
@@ -748,7 +747,7 @@ internal sealed class SoulWisp : Part
         private void Update()
         {
             if (!circle || t >= 0.15f) return;
-            t += UnityEngine.Time.deltaTime;
+            t += Time.deltaTime;
             float k = Mathf.Clamp01(t / 0.15f);
             // Eases out: at t 0.075 s, k is 0.5, the eased value 0.75, and the radius 0.8625 of
             // full.
@@ -764,7 +763,7 @@ internal sealed class SoulWisp : Part
 
     /// <summary>A wisp's looks and sounds, following its Control FSM's states.</summary>
     [DefaultExecutionOrder(32000)]
-    internal sealed class Look : UnityEngine.MonoBehaviour
+    internal sealed class Look : MonoBehaviour
     {
         public PlayMakerFSM Fsm;
         /// <summary>
@@ -812,7 +811,7 @@ internal sealed class SoulWisp : Part
             // Both players are scheduled on the same DSP time slightly ahead, so they begin
             // sample-aligned and sum cleanly.
             double when = AudioSettings.dspTime + 0.03;
-            var holder = new UnityEngine.GameObject("Soul Wisp Loop");
+            var holder = new GameObject("Soul Wisp Loop");
             holder.transform.SetParent(transform, false);
             // Gain 1.5 gives a player at volume 1 and one at 0.5; gain 1 gives one player, since 1
             // − 1 is not above 0; gain 0.6 gives one at 0.6.
@@ -853,7 +852,7 @@ internal sealed class SoulWisp : Part
             // Runs every frame but acts only after End. At gain 2 and 0.06 s into the fade, each
             // player is at volume 0.5.
             if (loopFade < 0f || loop.Count == 0) return;
-            loopFade += UnityEngine.Time.deltaTime;
+            loopFade += Time.deltaTime;
             float fade = 1f - Mathf.Clamp01(loopFade / 0.12f);
             float gain = Mathf.Clamp(loopGain.Value, 0f, 2f);
             for (int i = 0; i < loop.Count; i++)
@@ -917,8 +916,8 @@ internal sealed class SoulWisp : Part
 
         private void LateUpdate()
         {
-            age += UnityEngine.Time.deltaTime;
-            wingsT += UnityEngine.Time.deltaTime;
+            age += Time.deltaTime;
+            wingsT += Time.deltaTime;
             // The clamp stops once the wisp has ended, so the burst plays where it was.
             if (!Done) KeepInHall();
             if (Moth)
@@ -1009,7 +1008,7 @@ internal sealed class SoulWisp : Part
                     End("soulwisp.fizzle");
                     if (moth)
                         Sound.Play(Clip(FizzleClip), transform.position,
-                            UnityEngine.Random.Range(0.95f, 1.05f), 2f);
+                            Random.Range(0.95f, 1.05f), 2f);
                     break;
                 case "Recycle":
                     End("soulwisp.fizzle"); break;
@@ -1046,12 +1045,12 @@ internal sealed class SoulWisp : Part
             if (!MothDrawing || mothSprites.Count == 0) return;
             // A countdown: one trail sprite every 0.11 s while hovering, every 0.05 s while
             // darting.
-            trailT -= UnityEngine.Time.deltaTime;
+            trailT -= Time.deltaTime;
             if (trailT > 0f) return;
             trailT = darting ? 0.05f : 0.11f;
             // Each trail sprite is a separate object, so it keeps drifting and fading after the
             // wisp is gone.
-            var seed = new UnityEngine.GameObject("Soul Wisp Little Moth")
+            var seed = new GameObject("Soul Wisp Little Moth")
             {
                 transform = { position = transform.position
                     + new Vector3(Random.Range(-0.25f, 0.25f), Random.Range(-0.2f, 0.2f), 0.02f) },
@@ -1099,7 +1098,7 @@ internal sealed class SoulWisp : Part
             }
             // The ending recipe plays on a separate object left at the wisp's last position, which
             // is destroyed after 3 s.
-            var holder = new UnityEngine.GameObject("Soul Wisp " + recipe);
+            var holder = new GameObject("Soul Wisp " + recipe);
             holder.transform.position = transform.position;
             Destroy(holder, 3f);
             Recipe.Play(recipe, holder.transform, true);

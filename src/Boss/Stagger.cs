@@ -290,7 +290,7 @@ namespace ThirdAcolyte.Boss
                     k.Play("Stagger Rise");
                     KillDazed();
                     // Plays the clip requested in Bind through Borrow.Ask.
-                    Sound.Play(World.Borrow.Get<AudioClip>("boss_stun_ss_release"), k.Self.transform.position);
+                    Sound.Play(Borrow.Get<AudioClip>("boss_stun_ss_release"), k.Self.transform.position);
                 },
                 Exit = () => { if (k.Touch != null) k.Touch.damageDealt = bodyDamage; },
             });

@@ -14,7 +14,6 @@ using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
 using ThirdAcolyte.World;
 using UnityEngine;
-using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
 namespace ThirdAcolyte.Boss;
@@ -33,7 +32,7 @@ internal sealed class Voices : Part
     public override string Name => "Voice";
 
     private const float Pitch = 0.82f;
-    const string LJ = "Last_Judge_";
+    const string ClipPrefix = "Last_Judge_";
     public const string WispLine = "Last_Judge_mid_grunt_09";
     /// <summary>
     /// This name is the lookup key: Late looks for an existing child with this name before it
@@ -42,14 +41,14 @@ internal sealed class Voices : Part
     const string LateName = "Voice (from a line's middle)";
 
     /// <summary>"Last_Judge_short_grunt_{n}", and likewise the mid, large and stun clips</summary>
-    static string[] Short(params int[] n) => Array.ConvertAll(n, i => $"{LJ}short_grunt_{i:00}");
+    static string[] Short(params int[] n) => Array.ConvertAll(n, i => $"{ClipPrefix}short_grunt_{i:00}");
     /// <summary>
     /// The :00 format pads to two digits, so Mid(1, 2, 8) gives Last_Judge_mid_grunt_01, _02 and
     /// _08, the exact keys that Breath is read by.
     /// </summary>
-    static string[] Mid(params int[] n) => Array.ConvertAll(n, i => $"{LJ}mid_grunt_{i:00}");
-    static string[] Large(params int[] n) => Array.ConvertAll(n, i => $"{LJ}large_grunt_{i:00}");
-    static string[] Stun(params int[] n) => Array.ConvertAll(n, i => $"{LJ}stun_hit_{i:00}");
+    static string[] Mid(params int[] n) => Array.ConvertAll(n, i => $"{ClipPrefix}mid_grunt_{i:00}");
+    static string[] Large(params int[] n) => Array.ConvertAll(n, i => $"{ClipPrefix}large_grunt_{i:00}");
+    static string[] Stun(params int[] n) => Array.ConvertAll(n, i => $"{ClipPrefix}stun_hit_{i:00}");
 
     /// <summary>his lines, row after row: the state, what the line voices, and the
     /// clips; each row is its OWN pool.</summary>
@@ -122,8 +121,8 @@ internal sealed class Voices : Part
         int placed = 0, missing = 0;
         foreach (var (key, what, clips) in Plan)
         {
-            var e = k.Fsm.GetState(key);
-            if (e == null)
+            var state = k.Fsm.GetState(key);
+            if (state == null)
             {
                 missing++;
                 ThirdAcolytePlugin.Log.LogWarning($"voice: no state {key} ({what})");
@@ -131,15 +130,15 @@ internal sealed class Voices : Part
             }
             // The stock actions are disabled before the empty-pool check. That is why the clipless
             // rows (Dive Antic, Dive, Rune Charge) go silent instead of keeping the stock voice.
-            foreach (var a in e.GetActionsOfType<AudioPlayRandomVoiceFromTable>()) a.Enabled = false;
-            foreach (var a in e.GetActionsOfType<AudioPlayRandomVoiceFromTableV2>()) a.Enabled = false;
+            foreach (var a in state.GetActionsOfType<AudioPlayRandomVoiceFromTable>()) a.Enabled = false;
+            foreach (var a in state.GetActionsOfType<AudioPlayRandomVoiceFromTableV2>()) a.Enabled = false;
             if (clips.Length == 0) continue;
             // Each row gets its own variable, which the lambda captures and overwrites with Say's
             // result. Each state therefore remembers only its own last pick, even when two rows
             // list the same clips.
             var last = -1;
             var impact = OnImpact.Contains(key);
-            e.InsertAction(0, new Do { What = "his voice: " + what, Enter = () => last = Say(k, clips, last, impact) });
+            state.InsertAction(0, new Do { What = "his voice: " + what, Enter = () => last = Say(k, clips, last, impact) });
             placed++;
         }
         ThirdAcolytePlugin.Log.LogInfo($"voice: {placed} lines placed, {missing} states missing");
@@ -211,23 +210,23 @@ internal sealed class Voices : Part
         // Passing false keeps the new object's zero local position, so the child sits on the voice
         // source.
         go.transform.SetParent(voice.transform, false);
-        var s2 = go.AddComponent<AudioSource>();
-        s2.playOnAwake = false;
-        s2.loop = false;
+        var source = go.AddComponent<AudioSource>();
+        source.playOnAwake = false;
+        source.loop = false;
         // Copying the mixer group and 3D settings makes the late source sound from the same place,
         // through the same mix, as the voice source.
-        s2.outputAudioMixerGroup = voice.outputAudioMixerGroup;
-        s2.spatialBlend = voice.spatialBlend;
-        s2.rolloffMode = voice.rolloffMode;
-        s2.minDistance = voice.minDistance;
-        s2.maxDistance = voice.maxDistance;
-        s2.dopplerLevel = voice.dopplerLevel;
-        s2.spread = voice.spread;
-        s2.priority = voice.priority;
-        s2.bypassReverbZones = voice.bypassReverbZones;
+        source.outputAudioMixerGroup = voice.outputAudioMixerGroup;
+        source.spatialBlend = voice.spatialBlend;
+        source.rolloffMode = voice.rolloffMode;
+        source.minDistance = voice.minDistance;
+        source.maxDistance = voice.maxDistance;
+        source.dopplerLevel = voice.dopplerLevel;
+        source.spread = voice.spread;
+        source.priority = voice.priority;
+        source.bypassReverbZones = voice.bypassReverbZones;
         if (voice.rolloffMode == AudioRolloffMode.Custom)
-            s2.SetCustomCurve(AudioSourceCurveType.CustomRolloff,
+            source.SetCustomCurve(AudioSourceCurveType.CustomRolloff,
                 voice.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
-        return s2;
+        return source;
     }
 }
