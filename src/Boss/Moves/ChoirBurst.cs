@@ -12,8 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
-using HutongGames.PlayMaker;
-using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
 using ThirdAcolyte.Lab;
@@ -24,7 +22,7 @@ using Random = UnityEngine.Random;
 
 namespace ThirdAcolyte.Boss.Moves;
 
-// HALLOW-SONG: static orbs around Hornet that count down and burst one after another. The intent
+// Static orbs around Hornet that count down and burst one after another. The intent
 // is not position chasing: the arena gets a readable safe lane, then the orbs burst in turn.
 internal sealed class ChoirBurst : Part
 {
@@ -173,41 +171,41 @@ internal sealed class ChoirBurst : Part
         // between two low orbs.
         float f = reach.Value, gap = pocket.Value;
         // At most five orbs around her. The pool Summon fills is larger, so none are cut there.
-        int orbs2 = Mathf.Clamp(orbs, 1, 5);
+        int aroundHer = Mathf.Clamp(orbs, 1, 5);
         // Her horizontal speed drives the heading bias. It reads 0 when there is no player or no
         // Rigidbody2D.
-        var script = hero != null ? hero.GetComponent<Rigidbody2D>() : null;
-        float vel = script != null ? script.linearVelocity.x : 0f;
+        var heroBody = hero != null ? hero.GetComponent<Rigidbody2D>() : null;
+        float vel = heroBody != null ? heroBody.linearVelocity.x : 0f;
         // Every orb is chosen in turn against both checks, so growing the set cannot open a safe
         // floor thinner than two reaches' least overlap.
         var chosen = new List<Vector2> { new Vector2(Mathf.Clamp(her + Random.Range(-0.3f, 0.3f), left, right), hy) };
         // Rejects a candidate that lies closer than two reaches plus the pocket to an orb already
         // chosen. With reach 2.2 and pocket 1.6, two low orbs must be at least 6.0 u apart and any
         // other pair at least 5.2 u.
-        bool Fits(Vector2 st)
+        bool Fits(Vector2 candidate)
         {
-            foreach (Vector2 sv in chosen)
+            foreach (Vector2 other in chosen)
             {
                 // Low-low overlaps are safe only to a point: Hornet needs floor to stand in, so the gap left
                 // between two low orbs' reaches is the smallest her space allows.
-                bool su = st.y < 2.5f && sv.y < 2.5f;
+                bool bothLow = candidate.y < 2.5f && other.y < 2.5f;
                 // The pocket is halved unless both orbs are low, since only low pairs squeeze the
                 // floor she stands on.
-                if (Vector2.Distance(st, sv) < 2f * f + (su ? gap : gap * 0.5f)) return false;
+                if (Vector2.Distance(candidate, other) < 2f * f + (bothLow ? gap : gap * 0.5f)) return false;
             }
             return true;
         }
 
         // Pattern variety: give directly ahead, higher flankers and the side she runs to separate chances.
-        bool ahrun = false, hi = false;
+        bool aheadTaken = false, hi = false;
         // Each orb after hers: 40 samples a tier, the nearest tier first; the first tier with any fit
         // gives the best-scored one, and when none fits the set stays short.
         var tiers = new (float near, float far, float hi)[] { (3.5f, 10f, 0.45f), (3f, 12f, 0.75f), (2.5f, 14f, 1f) };
-        // Index 0 is her own orb, so this loop adds up to orbs2 − 1 more.
-        for (int q = 1; q < orbs2; q++)
+        // Index 0 is her own orb, so this loop adds up to aroundHer − 1 more.
+        for (int q = 1; q < aroundHer; q++)
         {
             // float.MinValue marks "nothing fitted yet". Any real score is at least 0.
-            var best = default(Vector2); var bs = float.MinValue;
+            var best = default(Vector2); var bestScore = float.MinValue;
             // Each later tier comes closer to her, reaches farther out and raises the chance of a
             // high orb.
             for (int tier = 0; tier < tiers.Length; tier++)
@@ -225,27 +223,27 @@ internal sealed class ChoirBurst : Part
                     float s = Random.value;
                     // +1 until some orb lies on the line's ahead side, so the first pick tends to
                     // go there.
-                    if (!ahrun && (c.x - her) * ahead > 0f) s += 1f;
+                    if (!aheadTaken && (c.x - her) * ahead > 0f) s += 1f;
                     // Candidates on the side she is running toward get HeadingBias added when she
                     // moves faster than 0.5 u/s.
                     if (Mathf.Abs(vel) > 0.5f && (c.x - her) * vel > 0f) s += bias.Value; // running on into it
                     // +0.6 until one high orb has been chosen.
                     if (!hi && c.y > 2.5f) s += 0.6f;
-                    if (s > bs) { bs = s; best = c; }
+                    if (s > bestScore) { bestScore = s; best = c; }
                 }
                 // The first tier that yields any fitting candidate ends the search, so the wider
                 // tiers are used only when the nearer ones are full.
-                if (bs > float.MinValue) break;
+                if (bestScore > float.MinValue) break;
             }
             // If no tier yields a fit, the set stays short and later orbs are not attempted.
-            if (bs == float.MinValue) break;
+            if (bestScore == float.MinValue) break;
             chosen.Add(best);
             // These flags switch off the ahead and high bonuses once each has been met.
-            ahrun |= (best.x - her) * ahead > 0f;
+            aheadTaken |= (best.x - her) * ahead > 0f;
             hi |= best.y > 2.5f;
         }
         // The count before any orbs are added behind him, kept for the log.
-        int around2 = chosen.Count;
+        int placedAroundHer = chosen.Count;
 
         // Orbs on his far side from her: a low one first where the wall leaves room, then ones over
         // him; those already standing there count, and one that fits nowhere is dropped.
@@ -283,7 +281,7 @@ internal sealed class ChoirBurst : Part
         }
         // Logs how many orbs were placed around her out of those asked for, how many went behind
         // him out of those still wanted, and the room behind him.
-        ThirdAcolytePlugin.Log.LogInfo($"choir burst: {around2} orbs round her (of {orbs2}), {chosen.Count - around2} more behind him (of {Mathf.Max(0, behindHim - goneBehind)} wanted; {depth:0.0} u behind him)");
+        ThirdAcolytePlugin.Log.LogInfo($"choir burst: {placedAroundHer} orbs round her (of {aroundHer}), {chosen.Count - placedAroundHer} more behind him (of {Mathf.Max(0, behindHim - goneBehind)} wanted; {depth:0.0} u behind him)");
         // Burst order: hers first, then nearest her first, shuffled a little and sooner on the side
         // she is running to; each later orb a little smaller.
         var burst = new List<(Vector2 at, float key)>();
@@ -299,15 +297,15 @@ internal sealed class ChoirBurst : Part
         }
         // Ascending key is burst order.
         burst.Sort((p, q) => p.key.CompareTo(q.key));
-        var order3 = new List<(Vector3, float, float)>();
+        var sequence = new List<(Vector3, float, float)>();
         // Her orb bursts first, with the full reach and no delay.
-        order3.Add((new Vector3(chosen[0].x, floor + chosen[0].y, 0), reach.Value, 0f));
+        sequence.Add((new Vector3(chosen[0].x, floor + chosen[0].y, 0), reach.Value, 0f));
         float t = 0f;
         // Each step adds OrbStepSeconds × (1 ± OrderJitter): 0.55 × 0.7..1.3 gives 0.385–0.715 s.
         // Reach shrinks 4% for each orb already listed, so the second orb gets 96% and the third
         // 92%.
-        foreach (var b in burst) { t += step.Value * Random.Range(1f - jitter.Value, 1f + jitter.Value); order3.Add((new Vector3(b.at.x, floor + b.at.y, 0), reach.Value * (1f - 0.04f * order3.Count), t)); }
-        return order3;
+        foreach (var b in burst) { t += step.Value * Random.Range(1f - jitter.Value, 1f + jitter.Value); sequence.Add((new Vector3(b.at.x, floor + b.at.y, 0), reach.Value * (1f - 0.04f * sequence.Count), t)); }
+        return sequence;
     }
 
     /// <summary>
@@ -436,7 +434,7 @@ internal sealed class ChoirBurst : Part
         anticState.AddTransition("FINISHED", releaseState.Name);
 
         // The release: a white flare off him and a shake; every orb is armed at once.
-        var bw = Steps.Wait(Strobe);
+        var releaseWait = Steps.Wait(Strobe);
         releaseState.AddAction(new Do
         {
             What = "the release: a white flare off him and a shake; every orb is armed at once (its reach snaps out, its timer starts)",
@@ -444,7 +442,7 @@ internal sealed class ChoirBurst : Part
             {
                 // The wait is built with Strobe but takes the configured release time on each
                 // entry.
-                bw.time.Value = release.Value;
+                releaseWait.time.Value = release.Value;
                 Spark();
                 flash?.flashWhiteQuick();
                 Shake.Do(GlobalSettings.Camera.SmallShake, k.Self);
@@ -454,11 +452,11 @@ internal sealed class ChoirBurst : Part
             },
         });
         // The wait is added after the Do action, so the state's FINISHED comes from the wait.
-        releaseState.AddAction(bw);
+        releaseState.AddAction(releaseWait);
         releaseState.AddTransition("FINISHED", recoverState.Name);
 
         // Built with Charge. Its time is overwritten from the setting on entry.
-        var rw = Steps.Wait(Charge);
+        var recoverWait = Steps.Wait(Charge);
         recoverState.AddAction(new Do
         {
             What = "a short recovery; then he fights on while the orbs count down; the stagger counts again",
@@ -467,10 +465,10 @@ internal sealed class ChoirBurst : Part
                 // Stagger counting resumes here, after being stopped at the cast.
                 StunCounter.Start(k.Self);
                 k.Play("Recover");
-                rw.time.Value = recover.Value;
+                recoverWait.time.Value = recover.Value;
             },
         });
-        recoverState.AddAction(rw);
+        recoverState.AddAction(recoverWait);
         // Recovery hands control back to the shared move end.
         recoverState.AddTransition("FINISHED", k.MoveEnd.Name);
 

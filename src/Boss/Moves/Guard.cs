@@ -228,16 +228,16 @@ namespace ThirdAcolyte.Boss.Moves
             FsmState rebukeRecoverState = k.Fsm.MustGetState("Rebuke Recover");
 
             // The antic: the cue and a hittable wind-up, then the stance.
-            FsmState antic_ = k.New(Name, "Guard Antic");
+            FsmState anticState = k.New(Name, "Guard Antic");
             // The branch point after a parried hit. It is owned by the riposte move, not the
             // stance.
             FsmState fork = k.New(RebukeMove, "Guard Fork");
             // The stock stance: no random events, no stock animation or sound, no evade out of it.
-            foreach (SendRandomEventV4 br in guard.GetActionsOfType<SendRandomEventV4>()) br.Enabled = false;
-            foreach (Tk2dPlayAnimation bsp in guard.GetActionsOfType<Tk2dPlayAnimation>()) bsp.Enabled = false;
-            foreach (PlayAudioEvent bsa in guard.GetActionsOfType<PlayAudioEvent>()) bsa.Enabled = false;
+            foreach (SendRandomEventV4 random in guard.GetActionsOfType<SendRandomEventV4>()) random.Enabled = false;
+            foreach (Tk2dPlayAnimation play in guard.GetActionsOfType<Tk2dPlayAnimation>()) play.Enabled = false;
+            foreach (PlayAudioEvent sound in guard.GetActionsOfType<PlayAudioEvent>()) sound.Enabled = false;
             guard.RemoveTransition("EVADE");
-            antic_.AddAction(new Do
+            anticState.AddAction(new Do
             {
                 What = "the Guard begins: he faces Hornet and raises his blade (Block from frame 3); his grunt (Boss/Voices)",
                 Enter = () =>
@@ -253,7 +253,7 @@ namespace ThirdAcolyte.Boss.Moves
             // The initial value is overwritten on every entry by the Do just before it, which runs
             // first because it was added first.
             var guardWait = Steps.Wait(antic.Value); // hittable until the stance
-            antic_.AddAction(new Do
+            anticState.AddAction(new Do
             {
                 What = "antic length from the settings",
                 Enter = () =>
@@ -261,8 +261,8 @@ namespace ThirdAcolyte.Boss.Moves
                     guardWait.time.Value = antic.Value;
                 }
             });
-            antic_.AddAction(guardWait);
-            antic_.AddTransition("FINISHED", guard.Name);
+            anticState.AddAction(guardWait);
+            anticState.AddTransition("FINISHED", guard.Name);
             // The stance flash along his spear and the clash, drawn in his arena;
             // without the stance flash, the Spark Hit stands in.
             Transform arena = k.Arena.transform;
@@ -305,9 +305,9 @@ namespace ThirdAcolyte.Boss.Moves
                     }
                     else
                     {
-                        Vector3 sp = self.TransformPoint(SpearHead);
+                        Vector3 head = self.TransformPoint(SpearHead);
                         strikes?.Play("Spark Hit",
-                                      new Vector3(sp.x, sp.y, self.position.z - 0.3f),
+                                      new Vector3(head.x, head.y, self.position.z - 0.3f),
                                       facing ? 120f : 60f, GlintScale);
                     }
                 }
@@ -430,14 +430,14 @@ namespace ThirdAcolyte.Boss.Moves
             Hub.GuardReady = _ => true;
             // Registers the antic as this move's entry. Other code reaches it by the GUARD key,
             // and Wire reads the same Entry table.
-            k.Entry["GUARD"] = antic_.Name;
+            k.Entry["GUARD"] = anticState.Name;
 
             // The plain block: a swing blocked in his idle or his slash's wind-up
             // (Roll) plays his stock Block Hit and Block End, then he answers.
             FsmState plain = k.New(Name, "Plain Block");
             // Locals captured by Plain Block's Enter and Update. Both are reset on each Enter, so
             // a repeated block starts its timing from zero.
-            float pt = 0f;
+            float elapsed = 0f;
             bool ending = false;
             FsmState blocked = k.New(Name, "Block Answer");
             blocked.AddAction(new Do
@@ -452,7 +452,7 @@ namespace ThirdAcolyte.Boss.Moves
                 What = "a blocked swing, in his idle or his slash's wind-up: his guard down at once (one swing negated), his stock Block Hit (2 drawings), then his stock Block End (5 drawings), then he decides",
                 Enter = () =>
                 {
-                    pt = 0f;
+                    elapsed = 0f;
                     ending = false;
                     // Roll left the guard raised to negate this swing. It is lowered here on
                     // entry, and again on Exit in case the state is left early.
@@ -467,13 +467,13 @@ namespace ThirdAcolyte.Boss.Moves
                     // Timing runs on deltaTime. Block End starts on the first frame at or past
                     // 0.1667 s, and the state finishes on the first frame at or past about 0.583
                     // s.
-                    pt += Time.deltaTime;
-                    if (!ending && pt >= BlockHitSeconds)
+                    elapsed += Time.deltaTime;
+                    if (!ending && elapsed >= BlockHitSeconds)
                     {
                         ending = true;
                         k.Play("Block End");
                     }
-                    if (pt >= BlockHitSeconds + BlockEndSeconds) k.Fsm.SendEvent("FINISHED");
+                    if (elapsed >= BlockHitSeconds + BlockEndSeconds) k.Fsm.SendEvent("FINISHED");
                 },
                 Exit = () => Lower(k)
             });

@@ -6,14 +6,12 @@
  * loops once back into the wind-up when Hornet is behind him or ends the move. The Do lambdas read
  * the static config entries when their states are entered, so Bind must have run by then.
  */
-using System;
 using BepInEx.Configuration;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace ThirdAcolyte.Boss.Moves;
 
@@ -76,11 +74,11 @@ internal sealed class ReachSlash : Part
                 // Reset even when no Wait action exists, so a one-shot value never lingers into
                 // later slashes.
                 NextAntic = -1f;
-                GameObject colObj = k.Child("Slash Collider 2");
-                var col = colObj != null ? colObj.GetComponent<DamageHero>() : null;
+                GameObject bladeCollider = k.Child("Slash Collider 2");
+                var bladeDamage = bladeCollider != null ? bladeCollider.GetComponent<DamageHero>() : null;
                 // A missing collider object or DamageHero component leaves the blade's damage as
                 // it was.
-                if (col != null) col.damageDealt = damage.Value;
+                if (bladeDamage != null) bladeDamage.damageDealt = damage.Value;
             }
         });
         // Added after the existing actions and run on Exit, so the guard lowers however the

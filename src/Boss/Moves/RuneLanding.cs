@@ -191,7 +191,7 @@ internal sealed class RuneLanding : Part
             seed = UnityEngine.Random.Range(0f, 100f);
             reach = orbReach;
             fuse = orbFuse;
-            dmg = masks;
+            this.masks = masks;
             // Null when per-orb shake is off; it is passed through to Erupt.
             shake = shakes ? GlobalSettings.Camera.TinyShake : null;
             // An empty pitch list falls back to one note at pitch 1, so Update's index stays
@@ -483,7 +483,7 @@ internal sealed class RuneLanding : Part
                 // Pair c takes note c-1, and pairs past the end of the list reuse its last note.
                 // E.g. pair 11 with nine notes plays note 9.
                 float pitch = pitches[Mathf.Min(index - 1, pitches.Length - 1)];
-                Choir?.Erupt(new Vector3(x, y, 0.004f), reach, fuse, pitch, dmg, 0.1f, shake, boom ? 0.45f : 0f);
+                Choir?.Erupt(new Vector3(x, y, 0.004f), reach, fuse, pitch, masks, 0.1f, shake, boom ? 0.45f : 0f);
                 // This orb's gout is due when it bursts, fuse seconds after it appears.
                 gouts.Add((now + fuse, x));
                 if (boom && StrikeClip != null && StrikeVolume > 0f)
@@ -577,7 +577,7 @@ internal sealed class RuneLanding : Part
         private float reach;
         private float origin;
         private float fuse;
-        private int dmg;
+        private int masks;
         private CameraShakeProfile shake;
         private float until;
         private float seed;

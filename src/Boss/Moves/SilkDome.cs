@@ -7,9 +7,7 @@
  * run first. The footprint object is shared by the gather, the burst and the interrupt handler,
  * which each show or hide it.
  */
-using System;
 using BepInEx.Configuration;
-using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
@@ -72,7 +70,7 @@ internal sealed class SilkDome : Part
         var sphere = k.Child("grand_reed_spell_sphere");
         var footprint = MakeFootprint(k, sphere);
 
-        var antic = k.Fsm.MustGetState("Dome Antic");
+        var anticState = k.Fsm.MustGetState("Dome Antic");
         var gather = k.Fsm.MustGetState("Dome Gather");
         var burstState = k.New(Name, "Dome Burst");
         var recover = k.Fsm.MustGetState("Dome Recover");
@@ -86,7 +84,7 @@ internal sealed class SilkDome : Part
         // The inserted action sends FINISHED on entry when |DX| <= 7. For example, DX = -5 goes
         // straight to the antic, while DX = 9 lets the hop run and reaches the antic when the hop
         // finishes.
-        approach.ChangeTransition("FINISHED", antic.Name);
+        approach.ChangeTransition("FINISHED", anticState.Name);
 
         // the gather: no voice cue for the dome
         foreach (var voice in gather.GetActionsOfType<AudioPlayRandomVoiceFromTable>())
@@ -94,17 +92,17 @@ internal sealed class SilkDome : Part
 
         // the antic: the cast pose in place before the sphere, its length from the settings;
         // the move's own beginning
-        antic.InsertAction(0, new Do {
+        anticState.InsertAction(0, new Do {
             What = "the Silk Dome begins: faces Hornet; antic length from the settings", Enter = () => {
             k.Began(Name); k.FaceHero();
             // Only the horizontal speed is zeroed; the vertical speed is kept, so an entry through
             // ANTI AIR while airborne still falls normally.
             if (k.Body != null) k.Body.linearVelocity = new Vector2(0, k.Body.linearVelocity.y);
-            var wait = antic.GetFirstActionOfType<Wait>();
+            var wait = anticState.GetFirstActionOfType<Wait>();
             // The antic's Wait is looked up on every entry and its time overwritten. Without a
             // Wait, the stock antic length stands.
-            if (wait != null) wait.time.Value = SilkDome.antic.Value; } });
-        antic.ChangeTransition("FINISHED", gather.Name);
+            if (wait != null) wait.time.Value = antic.Value; } });
+        anticState.ChangeTransition("FINISHED", gather.Name);
 
         // the footprint shows from the sphere's start, fading in over the gather
         var t = 0f;
@@ -137,7 +135,7 @@ internal sealed class SilkDome : Part
         // BurstSeconds on entry, and that order is needed for the setting to take effect.
         var burstWait = Steps.Wait(0.6f);
         burstState.AddAction(new Do {
-            What = "burst length from the settings", Enter = () => burstWait.time.Value = SilkDome.burst.Value } );
+            What = "burst length from the settings", Enter = () => burstWait.time.Value = burst.Value } );
         burstState.AddAction(burstWait);
         burstState.AddTransition("FINISHED", recover.Name);
 
@@ -163,7 +161,7 @@ internal sealed class SilkDome : Part
         // DOME enters at the approach, so the hop-in check runs first.
         k.Entry["DOME"] = approach.Name;
         // ANTI AIR skips the approach and starts at the antic directly.
-        k.Entry["ANTI AIR"] = antic.Name;
+        k.Entry["ANTI AIR"] = anticState.Name;
     }
 
     /// <summary>

@@ -7,7 +7,6 @@
  * raised to DiveDamage and set back to 1 on the dive's exit or on interrupt.
  */
 using BepInEx.Configuration;
-using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
 using ThirdAcolyte.Core;
@@ -92,7 +91,7 @@ internal sealed class StoopDive : Part
         var antic = k.Fsm.MustGetState("Dive Antic");
         var dive = k.Fsm.MustGetState("Dive");
         var land = k.Fsm.MustGetState("Dive Land");
-        var recover = k.New(Name, "Dive Recover");
+        var recoverState = k.New(Name, "Dive Recover");
 
         // The move's beginning is recorded here, at the first state of the chain.
         jumpAntic.InsertAction(0, new Do { What = "the Stoop Dive begins", Enter = () => { k.Began(Name); k.FaceHero(); } });
@@ -153,7 +152,7 @@ internal sealed class StoopDive : Part
             feed.Enabled = false;
         var velocity = Vector2.zero;
         var airborne = 0f;
-        Silksong.FsmUtil.FsmUtil.InsertAction(dive, 0, new Do {
+        dive.InsertAction(0, new Do {
             What = "the dive: straight at the locked point (MinAngle-MaxAngle down, about his drawing's 56°); his body takes DiveDamage until he lands",
             Enter = () => {
                 airborne = 0;
@@ -197,19 +196,19 @@ internal sealed class StoopDive : Part
             What = "the landing's sound (Second Sentinel's dive landing)",
             Enter = () => Sound.Play(Borrow.Get<AudioClip>(LandSound), k.Self.transform.position, 1f, 1f) });
         // The landing hands over to the new recover state.
-        land.ChangeTransition("FINISHED", recover.Name);
+        land.ChangeTransition("FINISHED", recoverState.Name);
 
         // he stands up: the clip starts late enough to end with the recovery
-        recover.AddAction(new Do { What = "he stands up: the punish window (Dive Rise, from the drawing that lets it end with the recovery)",
-            Enter = () => k.PlayFrom("Dive Rise", Mathf.Max(0, RiseDrawings - Mathf.RoundToInt(StoopDive.recover.Value * RiseFps))) });
+        recoverState.AddAction(new Do { What = "he stands up: the punish window (Dive Rise, from the drawing that lets it end with the recovery)",
+            Enter = () => k.PlayFrom("Dive Rise", Mathf.Max(0, RiseDrawings - Mathf.RoundToInt(recover.Value * RiseFps))) });
         // The Do added before the wait sets its time from RecoverSeconds. The rise clip starts at
         // frame 4 − round(recover × 12); for 0.25 s that is 4 − 3 = frame 1, leaving three
         // drawings, or 0.25 s. From 0.334 s up, it starts at frame 0.
-        var rw = Steps.Wait(0.25f);
-        recover.AddAction(new Do { What = "recover length from the settings", Enter = () => rw.time.Value = StoopDive.recover.Value } );
-        recover.AddAction(rw);
+        var recoverWait = Steps.Wait(0.25f);
+        recoverState.AddAction(new Do { What = "recover length from the settings", Enter = () => recoverWait.time.Value = recover.Value } );
+        recoverState.AddAction(recoverWait);
         // The recover ends the move through the kit's shared end state.
-        recover.AddTransition("FINISHED", k.MoveEnd.Name);
+        recoverState.AddTransition("FINISHED", k.MoveEnd.Name);
 
         k.OnInterrupt(() => {
             // Damage is only lowered, never raised, so an interrupt outside the dive leaves the

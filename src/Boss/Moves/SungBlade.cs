@@ -446,7 +446,7 @@ internal sealed class SungBlade : Part
         // Only RecoverUpdate's RecoverSeconds timer finishes it.
         foreach (Tk2dPlayAnimationWithEvents play in FsmUtil.GetActionsOfType<Tk2dPlayAnimationWithEvents>(recoverState))
             play.animationCompleteEvent = null;
-        run.rt = 0f;
+        run.recoverT = 0f;
         FsmUtil.InsertAction(recoverState, 0, new Do
         {
             What = "he recovers (Slash Recover, held to RecoverSeconds): the punish window",
@@ -516,7 +516,7 @@ internal sealed class SungBlade : Part
         public bool held;
         public SpriteFlash flash = null!;
         public GameObject blade = null!;
-        public float rt;
+        public float recoverT;
 
         // the cut meets the arena's edge: a small burst, a haze on the wall, its impact sound
         public void OnCutBurst(Vector3 at)
@@ -684,12 +684,12 @@ internal sealed class SungBlade : Part
             if (releaseBurst.Value) Sound.Play(Sound.Loaded(ReleaseBurst), at, 1f, 1f);
             Shake.Do(GlobalSettings.Camera.SmallShake, k.Self);
         }
-        public void RecoverEnter() { rt = 0; }
+        public void RecoverEnter() { recoverT = 0; }
         /// <summary>
-        /// rt is reset on entry, so each recovery lasts RecoverSeconds from its own start (0.45 s
+        /// recoverT is reset on entry, so each recovery lasts RecoverSeconds from its own start (0.45 s
         /// by default).
         /// </summary>
-        public void RecoverUpdate() { rt += Time.deltaTime; if (rt >= recover.Value) k.Fsm.SendEvent("FINISHED"); }
+        public void RecoverUpdate() { recoverT += Time.deltaTime; if (recoverT >= recover.Value) k.Fsm.SendEvent("FINISHED"); }
 
         // Hornet behind him within reach → he turns into another slash at once,
         // once a string — else his move ends

@@ -12,8 +12,6 @@ using BepInEx.Configuration;
 using ThirdAcolyte.Core;
 using ThirdAcolyte.Lab;
 using ThirdAcolyte.World;
-using HutongGames.PlayMaker;
-using HutongGames.PlayMaker.Actions;
 using Silksong.FsmUtil;
 using UnityEngine;
 
@@ -329,10 +327,10 @@ internal sealed class SungVanish : Part
                 // The silk is timed to reach its knot at the end of Vanish Out, not of the
                 // wind-up. With the defaults that is 0.3 + 0.17 = 0.47 s on a first link and 0.2 +
                 // 0.17 = 0.37 s on a chained one.
-                float wind0 = wind.time.Value + swap.Value; // the spin reaches the knot as the vanish begins
+                float spinSeconds = wind.time.Value + swap.Value; // the spin reaches the knot as the vanish begins
                 Vector3 knot = k.Self.transform.position;
-                fx.Spin(knot + new Vector3(0f, silkHeight.Value, 0f), wind0, Mirror());
-                fx.Glow(knot + new Vector3(0f, silkHeight.Value, 0f), wind0);
+                fx.Spin(knot + new Vector3(0f, silkHeight.Value, 0f), spinSeconds, Mirror());
+                fx.Glow(knot + new Vector3(0f, silkHeight.Value, 0f), spinSeconds);
                 // The white body flash starts here; Arrive calls flashFocusGet, and an interrupt
                 // cancels it only while the haze is still lit.
                 if (flash != null && whiten.Value) flash.FlashingGhostWounded(); // his white glow with his body; ends only at CancelSingleFlash
@@ -360,19 +358,19 @@ internal sealed class SungVanish : Part
             choice.AddTransition(e, outState.Name);
 
         // As with wind, 0.17 is only a starting value; Vanish Out sets it to SwapSeconds.
-        var wink2 = Steps.Wait(0.17f);
+        var outWait = Steps.Wait(0.17f);
         outState.AddAction(new Do
         {
             What = "the silk closes in to a knot round him, and a twin knot ties where he will be; First Sinner's teleport sound and the silk tightening; he sings on; he can't be touched",
             Enter = () =>
             {
                 // With no last transition the pick counts as a slash.
-                string wink = k.Fsm.Fsm.LastTransition != null ? k.Fsm.Fsm.LastTransition.EventName : "V SLASH";
+                string pick = k.Fsm.Fsm.LastTransition != null ? k.Fsm.Fsm.LastTransition.EventName : "V SLASH";
                 // Rune readiness is checked again here, because it may have changed since the
                 // choice was weighed.
-                bool blowUp = wink == "V NUKE" && Hub.RuneReady(k);
-                toStoop = wink == "V STOOP" || blowUp;
-                toSpin = wink == "V SPIN";
+                bool blowUp = pick == "V NUKE" && Hub.RuneReady(k);
+                toStoop = pick == "V STOOP" || blowUp;
+                toSpin = pick == "V SPIN";
                 // A nuke pick asks for the lower NukeHoverHeight; the other stoops use
                 // HoverHeight.
                 destination = Destination(k, toStoop, nuke: blowUp);
@@ -406,16 +404,16 @@ internal sealed class SungVanish : Part
                 // He turns intangible at the start of the swap while still drawn; the silk closes
                 // on a body that can no longer be hit.
                 Hide();
-                wink2.time.Value = swap.Value; // one beat after the sting (law 12)
+                outWait.time.Value = swap.Value; // one beat after the sting (law 12)
                 LabBridge.Note(k.Self, $"vanish: to {(toStoop ? "stoop" : "slash")} at {destination.x:0.0},{destination.y:0.0}");
             },
         });
-        outState.AddAction(wink2);                      // the sting, then the flash; silk still
+        outState.AddAction(outWait);                      // the sting, then the flash; silk still
         outState.AddTransition("FINISHED", gone.Name);
 
         // the flash where he was: the bind silk's burst, First Sinner's column of light, a puff
         // of silk dust; then he is moved to where he will appear
-        var wink3 = Steps.Wait(0f);
+        var goneWait = Steps.Wait(0f);
         gone.AddAction(new Do
         {
             What = "the flash where he was (First Sinner's column of light, the bind's burst, silk dust left behind); hidden; moved to the twin knot",
@@ -433,11 +431,11 @@ internal sealed class SungVanish : Part
                 k.Self.transform.position = where;
                 if (k.Body != null) k.Body.position = where;
                 // HiddenSeconds sets how long he stays hidden before Arrive.
-                wink3.time.Value = hiddenTime.Value;
+                goneWait.time.Value = hiddenTime.Value;
             },
             Update = () => { if (k.Body != null) k.Body.linearVelocity = Vector2.zero; },
         });
-        gone.AddAction(wink3);
+        gone.AddAction(goneWait);
         gone.AddTransition("FINISHED", arrival.Name);
 
         // the appearing: the second bind knot unties round him; he faces her and poses, and
@@ -579,8 +577,8 @@ internal sealed class SungVanish : Part
     /// </summary>
     private static bool HeroAirborne()
     {
-        var hc = HeroController.instance;
-        return hc != null && !hc.cState.onGround;
+        var hero = HeroController.instance;
+        return hero != null && !hero.cState.onGround;
     }
 
     /// <summary>
@@ -597,8 +595,8 @@ internal sealed class SungVanish : Part
         var here = (Vector2)k.Self.transform.position;
         var view = GameCameras.instance != null ? GameCameras.instance.mainCamera : Camera.main; // arrive on camera
         float cam = view != null ? view.transform.position.x : heroAt.x;
-        // 14.6 less CameraMargin is the half-width of the x window around the camera.
-        float half = 14.6f - cameraMargin.Value;
+        // The half screen less CameraMargin is the half-width of the x window around the camera.
+        float half = ArenaInfo.HalfScreen - cameraMargin.Value;
         // Example: arena from 0 to 60, camera at 30, CameraMargin 4. Then half = 10.6, lo = max(2,
         // 19.4) = 19.4 and hi = min(58, 40.6) = 40.6.
         float lo = Mathf.Max(k.Arena.Left + 2f, cam - half), hi = Mathf.Min(k.Arena.Right - 2f, cam + half);
@@ -608,14 +606,14 @@ internal sealed class SungVanish : Part
         // The y is the arena floor plus a fixed 2.99 for floor arrivals, or plus the hover height
         // for stoops.
         float floor = k.Arena.Floor + (stoop ? (nuke ? nukeHeight.Value : hoverHeight.Value) : 2.99f);
-        float side0 = stoop ? stoopBeside.Value : slashBeside.Value;
+        float beside = stoop ? stoopBeside.Value : slashBeside.Value;
         Vector2 best = default;
         float bestCost = float.MaxValue;
         foreach (float sgn in new[] { -1f, 1f })
         {
             // Example, carrying on from above with Hornet at 36 and SlashBeside 6.5: the spots are
             // 29.5 and 42.5 clamped to 40.6, with base costs 0.5 and 10.6.
-            float x = Mathf.Clamp(heroAt.x + sgn * side0, lo, hi);
+            float x = Mathf.Clamp(heroAt.x + sgn * beside, lo, hi);
             var pos = new Vector2(x, floor);
             float cost = Mathf.Abs(x - cam); // nearer the camera's centre costs less
             // A spot too near Hornet costs 100 plus ten per unit short, which outweighs the
@@ -770,8 +768,8 @@ internal sealed class SungVanish : Part
                 // The column comes from the object pool; only its x scale is widened, by
                 // FlashWidth.
                 var col = ObjectPool.Spawn(bolt, origin + new Vector3(0f, 0f, -0.03f));
-                var sc0 = bolt.transform.localScale; // wider for his body
-                col.transform.localScale = new Vector3(sc0.x * flashWidth.Value, sc0.y, sc0.z);
+                var scale = bolt.transform.localScale; // wider for his body
+                col.transform.localScale = new Vector3(scale.x * flashWidth.Value, scale.y, scale.z);
             }
             else
                 // no column: a small shake instead
