@@ -10,7 +10,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using ThirdAcolyte.Core;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

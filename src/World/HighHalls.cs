@@ -211,8 +211,8 @@ namespace ThirdAcolyte.World
             RaycastHit2D ground = Physics2D.Raycast(new Vector2((left + right) / 2f, top + 2f), Vector2.down, 30f, LayerMask.GetMask("Terrain"));
 
             // Parented under the battle so that its transform's parent carries the ArenaInfo that
-            // WaveStarted looks for; the spawn must put a HealthManager under it, as checked at
-            // 211.
+            // WaveStarted looks for; the spawn must put a HealthManager under it, as checked after
+            // the spawn.
             GameObject waveObject = new GameObject("Wave Third Acolyte");
             waveObject.transform.SetParent(battle.transform, false);
             BattleWave wave = waveObject.AddComponent<BattleWave>();
@@ -249,8 +249,8 @@ namespace ThirdAcolyte.World
                     // The bounds only get tighter, never wider. With left 10, right 60 and margin
                     // 2, min becomes at least 10 + 0.7 + 14.6 − 2 = 23.3 and max at most 60 − 0.7
                     // − 14.6 + 2 = 46.7.
-                    lockArea.cameraXMin = Mathf.Max(lockArea.cameraXMin, left + 0.7f + 14.6f - margin);
-                    lockArea.cameraXMax = Mathf.Min(lockArea.cameraXMax, right - 0.7f - 14.6f + margin);
+                    lockArea.cameraXMin = Mathf.Max(lockArea.cameraXMin, left + 0.7f + ArenaInfo.HalfScreen - margin);
+                    lockArea.cameraXMax = Mathf.Min(lockArea.cameraXMax, right - 0.7f - ArenaInfo.HalfScreen + margin);
                     // If the hall is too narrow, for example left 10, right 35 and margin 0, min
                     // 25.3 passes max 19.7, and both are pinned to the centre 22.5.
                     if (lockArea.cameraXMin > lockArea.cameraXMax)
@@ -281,7 +281,7 @@ namespace ThirdAcolyte.World
             // its own gauntlet.
             try
             {
-                ThirdAcolyte.Boss.Acolyte.Spawn(arena);
+                Acolyte.Spawn(arena);
                 // The check includes inactive children, so a boss spawned inactive still counts.
                 if (waveObject.GetComponentInChildren<HealthManager>(true) == null)
                 {
@@ -365,7 +365,7 @@ namespace ThirdAcolyte.World
                 PlayMakerFSM fsm = PlayMakerFSM.FindFsmOnGameObject(acolyte.gameObject, "Control");
                 if (fsm != null)
                 {
-                    fsm.SendEvent("GATES CLOSED");
+                    fsm.SendEvent(Acolyte.GatesClosed);
                 }
             }
         }
@@ -442,7 +442,7 @@ namespace ThirdAcolyte.World
             /// </summary>
             private System.Collections.IEnumerator Start()
             {
-                // waited grows by one frame's unscaled time after each yield at 368.
+                // waited grows by one frame's unscaled time after each yield below.
                 for (float waited = 0; waited < 5f; waited += Time.unscaledDeltaTime)
                 {
                     GameObject lamp = GameObject.Find("Hang Battle Drop Lamp");
@@ -452,8 +452,8 @@ namespace ThirdAcolyte.World
                     // these two keeps the loop polling.
                     if (state == "Idle" || state == "Already Broken")
                     {
-                        HutongGames.PlayMaker.FsmState shown = fsm.Fsm.GetState("Already Broken");
-                        HutongGames.PlayMaker.FsmState end = fsm.Fsm.GetState("End Arena");
+                        FsmState shown = fsm.Fsm.GetState("Already Broken");
+                        FsmState end = fsm.Fsm.GetState("End Arena");
                         if (shown == null || end == null)
                         {
                             ThirdAcolytePlugin.Log.LogWarning("high halls: the lamp's machine has no \"Already Broken\" or \"End Arena\"; the hall keeps its lamp");
@@ -462,7 +462,7 @@ namespace ThirdAcolyte.World
                         int took = 0;
                         // Every global transition on the "FORUM BATTLE END" event is redirected to
                         // End Arena; took counts them, and a count of 0 still goes ahead.
-                        foreach (HutongGames.PlayMaker.FsmTransition transition in fsm.Fsm.GlobalTransitions)
+                        foreach (FsmTransition transition in fsm.Fsm.GlobalTransitions)
                         {
                             if (transition.EventName == "FORUM BATTLE END")
                             {
@@ -696,7 +696,7 @@ namespace ThirdAcolyte.World
                             taken.Add(held);
                         }
                     }
-                    // Real is read from the live field before the lent value is written at 557.
+                    // Real is read from the live field before Write puts the lent value in below.
                     taken.Add(new Loan { Record = record, Field = field, Real = record.GetBool(field) });
                     loans = taken.ToArray();
                 }
@@ -825,7 +825,7 @@ namespace ThirdAcolyte.World
                 return known;
             }
 
-            // clean stays false on any exception, and that false is cached at 704, so a failed
+            // clean stays false on any exception, and that false is cached below, so a failed
             // field is never tried again.
             bool clean = false;
             try
