@@ -8,12 +8,10 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using System;
 using System.IO;
 using ThirdAcolyte.Boss;
 using ThirdAcolyte.Core;
 using ThirdAcolyte.World;
-using UnityEngine;
 
 namespace ThirdAcolyte
 {
