@@ -711,9 +711,9 @@ internal sealed class SoulWisp : Part
         private void Start()
         {
             size = transform.localScale;
-            var ball = GetComponent<Recolour>();
+            var recolour = GetComponent<Recolour>();
             // The moth's Recolour is switched off so the colour set here is not overridden.
-            if (ball) ball.enabled = false;
+            if (recolour) recolour.enabled = false;
         }
         private void LateUpdate()
         {
@@ -802,12 +802,12 @@ internal sealed class SoulWisp : Part
         {
             // Starts once per wisp; later hover states find the players already made.
             if (loop.Count > 0 || loopGain.Value <= 0f) return;
-            AudioClip a = Clip(LoopClip);
-            if (!a) return;
+            AudioClip clip = Clip(LoopClip);
+            if (!clip) return;
             // 1, the clip at full volume; up to 2, a second player in step adding the rest.
             float gain = Mathf.Clamp(loopGain.Value, 0f, 2f);
             // Not always struck at the very beginning of the clip.
-            float start = LoopStarts[Random.Range(0, LoopStarts.Length)] % a.length;
+            float start = LoopStarts[Random.Range(0, LoopStarts.Length)] % clip.length;
             // Both players are scheduled on the same DSP time slightly ahead, so they begin
             // sample-aligned and sum cleanly.
             double when = AudioSettings.dspTime + 0.03;
@@ -835,12 +835,12 @@ internal sealed class SoulWisp : Part
                 }
                 player.playOnAwake = false;
                 player.loop = true;
-                player.clip = a;
+                player.clip = clip;
                 // The silkfly's loop is pitched 15% higher.
                 player.pitch = Body == WispBody.Silkfly ? 1.15f : 1f;
                 player.volume = Mathf.Min(1f, gain - i);
                 // Converts the start time into samples and clamps it inside the clip.
-                player.timeSamples = Mathf.Clamp((int)(start * a.frequency), 0, a.samples - 1);
+                player.timeSamples = Mathf.Clamp((int)(start * clip.frequency), 0, clip.samples - 1);
                 player.PlayScheduled(when);
                 loop.Add(player);
             }
@@ -937,15 +937,15 @@ internal sealed class SoulWisp : Part
             }
             FadeLoop();
             if (!Fsm || Done) return;
-            string at = Fsm.ActiveStateName;
+            string state = Fsm.ActiveStateName;
             // Each branch runs only when the active state's name changes, so it reacts once per
             // new state.
-            if (at == last) return;
-            last = at;
+            if (state == last) return;
+            last = state;
             bool disc = Body == WispBody.Disc || Body == WispBody.Outline;
             bool heart = !disc && Heart;
             bool moth = Body == WispBody.Silkfly;
-            switch (at)
+            switch (state)
             {
                 case "Fly Start":
                 case "Follow Hero":
