@@ -316,7 +316,7 @@ internal sealed class ChoirBurst : Part
     {
         var parsed = new List<int>();
         foreach (var part in cadence.Value.Split(','))
-            if (int.TryParse(part.Trim(), out int verse) && verse > 0) parsed.Add(verse);
+            if (int.TryParse(part.Trim(), out int gap) && gap > 0) parsed.Add(gap);
         return parsed.Count > 0 ? parsed.ToArray() : new[] { 4 };
     }
 
@@ -910,20 +910,15 @@ internal sealed class ChoirBurst : Part
         }
 
         /// <summary>
-        /// Same as Stop.
-        /// </summary>
-        public void Clear() => Stop();
-
-        /// <summary>
         /// "0,3,7,10" gives [0,3,7,10]. Invariant culture parses "1.5" the same in any locale. With
         /// no valid entry the list is [0], so every orb gets the lowest pitch.
         /// </summary>
         static float[] Notes()
         {
-            var n = new List<float>();
+            var parsed = new List<float>();
             foreach (var part in notes.Value.Split(','))
-                if (float.TryParse(part.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) n.Add(v);
-            return n.Count > 0 ? n.ToArray() : new float[] { 0f };
+                if (float.TryParse(part.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) parsed.Add(v);
+            return parsed.Count > 0 ? parsed.ToArray() : new float[] { 0f };
         }
 
         // Takes away the orbs still blooming (an interrupted cast); armed ones burst on.

@@ -63,7 +63,7 @@ internal sealed class RuneLanding : Part
     private const string WhineAmp = "hero_nail_art_charge_initiate_amplified";  // the charge's whine
     private const string DingAmp = "hero_nail_art_charge_complete_amplified";   // ...and its ding
     private const string Rumble = "misc_rumble_impact";                    // the floor's
-    private static ConfigEntry<float> runeHover, landDelay;
+    private static ConfigEntry<float> runeCharge, rippleDelay;
     private static ConfigEntry<float> leapTime, leapReach, leapSpeed;
     private static ConfigEntry<float> hazeAlpha, hazeScale;                // the haze round the orb on his spear
     private static ConfigEntry<int> fastFrom;
@@ -85,13 +85,7 @@ internal sealed class RuneLanding : Part
     /// RuneChargeSeconds. It is read every frame of the charge, so a phase change mid-charge moves
     /// its end.
     /// </summary>
-    private static float RuneCharge() => Fast() ? fastCharge.Value : runeHover.Value;
-    private static ConfigEntry<float> runeCharge => runeHover;
-    /// <summary>
-    /// An alias: the ripple's delay after landing is the RippleDelay entry, which is bound to
-    /// landDelay.
-    /// </summary>
-    private static ConfigEntry<float> rippleDelay => landDelay;
+    private static float RuneCharge() => Fast() ? fastCharge.Value : runeCharge.Value;
 
     // His spear, off his position (x toward his facing, y above his feet).
     private static readonly Vector2 CrouchTip = new Vector2(0.5f, 4.6f);
@@ -673,7 +667,7 @@ internal sealed class RuneLanding : Part
         lowest = config.Bind(
             "Move: Stoop Dive / Rune Landing", "RippleLowestPitch", 0.75f,
             "Pitch of the landing burst's sound (the Choir Burst's lowest note).");
-        runeHover = config.Bind(
+        runeCharge = config.Bind(
             "Move: Stoop Dive / Rune Landing", "RuneChargeSeconds", 0.6f,
             "A Rune Stoop's charge, braced in the air at the top of his leap (wings flared, " +
             "spear raised, silk gathering into it) before the ding and his dive's wind-up (s).");
@@ -701,8 +695,8 @@ internal sealed class RuneLanding : Part
         leapTime = config.Bind(
             "Move: Stoop Dive / Rune Landing", "RuneLeapSeconds", 0.55f,
             "The leap from the crouch to his stoop's place beside Hornet (s): one arc braking to a dead stop, where he charges.");
-        // Read through rippleDelay; the first pair is due this long after Begin.
-        landDelay = config.Bind(
+        // The first pair is due this long after Begin.
+        rippleDelay = config.Bind(
             "Move: Stoop Dive / Rune Landing", "RippleDelay", 0.35f,
             "From his landing (the instant burst where he hits) to the ripple's first pair (s): " +
             "its own beat.");
@@ -1220,7 +1214,7 @@ internal sealed class RuneLanding : Part
                 swell = null;
             }
             ripple.Stop();
-            floor.Clear();
+            floor.Stop();
         };
     }
 

@@ -673,10 +673,10 @@ internal sealed class SungBlade : Part
         public void SlashEnter()
         {
             k.Anim?.Resume();
-            var dmg = blade != null ? blade.GetComponent<DamageHero>() : null;
+            var bladeDamage = blade != null ? blade.GetComponent<DamageHero>() : null;
             // The shared slash collider's damage is set at each sweep, overriding whatever another
             // move left there.
-            if (dmg != null) dmg.damageDealt = damage.Value;
+            if (bladeDamage != null) bladeDamage.damageDealt = damage.Value;
             ThrowCut();
             Vector3 at = k.Self.transform.position;
             Sound.Play(Sound.Pick(SwingPick), at, 1f, 1f);
@@ -686,8 +686,8 @@ internal sealed class SungBlade : Part
         }
         public void RecoverEnter() { recoverT = 0; }
         /// <summary>
-        /// recoverT is reset on entry, so each recovery lasts RecoverSeconds from its own start (0.45 s
-        /// by default).
+        /// recoverT is reset on entry, so each recovery lasts RecoverSeconds from its own start (0.45
+        /// s by default).
         /// </summary>
         public void RecoverUpdate() { recoverT += Time.deltaTime; if (recoverT >= recover.Value) k.Fsm.SendEvent("FINISHED"); }
 
@@ -771,11 +771,11 @@ internal sealed class SungBlade : Part
         /// </summary>
         public bool Live => gameObject.activeSelf && fade < 0;
 
-        public void Fly(Vector3 at, Vector3 scale, float dir, float speed, float l, float r)
+        public void Fly(Vector3 at, Vector3 scale, float dir, float speed, float leftEdge, float rightEdge)
         {
             side = dir;
-            left = l;
-            right = r;
+            left = leftEdge;
+            right = rightEdge;
             t = 0;
             fade = -1;
             transform.position = at;
@@ -801,10 +801,10 @@ internal sealed class SungBlade : Part
         /// </summary>
         void Show(float alpha)
         {
-            for (int k = 0; k < Frames.Length; k++)
+            for (int i = 0; i < Frames.Length; i++)
             {
-                Frames[k].enabled = k == 0;
-                Frames[k].color = new Color(1, 1, 1, alpha);
+                Frames[i].enabled = i == 0;
+                Frames[i].color = new Color(1, 1, 1, alpha);
             }
             if (Glow != null)
             {
