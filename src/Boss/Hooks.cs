@@ -19,14 +19,13 @@ namespace ThirdAcolyte.Boss
         /// Static and never reset, so the block's failure is logged only once per session.
         /// </summary>
         private static bool blockFailed;
-        private const string AcolyteName = "Third Acolyte";
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(PlayMakerFSM), "Start")]
         private static void OnFsmStart(PlayMakerFSM __instance)
         {
             // The soul wisp's control machine is edited before its first frame.
-            if (__instance.gameObject.name == "Soul Wisp")
+            if (__instance.gameObject.name == SoulWisp.CopyName)
             {
                 try
                 {
@@ -45,7 +44,7 @@ namespace ThirdAcolyte.Boss
                 return;
             }
 
-            if (__instance.gameObject.name != AcolyteName)
+            if (__instance.gameObject.name != Acolyte.ObjectName)
             {
                 return;
             }
@@ -73,7 +72,7 @@ namespace ThirdAcolyte.Boss
         private static void OnHit(HealthManager __instance, HitInstance hitInstance)
         {
             // Name matching means any object named "Third Acolyte" is treated as him.
-            if (__instance.gameObject.name != AcolyteName)
+            if (__instance.gameObject.name != Acolyte.ObjectName)
             {
                 return;
             }

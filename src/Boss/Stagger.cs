@@ -385,7 +385,7 @@ namespace ThirdAcolyte.Boss
         static void ApplyStunDamage(HealthManager __instance, float stunDamage)
         {
             // Only an object named exactly "Third Acolyte" is counted.
-            if (__instance.gameObject.name != "Third Acolyte") return;
+            if (__instance.gameObject.name != Acolyte.ObjectName) return;
             // A hit with no stun damage counts as 1 only when AnyHitStuns is bound and on;
             // otherwise it adds nothing and returns.
             float added = stunDamage <= Mathf.Epsilon && AnyHitStuns != null && AnyHitStuns.Value ? 1f : stunDamage;
