@@ -921,9 +921,10 @@ namespace ThirdAcolyte.Core
                 // Runs however the Player is destroyed, including through Stop, and removes the
                 // layer objects that were created separately and the silhouettes' meshes.
                 foreach (var L in layers)
+                {
                     if (L.Go) Destroy(L.Go);
-                foreach (var L in layers)
                     if (L.Mesh) Destroy(L.Mesh);
+                }
             }
         }
     }
